@@ -1,0 +1,370 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using RenbeDor.Common.Enum;
+using RenbeDor.Interfaces;
+using RenbeDor.Models;
+using RenbeDor.Models.Messages;
+using RenbeDor.Models.PayAtTable;
+using RenbeDor.Common;
+using OnePayAtTable;
+
+namespace RenbeDor.Commands
+{
+    /// <summary>
+    /// Cashier flow for an unlinked sale: log the cashier in by card or typed ID, ask for an
+    /// amount, then hand off to card payment with a generated check.
+    /// </summary>
+    class FreeSaleCommand : BaseCommand
+    {
+        public FreeSaleCommand(string name, string step, ITerminalWorker worker, Script script)
+            : base(name, step, worker, script)
+        { }
+
+        /// <summary>
+        /// A null message means the command was just entered; otherwise it is a reply from the
+        /// terminal to a screen this command sent.
+        /// </summary>
+        public override void Process(AgentResponse message)
+        {
+            if (message == null)
+            {
+                //Init local vars
+                string cashierId = null;
+
+                // A FreeSale flag still set means a sale just ran through here with a cashier
+                // already logged in, so the login is skipped once and the flag cleared.
+                if (Worker.GetSessionObject<bool>("FreeSale"))
+                {
+                    cashierId = Worker.GetSessionObject<string>("CashierId");
+                    Worker.SetSessionObject("FreeSale", false);
+                }
+
+                if (cashierId != null)
+                {
+                    Worker.SetSessionObject("CashierId", cashierId);
+                    ShowEnterAmount();
+                }
+                else
+                {
+                    // LoginType 1 selects the card swipe login; any other value falls back to
+                    // typing the ID.
+                    if (OnePayAtTable.Instance.GetSettingsObject<int>("LoginType") == 1)
+                    {
+                        //Cashier loggin by card
+                        GetCardInfo();
+                    }
+                    else
+                    {
+                        //Cashier loggin manual
+                        ShowEnterCashierIdInputScreen();
+                    }
+                }
+            }
+            else
+            {
+                switch (message.Type)
+                {
+                    case MessageType.DeviceAttribute:
+                        // The same payload is parsed both as a device attribute reply and as a
+                        // card info reply, because the message type alone does not say which one
+                        // arrived.
+                        var deviceAttributeMsg = Util.GetJsonObject<DeviceAttribute>(message.Dfs13JsonReceived);
+
+                        if (deviceAttributeMsg.Da != null)
+                        {
+                            ProcessJson(deviceAttributeMsg);
+                        }
+
+                        var cardInfoMsg = Util.GetJsonObject<CardInfoMsg>(message.Dfs13JsonReceived);
+
+                        if (cardInfoMsg.CI != null)
+                        {
+                            ProcessJson(cardInfoMsg);
+                            // Returning here stops a card reply from also reaching the break
+                            // below; both branches can run for one payload.
+                            return;
+                        }
+
+                        break;
+                    case MessageType.LocalMode:
+                        ProcessLocalMode(message.Dfs13LocalMode);
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Handles replies to the type 998, action 3 input screens; only the first result item is
+        /// read, and an empty result list is ignored.
+        /// </summary>
+        private void ProcessJson(DeviceAttribute msg)
+        {
+            if (msg.Da.T2Ra != null && msg.Da.T2Ra.Results != null && msg.Da.T2Ra.Results.Any())
+            {
+                ResultItem result = msg.Da.T2Ra.Results.First();
+                if (msg.Da.Type == 998 && msg.Da.Action == 3 && result.Id == (int)QueryCommands.SHUTDOWNAPP)
+                {
+                    Worker.AdminFinish();
+                }
+                else if (msg.Da.Type == 998 && msg.Da.Action == 3 && result.Id == (int)QueryCommands.CASHIERID)
+                {
+                    var operatorId = result.Value;
+
+                    //Clerk login
+                    var loginResponse = Worker.PosClient.Login(operatorId, Worker.TerminalId);
+
+                    long resultOperatorId;
+                    // Login needs both a "00" response and an ID that parses as a 64-bit integer;
+                    // otherwise the login screen for the configured login type is shown again.
+                    if (loginResponse != null && loginResponse.RespCode.Equals("00")
+                        && Int64.TryParse(operatorId, out resultOperatorId))
+                    {
+                        // Round-tripping through long strips leading zeros, so "0000012345" is
+                        // stored as "12345".
+                        operatorId = Convert.ToString(resultOperatorId);
+                        Worker.SetSessionObject("CashierId", operatorId);
+                        // Only REMEMBER_ME keeps the ID under "AutoLogin", which the refund flow
+                        // reads to skip login.
+                        if (Worker.AutoLogin == AutoLoginType.REMEMBER_ME)
+                        {
+                            Worker.SetSessionObject("AutoLogin", operatorId);
+                        }
+                        // A blank or whitespace session ID is stored as null, so later disconnect
+                        // and check lookups see no session.
+                        Worker.SetSessionObject("SessionId", (loginResponse.SessionId != null && loginResponse.SessionId.Trim() != "") ? loginResponse.SessionId : null);
+                        ShowEnterAmount();
+                    }
+                    else
+                    {
+                        if (OnePayAtTable.Instance.GetSettingsObject<int>("LoginType") == 1)
+                        {
+                            //Cashier loggin by card
+                            GetCardInfo();
+                        }
+                        else
+                        {
+                            //Cashier loggin manual
+                            ShowEnterCashierIdInputScreen();
+                        }
+                    }
+                }
+                else if (msg.Da.Type == 998 && msg.Da.Action == 3 && result.Id == (int)QueryCommands.AMOUNT)
+                {
+                    var amount = result.Value;
+                    // An empty amount reply shows the amount screen again instead of starting a
+                    // sale.
+                    if (!String.IsNullOrEmpty(amount))
+                    {
+                        IniFreeSale(amount);
+                    }
+                    else
+                    {
+                        ShowEnterAmount();
+                    }
+                }
+                else
+                {
+                    // Any other reply to this screen type, such as a cancel, ends the admin
+                    // session.
+                    Worker.AdminFinish();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads a staff card swipe; a reply without track 2 is ignored and the terminal keeps
+        /// waiting.
+        /// </summary>
+        private void ProcessJson(CardInfoMsg msg)
+        {
+            if (msg.CI != null && msg.CI.track2 != null)
+            {
+                var track2 = msg.CI.track2;
+
+                // The card track must be exactly 15 characters: ";ACE", ten ID characters, then
+                // "?". Length is checked first so the Substring calls cannot throw.
+                if (String.IsNullOrEmpty(track2) || track2.Length != 15 ||
+                    track2.Substring(0, 4) != ";ACE" || track2.Substring(14, 1) != "?")
+                {
+                    ShowTryAgainError();
+                    return;
+                }
+
+                // Characters 4 to 13 are the cashier ID, e.g. ";ACE0000012345?" gives
+                // "0000012345".
+                var cashierId = track2.Substring(4, 10);
+
+                //Clerk login
+                var loginResponse = Worker.PosClient.Login(cashierId, Worker.TerminalId);
+
+                long resultCashierId;
+                if ((loginResponse != null) && loginResponse.RespCode.Equals("00")
+                    && Int64.TryParse(cashierId, out resultCashierId))
+                {
+                    cashierId = Convert.ToString(resultCashierId);
+                    Worker.SetSessionObject("CashierId", cashierId);
+                    // Unlike typed login, card login never stores the ID for auto login.
+                    Worker.SetSessionObject("SessionId", (loginResponse.SessionId != null && loginResponse.SessionId.Trim() != "")? loginResponse.SessionId : null);
+                    ShowEnterAmount();
+                }
+                else
+                {
+                    if (OnePayAtTable.Instance.GetSettingsObject<int>("LoginType") == 1)
+                    {
+                        //Cashier loggin by card
+                        GetCardInfo();
+                    }
+                    else
+                    {
+                        //Cashier loggin manual
+                        ShowEnterCashierIdInputScreen();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Logs the cashier off the POS only when no check is selected, so a check in payment keeps
+        /// its session.
+        /// </summary>
+        private void DisconnectCashier()
+        {
+            var selectedCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
+            var sessionId = Worker.GetSessionObject<string>("SessionId");
+            var cashierId = Worker.GetSessionObject<string>("CashierId");
+
+            if (selectedCheck == null)
+            {
+                if (cashierId != null && sessionId != null)
+                {
+                    var disconnectResponse = Worker.PosClient.Disconnect(cashierId, Worker.TerminalId, sessionId);
+                    // Session values are cleared only on "00"; on any other code the cashier stays
+                    // logged in locally.
+                    if (disconnectResponse.RespCode == "00")
+                    {
+                        Worker.SetSessionObject("CashierId", null);
+                        Worker.SetSessionObject("SessionId", null);
+                        Worker.SetSessionObject("FreeSale", false);
+                    }
+                }
+            }
+        }
+
+        private void ShowEnterCashierIdInputScreen()
+        {
+            var deviceAttributeMsg = new DeviceAttribute()
+            {
+                Da = new DeviceAttributeDefinition()
+                {
+                    Ver = "1.0",
+                    Type = 998,
+                    Action = 3,
+                    Ra2T = new Ra2TDefinition()
+                    {
+                        Ver = "1.0",
+                        PayTable = 1,
+                        Query = new dynamic[]
+                       {
+                            new Query()
+                            {
+                                // Query 51 is the cashier ID entry, 1 to 10 characters, the same
+                                // width as the ID on a staff card.
+                                Id = 51,
+                                Mode = 1,
+                                Target = 1,
+                                Max = 10,
+                                Min = 1
+                            }
+                       }
+                    }
+                }
+            };
+
+            // State is set before sending so the reply is matched to a pending screen.
+            Worker.State = TerminalState.WaitingForResult;
+            Worker.SendJson(deviceAttributeMsg);
+        }
+
+        public override void GetCardInfo()
+        {
+            var cardInfoMsg = new CardInfoMsg()
+            {
+                CI = new CardInfoMessageDefinition()
+                {
+                    Ver = "1.0",
+                    alltags = "?"
+                }
+            };
+
+            Worker.State = TerminalState.WaitingForResult;
+            Worker.SendJson(cardInfoMsg);
+        }
+
+        private void ShowEnterAmount()
+        {
+            // Marks the previous transaction as done before asking for a new amount.
+            Worker.TransactionStates = TransactionStates.EXECUTED;
+
+            var deviceAttributeMsg = new DeviceAttribute()
+            {
+                Da = new DeviceAttributeDefinition()
+                {
+                    Ver = "1.0",
+                    Type = 998,
+                    Action = 3,
+                    Ra2T = new Ra2TDefinition()
+                    {
+                        Ver = "1.0",
+                        PayTable = 1,
+                        Query = new dynamic[]
+                       {
+                            new Query()
+                            {
+                                // Query 12 is the amount entry, up to 8 digits, shown with the
+                                // configured currency exponent and mode.
+                                Id = 12,
+                                Exp = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyExponent"),
+                                Currmode = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyMode"),
+                                Mode = 1,
+                                Target = 1,
+                                Max = 8,
+                                Min = 1
+                            }
+                       }
+                    }
+                }
+            };
+
+            Worker.SendJson(deviceAttributeMsg);
+        }
+
+        private void IniFreeSale(String amount)
+        {
+            string currencyCode = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyMode").ToString();
+            // The check ID is the local time down to ten-thousandths of a second, e.g.
+            // "202401311530451234"; two sales in the same tick would share an ID.
+            string checkId = DateTime.Now.ToString("yyyyMMddHHmmssffff");
+
+            CheckInfo checkInfo = new CheckInfo()
+            {
+                Id = checkId,
+                PaymentDue = amount,
+                CurrencyCode = currencyCode,
+                TransactionType = "Purchase"
+            };
+
+            //Set Session Values
+            Worker.SetSessionObject("FreeSale", true);
+            // FreeSale is set before payment so returning here reuses the logged-in cashier.
+            Worker.SetSessionObject("SelectedCheck", checkInfo);
+
+            // Payment starts at card reading with no transaction state, and the amount is passed
+            // as the raw string typed.
+            Worker.PaymentSteps = PaymentSteps.CARD_READING;
+            Worker.TransactionStates = TransactionStates.NONE;
+
+            Worker.ExecuteCommand("DirectCardPayment", null);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace RenbeDor
+{
+    /// <summary>
+    /// Init has the value 0, so a new status starts as Init.
+    /// </summary>
+    public enum TerminalConnectionStatus
+    {
+        Init = 0,
+        Connected
+    }
+
+}

@@ -1,0 +1,12 @@
+namespace RenbeDor.Models
+{
+    /// <summary>
+    /// Enum values follow declaration order, so reordering changes their numbers.
+    /// </summary>
+    public enum LogLevel
+    {
+        Debug,
+        Error,
+        Info
+    }
+}

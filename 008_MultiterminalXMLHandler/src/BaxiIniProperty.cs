@@ -1,0 +1,12 @@
+namespace MultiterminalXMLHandler
+{
+    public enum BaxiIniProperty
+    {
+        SocketListener,
+        SocketListenerPort,
+        ComPort,
+        BaudRate,
+        DelegateCommunication,
+        VendorInfoExtended
+    }
+}
