@@ -322,7 +322,8 @@ namespace ValnoLio
         private void DisplaySecurityLevel(SslStream stream)
         {
             Console.WriteLine(@"Cipher: {0} strength {1}", stream.CipherAlgorithm, stream.CipherStrength);
-            Console.WriteLine(@"Hash: {0} strength {1}", stream.HashAlgorithm, stream.HashStrength);
+            // Mono's TLS gives no hash strength, nor the revocation setting below: reading them throws.
+            Console.WriteLine(@"Hash: {0} strength {1}", stream.HashAlgorithm, Miscellaneous.Misc.IsRunningLinux() ? 0 : stream.HashStrength);
             Console.WriteLine(@"Key exchange: {0} strength {1}", stream.KeyExchangeAlgorithm, stream.KeyExchangeStrength);
             Console.WriteLine(@"Protocol: {0}", stream.SslProtocol);
         }
@@ -342,7 +343,7 @@ namespace ValnoLio
 
         private void DisplayCertificateInformation(SslStream stream)
         {
-            Console.WriteLine(@"Certificate revocation list checked: {0}", stream.CheckCertRevocationStatus);
+            Console.WriteLine(@"Certificate revocation list checked: {0}", !Miscellaneous.Misc.IsRunningLinux() && stream.CheckCertRevocationStatus);
 
             X509Certificate localCertificate = stream.LocalCertificate;
             if (stream.LocalCertificate != null)
