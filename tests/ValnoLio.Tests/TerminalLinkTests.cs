@@ -150,17 +150,21 @@ namespace ValnoLio.Tests
             public void Send(byte type, string text)
             {
                 byte[] body = new[] { type }.Concat(Encoding.UTF8.GetBytes(text)).ToArray();
-                byte[] frame = new[] { (byte)(body.Length >> 8), (byte)body.Length }.Concat(body).ToArray();
+                Send(new[] { (byte)(body.Length >> 8), (byte)body.Length }.Concat(body).ToArray());
+            }
+
+            public void Send(byte[] frame)
+            {
                 Stream.Write(frame, 0, frame.Length);
             }
 
             public string Read()
             {
-                byte[] head = ReadExactly(2);
-                return Encoding.UTF8.GetString(ReadExactly(head[0] << 8 | head[1]));
+                byte[] head = Receive(2);
+                return Encoding.UTF8.GetString(Receive(head[0] << 8 | head[1]));
             }
 
-            private byte[] ReadExactly(int count)
+            public byte[] Receive(int count)
             {
                 var buffer = new byte[count];
                 for (int read = 0; read < count;)
@@ -214,6 +218,11 @@ namespace ValnoLio.Tests
                 var added = Added(terminal);
                 var output = new ConcurrentQueue<XmlDocument>();
                 added.Converter.OnOutput += (converter, xml, broadcast) => output.Enqueue(xml);
+
+                terminal.Send(0x63, "2002003abc");
+                Thread.Sleep(200);
+                Assert.Empty(_ids);
+                Assert.Empty(output);
 
                 terminal.Send(0x63, "1001008TERM0002");
 
@@ -284,6 +293,13 @@ namespace ValnoLio.Tests
                 Added(terminal);
                 terminal.Send(0x63, "1001008TERM0005");
                 Until(() => _ids.Any());
+                for (int i = 0; i < 4; i++)
+                {
+                    Thread.Sleep(300);
+                    terminal.Send(new byte[2]);
+                    Assert.Equal(new byte[2], terminal.Receive(2));
+                }
+                Assert.Empty(_removed);
 
                 Assert.True(terminal.IsClosedByTheLink());
                 Until(() => _removed.Contains(terminal.Key + "/TERM0005"));
