@@ -7,8 +7,8 @@
 //   Administration, TransferCardData, BiBTransaction and BiBAdministration raise one OnLocalMode:
 //   Result 0, the request's code (transaction type, admin code, track type) as LocalModeResultData,
 //   its amount as TotalAmount, the truncated card number of a track, the terminal id and a time
-//   stamp. SendTLD raises OnTLDReceived with the same TLD. InitPayAtTable shows its title and
-//   options on the screen, reported through OnDisplayText. SendJson is accepted.
+//   stamp. SendTLD raises OnTLDReceived with the same TLD. SendJson and InitPayAtTable show on the
+//   (absent) screen and are accepted.
 // - delegated (1, the terminal link): requests are written to the terminal through
 //   OnCoreSendMessageToTerminal; CoreReceiveMessageFromTerminal turns what it sends into events.
 //   Requests other than Open need the terminal on the link (OnCoreIsOpenDelegate).
@@ -184,8 +184,7 @@ namespace BBS.BAXI
 
         public void InitPayAtTable(string title, string[] options)
         {
-            string screen = string.Join("\n", new[] { title }.Concat(options));
-            Request('I', screen, () => OnDisplayText?.Invoke(this, new DisplayTextEventArgs { DisplaytextSourceID = 1, DisplayText = screen }));
+            Request('I', string.Join("\n", new[] { title }.Concat(options)), () => { });
         }
 
         public bool WarmUp()

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using NetsMessageConverter;
@@ -109,10 +110,14 @@ namespace ValnoLio.Tests
         [Fact]
         public void InitPayAtTableHandsTitleAndOptionsToTheLibrary()
         {
+            string screen = null;
+            _converter.BaxiCtrl.DelegateCommunication = 1;
+            _converter.BaxiCtrl.OnCoreIsOpenDelegate += id => true;
+            _converter.BaxiCtrl.OnCoreSendMessageToTerminal += (id, buffer, length) => screen = Encoding.UTF8.GetString(buffer, 0, length);
             Send("<Open/>");
 
-            var screen = Send("<InitPayAtTable><Title>Table 12</Title><Options><Option>Pay</Option><Option>Split</Option></Options></InitPayAtTable>").Single();
-            Assert.Equal("Table 12\nPay\nSplit", Value(screen, "Dfs13DisplayText/Text"));
+            Assert.Empty(Send("<InitPayAtTable><Title>Table 12</Title><Options><Option>Pay</Option><Option>Split</Option></Options></InitPayAtTable>"));
+            Assert.Equal("ITable 12\nPay\nSplit", screen);
         }
 
         [Fact]
