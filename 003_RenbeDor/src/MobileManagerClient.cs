@@ -163,6 +163,15 @@ namespace RenbeDor
         }
 
         /// <summary>
+        /// Like Login, no server round trip: the interface opens no session, so there is none to
+        /// close, and the logout is reported as accepted with code "00".
+        /// </summary>
+        public DisconnectResponse Disconnect(string userId, string terminalId, string sessionId)
+        {
+            return new DisconnectResponse { RespCode = "00", RespText = string.Empty };
+        }
+
+        /// <summary>
         /// Table search with no table number, by room order. Returns null, not an empty list, when
         /// nothing comes back, so callers must handle both shapes across the lookup methods.
         /// </summary>
@@ -170,7 +179,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.GetCheck,
+                Id = MmMessageId.Checks,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -186,7 +195,7 @@ namespace RenbeDor
                     {
                         Login = login,
                         SalesPoint = salesPoint,
-                        SearchOrder = MmSearchOrder.Room
+                        SearchOrder = MmSearchOrder.TableNumber
                     }
                 }
             });
@@ -207,7 +216,7 @@ namespace RenbeDor
                         PaymentDue = x.Amount.ToString(),
                         Text = x.Text,
                         CurrencyCode = x.CurrencyCode,
-                        TransactionType = x.TransactionType == MmTransactionType.Refund ? "Refund" : "Purchase"
+                        TransactionType = x.TransactionType == MmTransactionType.Return ? "Refund" : "Purchase"
                     }).OrderBy(s => s.Id).ToList();
                 }
                 else
@@ -219,7 +228,7 @@ namespace RenbeDor
                         PaymentDue = x.Amount.ToString(),
                         Text = x.Text,
                         CurrencyCode = x.CurrencyCode,
-                        TransactionType = x.TransactionType == MmTransactionType.Refund ? "Refund" : "Purchase"
+                        TransactionType = x.TransactionType == MmTransactionType.Return ? "Refund" : "Purchase"
                     }).ToList();
                 }
             }
@@ -234,7 +243,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.GetCheck,
+                Id = MmMessageId.Checks,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -251,7 +260,7 @@ namespace RenbeDor
                         Login = login,
                         Table = tableNo.ToString(),
                         SalesPoint = salesPoint,
-                        SearchOrder = MmSearchOrder.Room
+                        SearchOrder = MmSearchOrder.TableNumber
                     }
                 }
             });
@@ -271,7 +280,7 @@ namespace RenbeDor
                         PaymentDue = x.Amount.ToString(),
                         Text = x.Text,
                         CurrencyCode = x.CurrencyCode,
-                        TransactionType = x.TransactionType == MmTransactionType.Refund ? "Refund" : "Purchase"
+                        TransactionType = x.TransactionType == MmTransactionType.Return ? "Refund" : "Purchase"
                     }).OrderBy(s => s.Id).ToList();                    
                 }
                 else
@@ -283,7 +292,7 @@ namespace RenbeDor
                         PaymentDue = x.Amount.ToString(),
                         Text = x.Text,
                         CurrencyCode = x.CurrencyCode,
-                        TransactionType = x.TransactionType == MmTransactionType.Refund ? "Refund" : "Purchase"
+                        TransactionType = x.TransactionType == MmTransactionType.Return ? "Refund" : "Purchase"
                     }).ToList();
                 }
             }
@@ -298,7 +307,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.GetCopyOfReceipt,
+                Id = MmMessageId.Receipt,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -344,7 +353,7 @@ namespace RenbeDor
 
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.LockCheck,
+                Id = MmMessageId.Lock,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -381,7 +390,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.UnlockCheck,
+                Id = MmMessageId.UnLock,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -417,7 +426,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.GetCheck,
+                Id = MmMessageId.Checks,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -433,7 +442,7 @@ namespace RenbeDor
                     {
                         Login = login,
                         SalesPoint = salesPoint,
-                        SearchOrder = MmSearchOrder.Guest
+                        SearchOrder = MmSearchOrder.CheckName
                     }
                 }
             });
@@ -451,7 +460,7 @@ namespace RenbeDor
                         PaymentDue = x.Amount.ToString(),
                         Text = x.Text,
                         CurrencyCode = x.CurrencyCode,
-                        TransactionType = x.TransactionType == MmTransactionType.Refund ? "Refund" : "Purchase"
+                        TransactionType = x.TransactionType == MmTransactionType.Return ? "Refund" : "Purchase"
                     }).OrderBy(t => t.Text).ToList();
                 }
                 else
@@ -463,7 +472,7 @@ namespace RenbeDor
                         PaymentDue = x.Amount.ToString(),
                         Text = x.Text,
                         CurrencyCode = x.CurrencyCode,
-                        TransactionType = x.TransactionType == MmTransactionType.Refund ? "Refund" : "Purchase"
+                        TransactionType = x.TransactionType == MmTransactionType.Return ? "Refund" : "Purchase"
                     }).ToList();
                 }
             }
@@ -479,7 +488,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.GetCheck,
+                Id = MmMessageId.Checks,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -496,7 +505,7 @@ namespace RenbeDor
                         Login = login,
                         SalesPoint = salesPoint,
                         CheckIdNbr = checkNumber,
-                        SearchOrder = MmSearchOrder.Check
+                        SearchOrder = MmSearchOrder.CheckNumber
                     }
                 }
             });
@@ -516,7 +525,7 @@ namespace RenbeDor
                         ReceiptNo = x.ReceiptNro.ToString(),
                         PaymentDue = x.Amount.ToString(),
                         CurrencyCode = x.CurrencyCode,
-                        TransactionType = x.TransactionType == MmTransactionType.Refund ? "Refund" : "Purchase"
+                        TransactionType = x.TransactionType == MmTransactionType.Return ? "Refund" : "Purchase"
                     }).OrderBy(s => s.Id).FirstOrDefault();
                 }
                 else
@@ -527,7 +536,7 @@ namespace RenbeDor
                         ReceiptNo = x.ReceiptNro.ToString(),
                         PaymentDue = x.Amount.ToString(),
                         CurrencyCode = x.CurrencyCode,
-                        TransactionType = x.TransactionType == MmTransactionType.Refund ? "Refund" : "Purchase"
+                        TransactionType = x.TransactionType == MmTransactionType.Return ? "Refund" : "Purchase"
                     }).FirstOrDefault();
                 }
             }
@@ -559,7 +568,7 @@ namespace RenbeDor
 
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.SetCheck,
+                Id = MmMessageId.Pay,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -591,7 +600,7 @@ namespace RenbeDor
                                 StoreBoxAuthToken = string.IsNullOrWhiteSpace(sBoxId) ? string.Empty : sBoxId,
                                 UnLock = true,
                                 FreeSale = IsFreeSale,
-                                TransactionType = transType == "01" ? MmTransactionType.Purchase : MmTransactionType.Refund,
+                                TransactionType = transType == "01" ? MmTransactionType.Purchase : MmTransactionType.Return,
                                 CurrencyCode = currCode,
                                 Discount = "0",
                                 DenyBonus = "0"
@@ -651,7 +660,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.UpdateCheck,
+                Id = MmMessageId.ChangeAmount,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -727,7 +736,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.GetPrecheck,
+                Id = MmMessageId.PreReceipt,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo
@@ -855,7 +864,7 @@ namespace RenbeDor
         {
             var response = Send(new MmMessage
             {
-                Id = MmMessageId.GetCheckIdentified,
+                Id = MmMessageId.Loyalty,
                 Direction = MmDirection.Request,
                 Sender = OnePayAtTable.Instance.EcrId,
                 Info = new MmInfo

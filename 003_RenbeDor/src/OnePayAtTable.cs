@@ -7,12 +7,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using RenbeDor.Interfaces;
-using MessageToolkit.Miscellaneous;
+using ValnoLio.Miscellaneous;
 using RenbeDor.PropertyHandler;
 using RenbeDor.Models;
 using CyreNor;
 using RenbeDor.Models.PayAtTable;
-using MessageToolkit.Log;
+using ValnoLio.Log;
 using System;
 using System.Linq;
 

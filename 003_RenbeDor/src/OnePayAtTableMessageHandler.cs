@@ -2,7 +2,7 @@
 using RenbeDor.Common;
 using RenbeDor.Interfaces;
 using RenbeDor.Models;
-using MessageToolkit.Log;
+using ValnoLio.Log;
 using System;
 using System.Linq;
 using System.Xml;

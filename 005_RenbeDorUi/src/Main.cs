@@ -31,7 +31,9 @@ namespace RenbeDor.Ui
         private void MainFormLoad(object sender, EventArgs e)
         {
             _taskToken = new CancellationTokenSource();
-            _bindingSource = new BindingSource();
+            // The row type is given before binding: Mono's grid makes its columns only from a
+            // source that has a schema when it is bound, and stays empty otherwise.
+            _bindingSource = new BindingSource { DataSource = typeof(RowItem) };
             FormClosing += Main_FormClosing;
             TerminalDataGrid.DataSource = _bindingSource;
             _selectedTerminalId = string.Empty;

@@ -1,15 +1,9 @@
 using CyreNor;
 using RenbeDor.Common;
-using RenbeDor.Extensions;
-using RenbeDor.Features.Payment;
 using RenbeDor.Interfaces;
 using RenbeDor.Models;
 using RenbeDor.Models.Messages;
 using RenbeDor.Models.PayAtTable;
-using RenbeDor.Models.PayAtTable.PosHost;
-using RenbeDor.Services;
-using Common.Logging;
-using MessageToolkit;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -773,7 +773,7 @@ namespace RenbeDor.Commands
                 Object = Util.GenerateCardPayment(Worker.TerminalId,
                         OnePayAtTable.Instance.EcrId, amount, "48")
             };
-            OnePayAtTable.Instance.MessageHandler.SendXmlToBaxi(repPosEvent);
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(repPosEvent);
 
 
         }

@@ -1,6 +1,5 @@
 using System.Linq;
 using RenbeDor.Common;
-using RenbeDor.Helper;
 using RenbeDor.Interfaces;
 using RenbeDor.Models;
 using RenbeDor.Models.Messages;

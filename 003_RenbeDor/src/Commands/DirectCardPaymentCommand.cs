@@ -1,5 +1,4 @@
 using RenbeDor.Common;
-using RenbeDor.Common.Internal;
 using RenbeDor.Interfaces;
 using RenbeDor.Models;
 using RenbeDor.Models.PayAtTable;
@@ -652,7 +651,7 @@ namespace RenbeDor.Commands
         private void StartCardPayment(string amount)
         {
             Worker.SetSessionObject("AmountPaid", int.Parse(amount));
-            OnePayAtTable.Instance.MessageHandler.SendXmlToBaxi(new OnePaTSendEventArgs()
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs()
             {
                 TerminalId = Worker.TerminalId,
                 Object = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "48")

@@ -1,12 +1,9 @@
 using RenbeDor.Common;
 using RenbeDor.Common.Enum;
-using RenbeDor.Common.UIElements;
 using RenbeDor.Models;
 using RenbeDor.Models.Messages;
 using RenbeDor.Models.PayAtTable;
-using MessageToolkit;
 using Newtonsoft.Json;
-using MinoLiaAtTable.Common.UIElements;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -607,10 +604,10 @@ namespace RenbeDor.Commands
             // The amount is stored before the payment request goes out, because the payment result
             // is later reported with this stored value. The string must parse as an integer.
             Worker.SetSessionObject("AmountPaid", int.Parse(amount));
-            MinoLiaAtTable.Instance.MessageHandler.SendXmlToBaxi(new OnePaTSendEventArgs
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs
             {
                 TerminalId = Worker.TerminalId,
-                Object = Util.GenerateCardPayment(Worker.TerminalId, MinoLiaAtTable.Instance.EcrId,amount,"64")
+                Object = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId,amount,"64")
             });            
         }
 

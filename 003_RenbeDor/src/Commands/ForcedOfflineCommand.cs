@@ -3,11 +3,9 @@ using System;
 using RenbeDor.Interfaces;
 using System.Collections.Generic;
 using RenbeDor.Models.Messages;
-using RenbeDor.Models.Reports;
 using System.Linq;
 using RenbeDor.Models.PayAtTable;
 using RenbeDor.Common.Enum;
-using CyreNor.Models;
 using Newtonsoft.Json;
 
 namespace RenbeDor.Commands
@@ -628,7 +626,7 @@ namespace RenbeDor.Commands
         private void StartCardPayment(string amount)
         {
             Worker.SetSessionObject("AmountPaid", Int32.Parse(amount));
-            OnePayAtTable.Instance.MessageHandler.SendXmlToBaxi(new OnePaTSendEventArgs { TerminalId = Worker.TerminalId, Object = Common.Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "64") });
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs { TerminalId = Worker.TerminalId, Object = Common.Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "64") });
         }
 
         /// <summary>

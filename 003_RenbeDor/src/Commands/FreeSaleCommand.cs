@@ -7,7 +7,6 @@ using RenbeDor.Models;
 using RenbeDor.Models.Messages;
 using RenbeDor.Models.PayAtTable;
 using RenbeDor.Common;
-using OnePayAtTable;
 
 namespace RenbeDor.Commands
 {

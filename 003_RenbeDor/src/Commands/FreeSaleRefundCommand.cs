@@ -6,7 +6,6 @@ using RenbeDor.Interfaces;
 using RenbeDor.Models;
 using RenbeDor.Models.Messages;
 using RenbeDor.Models.PayAtTable;
-using OnePayAtTable;
 
 namespace RenbeDor.Commands
 {

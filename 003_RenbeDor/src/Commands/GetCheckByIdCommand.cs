@@ -4,7 +4,6 @@ using RenbeDor.Interfaces;
 using RenbeDor.Models;
 using RenbeDor.Models.Messages;
 using RenbeDor.Models.PayAtTable;
-using OnePayAtTable;
 using System;
 using System.Linq;
 

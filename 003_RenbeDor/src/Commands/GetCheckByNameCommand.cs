@@ -1,13 +1,9 @@
 using RenbeDor.Common;
 using RenbeDor.Common.Enum;
-using RenbeDor.Common.Logging;
-using RenbeDor.Common.Security;
 using RenbeDor.Interfaces;
 using RenbeDor.Models;
 using RenbeDor.Models.Messages;
 using RenbeDor.Models.PayAtTable;
-using RenbeDor.PosCommunication;
-using RenbeDor.PosCommunication.Messages;
 using System;
 using System.Collections.Generic;
 using System.Linq;

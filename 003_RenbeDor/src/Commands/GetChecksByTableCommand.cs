@@ -5,7 +5,6 @@ using RenbeDor.Common;
 using RenbeDor.Common.Enum;
 using RenbeDor.Interfaces;
 using RenbeDor.Models;
-using RenbeDor.Models.Configuration;
 using RenbeDor.Models.Messages;
 using RenbeDor.Models.PayAtTable;
 

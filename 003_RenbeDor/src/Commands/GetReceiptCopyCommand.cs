@@ -1,7 +1,6 @@
 using System;
 using RenbeDor.Common;
 using RenbeDor.Common.Enum;
-using RenbeDor.Exceptions;
 using RenbeDor.Interfaces;
 using RenbeDor.Models;
 using RenbeDor.Models.Messages;

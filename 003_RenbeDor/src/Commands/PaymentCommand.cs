@@ -6,7 +6,6 @@ using RenbeDor.Models.Messages;
 using RenbeDor.Models.PayAtTable;
 using System;
 using System.Linq;
-using static RenbeDor.Models.EMVManager;
 
 namespace RenbeDor.Commands
 {

@@ -412,7 +412,7 @@ namespace RenbeDor.Commands
                     "68")
             };
 
-            OnePayAtTable.Instance.MessageHandler.SendXmlToBaxi(messageObject);
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(messageObject);
         }
 
         private void StartCardPayment(string amount)
@@ -429,7 +429,7 @@ namespace RenbeDor.Commands
                 Object = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount,
                     "49")
             };
-            OnePayAtTable.Instance.MessageHandler.SendXmlToBaxi(messageObject);
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(messageObject);
 
             Worker.TransactionStates = TransactionStates.IN_PROCESS;
         }

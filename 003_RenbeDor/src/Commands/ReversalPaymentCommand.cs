@@ -401,8 +401,8 @@ namespace RenbeDor.Commands
             // The amount is stored before the request goes out, because ProcessLocalMode reads it
             // back when the terminal result arrives.
             Worker.SetSessionObject("AmountPaid", int.Parse(amount));
-            MessageContainer container = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "50");
-            OnePayAtTable.Instance.MessageHandler.SendXmlToBaxi(new OnePaTSendEventArgs { TerminalId = Worker.TerminalId, Object = container });
+            var container = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "50");
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs { TerminalId = Worker.TerminalId, Object = container });
             Worker.TransactionStates = TransactionStates.PENDING;
         }
 

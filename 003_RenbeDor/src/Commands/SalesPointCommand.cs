@@ -6,7 +6,6 @@ using RenbeDor.Common.Enum;
 using RenbeDor.Interfaces;
 using RenbeDor.Models;
 using RenbeDor.Models.Messages;
-using RenbeDor.Models.Menu;
 using CyreNor;
 using RenbeDor.Models.PayAtTable;
 

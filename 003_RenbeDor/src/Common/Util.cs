@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using MessageToolkit.Miscellaneous;
+using ValnoLio.Miscellaneous;
 using Newtonsoft.Json;
 
 namespace RenbeDor.Common

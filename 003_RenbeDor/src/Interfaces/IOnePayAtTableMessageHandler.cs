@@ -10,13 +10,13 @@ namespace RenbeDor.Interfaces
     /// </summary>
     public interface IOnePayAtTableMessageHandler
     {
-        event EventHandler<AgentEventArgs> OnSendToBaxi;
+        event EventHandler<AgentEventArgs> OnSendToCynolia;
         event EventHandler<AgentEventArgs> OnSendToEcr;
         event EventHandler<AgentEventArgs> OnAddTerminal;
         event EventHandler<AgentEventArgs> OnRemoveTerminal;
 
-        void SendXmlToBaxi(OnePaTSendEventArgs message);
-        void SendJsonToBaxi(OnePaTSendEventArgs message);
+        void SendXmlToCynolia(OnePaTSendEventArgs message);
+        void SendJsonToCynolia(OnePaTSendEventArgs message);
         void SendToEcr(AgentEventArgs xml);
         void AddTerminal(string terminalId, string curr, string lang);
         void RemoveTerminal(string terminalId);

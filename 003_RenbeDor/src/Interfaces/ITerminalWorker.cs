@@ -46,6 +46,6 @@ namespace RenbeDor.Interfaces
         TransactionStates TransactionStates { get; set; }
         int SalesPoint { get; set; }
         RenbeDor.TerminalConnectionStatus TerminalConnectionStatus { get; }
-        void ReceiveFromBaxi(object sender, Models.AgentEventArgs e);
+        void ReceiveFromCynolia(object sender, Models.AgentEventArgs e);
     }
 }

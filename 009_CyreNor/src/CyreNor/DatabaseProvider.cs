@@ -3,7 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Linq;
 using Mono.Data.Sqlite;
-using MessageToolkit.Log;
+using ValnoLio.Log;
 
 namespace CyreNor
 {

@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using CyreNor;
+using RenbeDor;
+using RenbeDor.Models;
+using RenbeDor.Models.PayAtTable;
+using RenbeDor.PropertyHandler;
+using Xunit;
+
+namespace ValnoLio.Tests
+{
+    /// <summary>
+    /// Pay at table as the agent joins it: terminals added, fed and removed through
+    /// OnePayAtTable.Instance.MessageHandler, with the shipped script, Language.xml and ini.
+    /// </summary>
+    public class PayAtTableTests : IDisposable
+    {
+        private const string TerminalA = "10000001";
+        private const string TerminalB = "10000002";
+
+        private static readonly string OutputDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+
+        private readonly List<Tuple<string, XmlDocument>> _sent = new List<Tuple<string, XmlDocument>>();
+
+        public PayAtTableTests()
+        {
+            if (OnePayAtTable.FilePath == null)
+            {
+                OnePayAtTable.FilePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ValnoLio.Tests")).FullName;
+            }
+            Handler.OnSendToCynolia += Collect;
+        }
+
+        private static RenbeDor.Interfaces.IOnePayAtTableMessageHandler Handler => OnePayAtTable.Instance.MessageHandler;
+
+        public void Dispose()
+        {
+            Handler.OnSendToCynolia -= Collect;
+            Handler.RemoveTerminal(TerminalA);
+            Handler.RemoveTerminal(TerminalB);
+        }
+
+        private void Collect(object sender, AgentEventArgs e)
+        {
+            _sent.Add(Tuple.Create(e.TerminalId, e.Xml));
+        }
+
+        private static TerminalWorker Worker(string terminalId)
+        {
+            return (TerminalWorker)OnePayAtTable.Instance.TerminalWorkers.SingleOrDefault(w => w.TerminalId == terminalId);
+        }
+
+        private static void FromTerminal(string terminalId, string body, bool idInArgs = true)
+        {
+            var xml = new XmlDocument();
+            xml.LoadXml("<NetsResponse><MessageHeader ECRID=\"OnePayAtTable\" TerminalID=\"" + terminalId + "\"/>" + body + "</NetsResponse>");
+            Handler.SendToEcr(new AgentEventArgs { TerminalId = idInArgs ? terminalId : null, Xml = xml });
+        }
+
+        private static string MenuReply(string results)
+        {
+            return "<Dfs13JsonReceived><Data>{\"da\":{\"ver\":\"1.0\",\"type\":999,\"action\":999,\"t2ra\":{\"ver\":\"1.0\",\"results\":[" + results + "]}}}</Data></Dfs13JsonReceived>";
+        }
+
+        [Fact]
+        public void AddedTerminalGetsTheIdleScreenInItsLanguage()
+        {
+            Handler.AddTerminal(TerminalA, "978", "no");
+
+            var sent = Assert.Single(_sent);
+            Assert.Equal(TerminalA, sent.Item1);
+            Assert.Equal(TerminalA, sent.Item2.SelectSingleNode("NetsRequest/MessageHeader/@TerminalID").Value);
+            Assert.Equal("Betal ved bordet", sent.Item2.SelectSingleNode("NetsRequest/InitPayAtTable/Title").InnerText);
+            Assert.Equal(new[] { "Logg inn", "Administrasjon" },
+                sent.Item2.SelectNodes("NetsRequest/InitPayAtTable/Options/Option").Cast<XmlNode>().Select(x => x.InnerText));
+            Assert.Equal("Init", Worker(TerminalA).LastExecutedCommand);
+        }
+
+        [Fact]
+        public void MenuChoiceRunsTheChosenCommandOfThatTerminalOnly()
+        {
+            Handler.AddTerminal(TerminalA, "978", "no");
+            Handler.AddTerminal(TerminalB, "978", "en");
+            _sent.Clear();
+
+            // The terminal id is taken from the message header when the event carries none.
+            FromTerminal(TerminalA, MenuReply("{\"id\":999,\"value\":\"2\"}"), idInArgs: false);
+
+            Assert.Equal("AdminMenu", Worker(TerminalA).LastExecutedCommand);
+            Assert.Equal("Init", Worker(TerminalB).LastExecutedCommand);
+            var sent = Assert.Single(_sent);
+            Assert.Equal(TerminalA, sent.Item1);
+            string menu = sent.Item2.SelectSingleNode("NetsRequest/Dfs13SendJson/Data").InnerText;
+            Assert.Contains("\"title\":\"Administrasjon\"", menu);
+            Assert.Contains("\"options\":[\"Innstillinger\",\"Terminal\",\"Utskrift\"]", menu);
+        }
+
+        [Fact]
+        public void CardRemovalAndTheCancelKeyLeadBackToTheIdleScreen()
+        {
+            Handler.AddTerminal(TerminalA, "978", "no");
+            FromTerminal(TerminalA, MenuReply("{\"id\":999,\"value\":\"2\"}"));
+            _sent.Clear();
+
+            // A ready message alone does nothing; after a card-removal result it ends the session.
+            FromTerminal(TerminalA, "<Dfs13TerminalReady/>");
+            Assert.Empty(_sent);
+            FromTerminal(TerminalA, "<Dfs13LocalMode><Result>2</Result></Dfs13LocalMode>");
+            FromTerminal(TerminalA, "<Dfs13TerminalReady/>");
+            Assert.Equal("Init", Worker(TerminalA).LastExecutedCommand);
+            Assert.NotNull(Assert.Single(_sent).Item2.SelectSingleNode("NetsRequest/InitPayAtTable"));
+
+            // An empty menu reply is the Cancel key: on the idle screen it leaves pay at table.
+            _sent.Clear();
+            FromTerminal(TerminalA, MenuReply(""));
+            Assert.Equal("12603", Assert.Single(_sent).Item2.SelectSingleNode("NetsRequest/Dfs13Administration/AdmCode").InnerText);
+        }
+
+        [Fact]
+        public void RemovedTerminalLeavesItsLastPaidCheckInTheDatabase()
+        {
+            Handler.AddTerminal(TerminalB, "978", "en");
+            Worker(TerminalB).SetSessionObject("LastCheckPaid", new CheckInfo
+            {
+                Id = "77", ReceiptNo = "4711", PaymentDue = "0", TableNo = 7, SalesPoint = "0",
+                CurrencyCode = "978", Text = "Table 7", TransactionType = "Purchase"
+            });
+            _sent.Clear();
+
+            Handler.RemoveTerminal(TerminalB);
+            try
+            {
+                Assert.Null(Worker(TerminalB));
+                var rows = PayTableDatabaseProvider.GetDataFromTable("CheckId,ReceiptNo,TableNo", "TERMINAL_LAST_PAIDCHECK", "WHERE TerminalId='" + TerminalB + "'", "");
+                var row = Assert.Single(rows.Rows.Cast<System.Data.DataRow>());
+                Assert.Equal("77", row["CheckId"]);
+                Assert.Equal("4711", row["ReceiptNo"]);
+                Assert.Equal(7L, row["TableNo"]);
+
+                // The disposed worker no longer listens.
+                FromTerminal(TerminalB, MenuReply("{\"id\":999,\"value\":\"1\"}"));
+                Assert.Empty(_sent);
+            }
+            finally
+            {
+                PayTableDatabaseProvider.DeleteDataFromTable("TERMINAL_LAST_PAIDCHECK", "WHERE TerminalId='" + TerminalB + "'");
+            }
+        }
+
+        [Fact]
+        public void SettingsComeFromTheIniAndChangesAreWrittenBack()
+        {
+            string ini = Path.Combine(OutputDir, "payattable.ini");
+            string original = File.ReadAllText(ini);
+            var handler = new PayatTableHandler();
+            try
+            {
+                Assert.Equal(2, OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyExponent"));
+                Assert.Equal("MobileManager", OnePayAtTable.Instance.GetSettingsObject<string>("ScriptName"));
+
+                OnePayAtTable.Instance.SetSettingsObject("CurrencyExponent", 3);
+                Assert.Equal(3, OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyExponent"));
+                Assert.Contains("CurrencyExponent = 3", File.ReadAllLines(ini));
+                Assert.Equal(3, handler.GetPayatTableFileEntryValueInt("CurrencyExponent", 2));
+
+                // A missing key, a value that is no number or a missing file give the default.
+                Assert.Equal("x", handler.GetPayatTableFileEntryValueStr("NoSuchKey", "x"));
+                Assert.Equal(5, handler.GetPayatTableFileEntryValueInt("ScriptName", 5));
+                File.Delete(ini);
+                Assert.Equal(201, handler.GetPayatTableFileEntryValueInt("IssuerId", 201));
+            }
+            finally
+            {
+                File.WriteAllText(ini, original);
+                OnePayAtTable.Instance.SetSettingsObject("CurrencyExponent", 2);
+            }
+        }
+
+        [Fact]
+        public void WorkerWindowListsTheWorkersWithTheirState()
+        {
+            Handler.AddTerminal(TerminalA, "978", "no");
+
+            using (var main = new RenbeDor.Ui.Main())
+            {
+                main.Show();
+                var grid = main.Controls.OfType<DataGridView>().Single();
+                var until = DateTime.Now.AddSeconds(10);
+                while (grid.Rows.Count == 0 && DateTime.Now < until)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+                var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["TerminalId"].Value == TerminalA);
+                Assert.Equal(Worker(TerminalA).State, row.Cells["State"].Value);
+                Assert.Equal("Init", row.Cells["LastExecutedCommand"].Value);
+                main.Close();
+            }
+        }
+
+        [Fact]
+        public void OptionalDataIsStoredReadAndDeleted()
+        {
+            DatabaseProvider.CreateDataBase("OptionalDataTest.db", 1);
+            try
+            {
+                DatabaseProvider.AddNewOptionalData("000000123456", "ECR1", "T1", "{\"od\":1}");
+
+                Assert.Equal("{\"od\":1}", DatabaseProvider.GetOptionalData("000000123456", "ECR1", "T1"));
+                Assert.Equal("", DatabaseProvider.GetOptionalData("000000123456", "ECR2", "T1"));
+                Assert.Equal("{\"od\":1}", DatabaseProvider.GetOptionalData("000000123456", null, null, isPreAuth: true));
+
+                DatabaseProvider.DeleteOptionalData("000000123456", "ECR1", "T1");
+                Assert.Equal("", DatabaseProvider.GetOptionalData("000000123456", "ECR1", "T1"));
+            }
+            finally
+            {
+                File.Delete("OptionalDataTest_1.db");
+            }
+        }
+    }
+}
