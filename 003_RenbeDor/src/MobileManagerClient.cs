@@ -698,16 +698,10 @@ namespace RenbeDor
             var InfoText = "";
             if (response == null)
             {
-                return new ChangeAmountResponse
-                {
-                    Success = true,
-                    NewAmount = 1000,
-                    InfoText = "DISCOUNT0,38€"
-                };
+                return null;
             }
 
-            // An empty InfoText from the server is replaced with the same default text used when
-            // there is no reply.
+            // An empty InfoText from the server is replaced with a default text.
             if (response != null && response.Data.Checks.Any())
             {
                 newAmount = Convert.ToInt32(response.Data.Checks.First().NewAmount);
