@@ -417,7 +417,7 @@ namespace RenbeDor.Commands
 
         private void StartCardPayment(string amount)
         {
-            // NONE is set while the request is sent, and IN_PROCESS only after SendXmlToBaxi
+            // NONE is set while the request is sent, and IN_PROCESS only after SendXmlToCynolia
             // returns.
             Worker.TransactionStates = TransactionStates.NONE;
             // This amount is read back in ProcessLocalMode and sent as the refund amount to the
