@@ -412,12 +412,12 @@ namespace RenbeDor.Commands
                     "68")
             };
 
-            OnePayAtTable.Instance.MessageHandler.SendXmlToBaxi(messageObject);
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(messageObject);
         }
 
         private void StartCardPayment(string amount)
         {
-            // NONE is set while the request is sent, and IN_PROCESS only after SendXmlToBaxi
+            // NONE is set while the request is sent, and IN_PROCESS only after SendXmlToCynolia
             // returns.
             Worker.TransactionStates = TransactionStates.NONE;
             // This amount is read back in ProcessLocalMode and sent as the refund amount to the
@@ -429,7 +429,7 @@ namespace RenbeDor.Commands
                 Object = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount,
                     "49")
             };
-            OnePayAtTable.Instance.MessageHandler.SendXmlToBaxi(messageObject);
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(messageObject);
 
             Worker.TransactionStates = TransactionStates.IN_PROCESS;
         }
