@@ -71,7 +71,7 @@ namespace ValnoLio {
         /// The payat table handler
         /// used when reading from the iniFile that we should be in PayAtTable mode
         /// </summary>
-        private global::ValnoLio.ProperyHandlers.PayatTableHandler payatTableHandler;
+        private global::RenbeDor.PropertyHandler.PayatTableHandler payatTableHandler;
 
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace ValnoLio {
             }
             if(payatTableHandler == null)
             {
-                payatTableHandler = new ProperyHandlers.PayatTableHandler();
+                payatTableHandler = new global::RenbeDor.PropertyHandler.PayatTableHandler();
             }
             
 
@@ -268,6 +268,17 @@ namespace ValnoLio {
 
                 Logger.BaxiAgentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             }
+
+            // Read before the worker starts: the ECR port, and what the terminal table and the
+            // terminal link read while they run. Defaults: BaxiAgentPort 6001, the others 0.
+            Setting.BaxiAgentPort = inihandler.GetIniFileEntryValueInt("BaxiAgentPort");
+            if (Setting.BaxiAgentPort == -1)
+            {
+                Setting.BaxiAgentPort = 6001;
+            }
+            Setting.OPIInterface = Math.Max(inihandler.GetIniFileEntryValueInt("OPIInterface"), 0);
+            Setting.watchProgramFlow = Math.Max(inihandler.GetIniFileEntryValueInt("watchProgramFlow"), 0);
+            Logger.Msg("ValnoLio.OnStart", "BaxiAgentPort==" + Setting.BaxiAgentPort + " OPIInterface==" + Setting.OPIInterface);
 
             ////Create a worker 
             baw = new BaxiAgentWorker();

@@ -51,6 +51,7 @@ namespace ValnoLio.Tests
         public void IniGivesValuesAndMarksMissingKeys()
         {
             string ini = Path.Combine(Path.GetDirectoryName(typeof(IniHandler).Assembly.Location), "ValnoLio.ini");
+            string shipped = File.ReadAllText(ini);
             File.WriteAllText(ini, "[Agent]\n; comment\n LogPath = /tmp/x \nBaxiCorePort=6010\r\nLinkTimeout=soon\n");
             try
             {
@@ -63,7 +64,7 @@ namespace ValnoLio.Tests
             }
             finally
             {
-                File.Delete(ini);
+                File.WriteAllText(ini, shipped);
             }
         }
 

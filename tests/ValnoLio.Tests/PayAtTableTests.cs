@@ -183,28 +183,6 @@ namespace ValnoLio.Tests
         }
 
         [Fact]
-        public void WorkerWindowListsTheWorkersWithTheirState()
-        {
-            Handler.AddTerminal(TerminalA, "978", "no");
-
-            using (var main = new RenbeDor.Ui.Main())
-            {
-                main.Show();
-                var grid = main.Controls.OfType<DataGridView>().Single();
-                var until = DateTime.Now.AddSeconds(10);
-                while (grid.Rows.Count == 0 && DateTime.Now < until)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
-                var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["TerminalId"].Value == TerminalA);
-                Assert.Equal(Worker(TerminalA).State, row.Cells["State"].Value);
-                Assert.Equal("Init", row.Cells["LastExecutedCommand"].Value);
-                main.Close();
-            }
-        }
-
-        [Fact]
         public void OptionalDataIsStoredReadAndDeleted()
         {
             DatabaseProvider.CreateDataBase("OptionalDataTest.db", 1);

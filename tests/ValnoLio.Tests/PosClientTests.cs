@@ -32,7 +32,7 @@ namespace ValnoLio.Tests
         public PosClientTests()
         {
             OnePayAtTable.FilePath = OnePayAtTable.FilePath ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ValnoLio.Tests")).FullName;
-            int opiPort = FreePort(), mobileManagerPort = FreePort();
+            int opiPort = Loopback.FreePort(), mobileManagerPort = Loopback.FreePort();
             _pos = new Pos(Path.Combine(OutputDir, "checks.xml"), opiPort, mobileManagerPort);
             _opi = Client("payattable_opi.json", "Url", "http://127.0.0.1:" + opiPort + "/");
             _mobileManager = Client("payattable_default.json", "Port", mobileManagerPort.ToString());
@@ -41,15 +41,6 @@ namespace ValnoLio.Tests
         public void Dispose()
         {
             _pos.Dispose();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private static IPosClient Client(string scriptFile, string setting, string value)

@@ -37,10 +37,7 @@ namespace ValnoLio.Tests
 
         public TerminalLinkTests()
         {
-            var probe = new TcpListener(IPAddress.Any, 0);
-            probe.Start();
-            Setting.BaxiCorePort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Setting.BaxiCorePort = Loopback.FreePort();
             Setting.DelegateCommunication = 1;
             Setting.LinkMaxConnections = 1;
             Setting.LinkSendMessageDelay = 0;

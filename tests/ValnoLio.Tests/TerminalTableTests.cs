@@ -77,14 +77,14 @@ namespace ValnoLio.Tests
         [Fact]
         public void WithTheOpiInterfaceTheIniNamesTheVendorAndThePos()
         {
-            ValnoLio.PropertyHandlers.Setting.OPIInterface = 1;
+            global::ValnoLio.PropertyHandlers.Setting.OPIInterface = 1;
             try
             {
                 Add();
             }
             finally
             {
-                ValnoLio.PropertyHandlers.Setting.OPIInterface = 0;
+                global::ValnoLio.PropertyHandlers.Setting.OPIInterface = 0;
             }
 
             var vendor = IniLines().Single(l => l.StartsWith("VendorInfoExtended="));

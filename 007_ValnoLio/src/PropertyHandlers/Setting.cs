@@ -6,6 +6,7 @@ namespace ValnoLio.PropertyHandlers
     public static class Setting
     {
         public static string BaxiAgentLogPath;
+        public static int BaxiAgentPort;
         public static int DelegateCommunication;
         public static int BaxiCorePort;
         public static int LinkSendMessageDelay;

@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using MultiterminalXMLHandler;
+using RenbeDor;
+using Xunit;
+
+namespace ValnoLio.Tests
+{
+    /// <summary>
+    /// The tray's two windows, opened on their own STA threads by the methods the tray menu calls.
+    /// </summary>
+    public class WindowsTests : IDisposable
+    {
+        private static readonly string Folder = Path.GetDirectoryName(typeof(MultiTerminalService).Assembly.Location);
+        private static readonly string ConfigFile = Path.Combine(Folder, "MultiterminalConfig.xml");
+        private static readonly string IniFolder = Path.Combine(Folder, "BaxiIniFiles");
+
+        public void Dispose()
+        {
+            File.Delete(ConfigFile);
+            foreach (string ini in Directory.GetFiles(IniFolder, "*3333_baxi.ini"))
+            {
+                File.Delete(ini);
+            }
+        }
+
+        /// <summary>
+        /// Runs the tray menu's start method on an STA thread and gives the window once it shows.
+        /// </summary>
+        private static T Open<T>(string startMethod, string field) where T : Form
+        {
+            var thread = new Thread(() => typeof(ValnoLio).GetMethod(startMethod, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null)) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return (T)WaitFor(() => typeof(ValnoLio).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) is Form form && form.IsHandleCreated && form.Visible ? form : null);
+        }
+
+        private static object WaitFor(Func<object> found)
+        {
+            object result = null;
+            for (var until = DateTime.Now.AddSeconds(20); (result = found()) == null && DateTime.Now < until;)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.NotNull(result);
+            return result;
+        }
+
+        private static object OnUiThread(Form form, Func<object> action)
+        {
+            return form.Invoke(action);
+        }
+
+        private static string[] GridColumn(Form form, string column)
+        {
+            return (string[])OnUiThread(form, () => form.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[column].Value)).OrderBy(x => x).ToArray());
+        }
+
+        [Fact]
+        public void PayAtTableWindowListsTheWorkersWithTheirState()
+        {
+            OnePayAtTable.FilePath = OnePayAtTable.FilePath ?? Path.GetTempPath();
+            OnePayAtTable.Instance.MessageHandler.AddTerminal("10000001", "978", "no");
+            try
+            {
+                Form window = Open<Form>("StartOnePayAtTableWindow", "_onePayTableWindow");
+
+                WaitFor(() => GridColumn(window, "TerminalId").Contains("10000001") ? "" : null);
+                Assert.Equal("Init", GridColumn(window, "LastExecutedCommand").Single());
+                Assert.Equal(OnePayAtTable.Instance.TerminalWorkers.Single().State.ToString(), GridColumn(window, "State").Single());
+                OnUiThread(window, () => { window.Close(); return null; });
+            }
+            finally
+            {
+                OnePayAtTable.Instance.MessageHandler.RemoveTerminal("10000001");
+            }
+        }
+
+        [Fact]
+        public void MultiterminalWindowListsAddsEditsAndRemovesTerminals()
+        {
+            File.WriteAllText(ConfigFile, "<MultiBaxi><Terminal Id=\"12345678\" Name=\"Till 1\" PosId=\"0001\" Connection=\"TCP\"/></MultiBaxi>");
+            MultiTerminalService.CreateInstancesForMultiterminal();
+            Form window = Open<Form>("StartMultiterminalConfigWindow", "_multiterminal");
+            WaitFor(() => GridColumn(window, "Id").SequenceEqual(new[] { "12345678" }) ? "" : null);
+
+            Func<string, string> ini = name => File.ReadAllText(Path.Combine(IniFolder, name));
+            Action<string, string> click = (button, fields) => OnUiThread(window, () =>
+            {
+                foreach (string field in fields.Split(';'))
+                {
+                    window.Controls.Find("Txt" + field.Split('=')[0], false).Single().Text = field.Split('=')[1];
+                }
+                window.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+                return null;
+            });
+
+            click("Add", "Id=33333333;Name=Till 3;PosId=0003;ConnectionType=TCP;SocketListener=1;SocketListenerPort=6100;ComPort=0;BaudRate=9600");
+            Assert.Equal(new[] { "12345678", "33333333" }, GridColumn(window, "Id"));
+            Assert.Contains("Name=\"Till 3\"", File.ReadAllText(ConfigFile));
+            Assert.Contains("SocketListenerPort=6100", ini("33333333_baxi.ini"));
+
+            click("Edit", "Name=Till Three;SocketListenerPort=6200");
+            Assert.Contains("Name=\"Till Three\"", File.ReadAllText(ConfigFile));
+            Assert.Contains("SocketListenerPort=6200", ini("33333333_baxi.ini"));
+
+            click("Remove", "Id=33333333");
+            Assert.DoesNotContain("33333333", File.ReadAllText(ConfigFile));
+            Assert.False(File.Exists(Path.Combine(IniFolder, "33333333_baxi.ini")));
+            Assert.Contains("SocketListenerPort=6200", ini("backup_33333333_baxi.ini"));
+            Assert.Equal(new[] { "12345678" }, GridColumn(window, "Id"));
+            OnUiThread(window, () => { window.Close(); return null; });
+        }
+    }
+}
