@@ -6,7 +6,7 @@ namespace RenbeDor.Models
     public enum LogLevel
     {
         Debug,
-        Error,
-        Info
+        Info,
+        Error
     }
 }

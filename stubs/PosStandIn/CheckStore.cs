@@ -27,15 +27,19 @@ namespace PosStandIn
     public class CheckStore
     {
         private readonly List<Check> _checks;
+        private readonly List<string> _cashiers;
         private readonly object _lock = new object();
 
         /// <summary>
         /// Loads the checks file: Check elements with Id, Table, Name, ReceiptNo, AmountDue,
-        /// Currency and Bonus attributes and one Line element a print line.
+        /// Currency and Bonus attributes and one Line element a print line, and the Id of each
+        /// Cashier element, the staff who may log in.
         /// </summary>
         public CheckStore(string checksFile)
         {
-            _checks = XDocument.Load(checksFile).Root.Elements("Check").Select(x => new Check
+            var root = XDocument.Load(checksFile).Root;
+            _cashiers = root.Elements("Cashier").Select(x => (string)x.Attribute("Id")).ToList();
+            _checks = root.Elements("Check").Select(x => new Check
             {
                 Id = (string)x.Attribute("Id"),
                 Table = (string)x.Attribute("Table"),
@@ -51,6 +55,11 @@ namespace PosStandIn
         public static string Money(int minorUnits)
         {
             return (minorUnits / 100m).ToString("0.00", CultureInfo.InvariantCulture);
+        }
+
+        public bool IsCashier(string id)
+        {
+            return _cashiers.Contains(id);
         }
 
         public Check Get(string id)

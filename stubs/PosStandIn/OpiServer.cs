@@ -1,7 +1,8 @@
 // STAND-IN for the POS's OPI interface (see CheckStore.cs): XML requests posted over HTTP to one
-// URL, http://127.0.0.1:<port>/, each answered by the response of the same name. Login opens a
-// session that the other requests must carry; PrintData is print lines joined with '#'; amounts
-// are minor units; RespCode "00" is success, "15" a currency that is not the check's.
+// URL, http://127.0.0.1:<port>/, each answered by the response of the same name. Login of a
+// cashier of the checks file opens a session that the other requests must carry; PrintData is
+// print lines joined with '#'; amounts are minor units; RespCode "00" is success, "15" a currency
+// that is not the check's.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -77,9 +78,9 @@ namespace PosStandIn
             switch (request.Name.LocalName)
             {
                 case "LoginRequest":
-                    if (string.IsNullOrEmpty(V("UserID")))
+                    if (!_store.IsCashier(V("UserID")))
                     {
-                        return Response("LoginResponse", "01", "No user");
+                        return Response("LoginResponse", "01", "Unknown user");
                     }
                     string session = Guid.NewGuid().ToString("N");
                     _sessions[session] = V("UserID");

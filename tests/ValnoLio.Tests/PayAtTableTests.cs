@@ -12,6 +12,7 @@ using RenbeDor.Models;
 using RenbeDor.Models.PayAtTable;
 using RenbeDor.PropertyHandler;
 using Xunit;
+using static ValnoLio.Tests.PayAtTableFlow;
 
 namespace ValnoLio.Tests
 {
@@ -24,8 +25,6 @@ namespace ValnoLio.Tests
         private const string TerminalA = "10000001";
         private const string TerminalB = "10000002";
 
-        private static readonly string OutputDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-
         private readonly List<Tuple<string, XmlDocument>> _sent = new List<Tuple<string, XmlDocument>>();
 
         public PayAtTableTests()
@@ -36,8 +35,6 @@ namespace ValnoLio.Tests
             }
             Handler.OnSendToCynolia += Collect;
         }
-
-        private static RenbeDor.Interfaces.IOnePayAtTableMessageHandler Handler => OnePayAtTable.Instance.MessageHandler;
 
         public void Dispose()
         {
@@ -54,18 +51,6 @@ namespace ValnoLio.Tests
         private static TerminalWorker Worker(string terminalId)
         {
             return (TerminalWorker)OnePayAtTable.Instance.TerminalWorkers.SingleOrDefault(w => w.TerminalId == terminalId);
-        }
-
-        private static void FromTerminal(string terminalId, string body, bool idInArgs = true)
-        {
-            var xml = new XmlDocument();
-            xml.LoadXml("<NetsResponse><MessageHeader ECRID=\"OnePayAtTable\" TerminalID=\"" + terminalId + "\"/>" + body + "</NetsResponse>");
-            Handler.SendToEcr(new AgentEventArgs { TerminalId = idInArgs ? terminalId : null, Xml = xml });
-        }
-
-        private static string MenuReply(string results)
-        {
-            return "<Dfs13JsonReceived><Data>{\"da\":{\"ver\":\"1.0\",\"type\":999,\"action\":999,\"t2ra\":{\"ver\":\"1.0\",\"results\":[" + results + "]}}}</Data></Dfs13JsonReceived>";
         }
 
         [Fact]
@@ -90,7 +75,7 @@ namespace ValnoLio.Tests
             _sent.Clear();
 
             // The terminal id is taken from the message header when the event carries none.
-            FromTerminal(TerminalA, MenuReply("{\"id\":999,\"value\":\"2\"}"), idInArgs: false);
+            FromTerminal(TerminalA, Reply(999, 999, Result(999, 2)), idInArgs: false);
 
             Assert.Equal("AdminMenu", Worker(TerminalA).LastExecutedCommand);
             Assert.Equal("Init", Worker(TerminalB).LastExecutedCommand);
@@ -105,7 +90,7 @@ namespace ValnoLio.Tests
         public void CardRemovalAndTheCancelKeyLeadBackToTheIdleScreen()
         {
             Handler.AddTerminal(TerminalA, "978", "no");
-            FromTerminal(TerminalA, MenuReply("{\"id\":999,\"value\":\"2\"}"));
+            FromTerminal(TerminalA, Reply(999, 999, Result(999, 2)));
             _sent.Clear();
 
             // A ready message alone does nothing; after a card-removal result it ends the session.
@@ -118,7 +103,7 @@ namespace ValnoLio.Tests
 
             // An empty menu reply is the Cancel key: on the idle screen it leaves pay at table.
             _sent.Clear();
-            FromTerminal(TerminalA, MenuReply(""));
+            FromTerminal(TerminalA, Reply(999, 999, ""));
             Assert.Equal("12603", Assert.Single(_sent).Item2.SelectSingleNode("NetsRequest/Dfs13Administration/AdmCode").InnerText);
         }
 
@@ -144,7 +129,7 @@ namespace ValnoLio.Tests
                 Assert.Equal(7L, row["TableNo"]);
 
                 // The disposed worker no longer listens.
-                FromTerminal(TerminalB, MenuReply("{\"id\":999,\"value\":\"1\"}"));
+                FromTerminal(TerminalB, Reply(999, 999, Result(999, 1)));
                 Assert.Empty(_sent);
             }
             finally

@@ -29,15 +29,14 @@ namespace RenbeDor.Commands
         {
             if (message == null)
             {
-                // The enabled feature keys are computed here but the result is not kept, so
-                // nothing is shown on start.
-                Script.Commands[Name].Settings.Features.Where(x => x.Value == true).Select(x => x.Key).ToArray();
+                base.Process(message);
             }
             else
             {
                 switch (message.Type)
                 {
                     case MessageType.Device:
+                        base.Process(message);
                         DeviceAttribute jsonObject = Util.GetJsonObject<DeviceAttribute>(message.Dfs13JsonReceived);
                         ProcessJson(jsonObject);
                         break;

@@ -83,9 +83,10 @@ namespace RenbeDor.Commands
                         switch (msg.Da.Action)
                         {
                             case 998:
-                                // The selected option's Value is read but not acted on; any valid
-                                // choice leads to the same step. A bad index still throws here.
+                                // Menu answers are 1-based positions in the configured options;
+                                // the Value "1" turns loyalty on. A bad index throws here.
                                 var value = Script.Commands[Name].Settings.Options[int.Parse(result.Value) - 1].Value;
+                                OnePayAtTable.Instance.SetSettingsObject("Loyalty", Convert.ToBoolean(int.Parse(value)));
                                 Worker.NavigateToCommand(Constants.BusinessSiteStep, null);
                                 break;
                         }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Reflection;
 using RenbeDor.Interfaces;
@@ -6,7 +7,8 @@ namespace RenbeDor.PropertyHandler
 {
     /// <summary>
     /// Reads payattable.ini beside the assembly: "Key = Value" lines, split at the first '=' and
-    /// trimmed. The default is returned when the file, the key or the number is missing.
+    /// trimmed. The default is returned when the file, the key or the number is missing; an int
+    /// setting may also be True or False (1 or 0), as a bool setting is written back.
     /// </summary>
     public class PayatTableHandler
     {
@@ -38,7 +40,8 @@ namespace RenbeDor.PropertyHandler
 
         public int GetPayatTableFileEntryValueInt(string key, int defaultValue)
         {
-            return int.TryParse(GetPayatTableFileEntryValueStr(key, null), out int value) ? value : defaultValue;
+            string text = GetPayatTableFileEntryValueStr(key, null);
+            return int.TryParse(text, out int value) ? value : bool.TryParse(text, out bool flag) ? Convert.ToInt32(flag) : defaultValue;
         }
     }
 }
