@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using CyreNor;
 using RenbeDor;
@@ -155,12 +156,17 @@ namespace ValnoLio.Tests
         }
 
         [Fact]
-        public void ACheckInAnotherCurrencyIsRefusedAndUnlocked()
+        public void ACheckLockedElsewhereOrInAnotherCurrencyIsRefused()
         {
             using (var flow = new PayAtTableFlow(MobileManager, currency: "578"))
             {
                 flow.LogIn();
                 flow.Choose(4);
+                Assert.True(flow.Worker.PosClient.LockCheck(PayAtTableFlow.Cashier, "0", "39999998", "1002"));
+                flow.Enter(52, 1002);
+                Assert.Equal(71, (int)flow.Query["id"]);
+
+                // A check in euros on a terminal in kroner is unlocked again.
                 flow.Enter(52, 1003);
 
                 Assert.Equal(74, (int)flow.Query["id"]);
@@ -224,7 +230,7 @@ namespace ValnoLio.Tests
                     flow.Enter(55, 3);
                     Assert.Equal(3, flow.Worker.SalesPoint);
                     var row = PayTableDatabaseProvider.GetDataFromTable("SalesPoint", "TERMINAL_SALESPOINT", "WHERE TerminalId='" + PayAtTableFlow.Terminal + "'", "");
-                    Assert.Equal("3", System.Convert.ToString(row.Rows[0]["SalesPoint"]));
+                    Assert.Equal("3", Convert.ToString(row.Rows[0]["SalesPoint"]));
 
                     flow.Choose(2);
                     Assert.Equal(new[] { "Typed id", "Staff card" }, flow.Options);
