@@ -298,9 +298,9 @@ namespace ValnoLio
                         else
                         {
                             // Plain TCP has no TLS stage, so the terminal goes straight to
-                            // TerminalList.
-                            newTerminal.StartReceiving();
+                            // TerminalList, before its first read can find it gone.
                             TerminalConnected(newTerminal);
+                            newTerminal.StartReceiving();
                         }
                     }
                     else

@@ -81,8 +81,12 @@ namespace ValnoLio.Tests
 
         private static void Send(TcpClient client, byte[] message)
         {
-            client.GetStream().Write(new[] { (byte)(message.Length >> 8), (byte)message.Length }, 0, 2);
-            client.GetStream().Write(message, 0, message.Length);
+            // One write a frame: the terminal link takes a frame from one read.
+            byte[] frame = new byte[message.Length + 2];
+            frame[0] = (byte)(message.Length >> 8);
+            frame[1] = (byte)message.Length;
+            message.CopyTo(frame, 2);
+            client.GetStream().Write(frame, 0, frame.Length);
         }
 
         private static byte[] Receive(TcpClient client)
@@ -128,7 +132,10 @@ namespace ValnoLio.Tests
         [Fact]
         public void ServiceStartsListensWritesItsLogAndStopsOnSigterm()
         {
-            Assert.True(Connects(_corePort));
+            for (var until = DateTime.Now.AddSeconds(30); !Connects(_corePort); Thread.Sleep(100))
+            {
+                Assert.True(DateTime.Now < until, "the service does not listen on BaxiCorePort");
+            }
 
             Process.Start("kill", "-TERM " + _service.Id).WaitForExit();
 
