@@ -5,7 +5,8 @@
 //
 // This file holds the checks and the rules both interfaces share: a check is found by table, name
 // or id, locked by one terminal at a time, paid in parts until nothing is due (a return raises
-// what is due), given a loyalty discount once, and keeps the receipt lines of its payments.
+// what is due), given a loyalty discount once that a loyalty payment then books, and keeps the
+// receipt lines of its payments.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -147,6 +148,25 @@ namespace PosStandIn
                     return "Check already paid";
                 }
                 check.AmountDue += isReturn ? amount : -amount;
+                check.Receipts.AddRange(receipt);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// A loyalty payment of a paid check: its loyalty card's bonus, booked once with its receipt
+        /// lines; what is due stays. Returns the refusal, or null.
+        /// </summary>
+        public string PayLoyalty(string id, int amount, IEnumerable<string> receipt)
+        {
+            lock (_lock)
+            {
+                var check = Get(id);
+                if (check?.Ban == null || check.LoyaltyAmount != amount)
+                {
+                    return "No loyalty amount of " + Money(amount) + " on the check";
+                }
+                check.LoyaltyAmount = 0;
                 check.Receipts.AddRange(receipt);
                 return null;
             }

@@ -1,8 +1,9 @@
 // STAND-IN for the POS's MobileManager interface (see CheckStore.cs): one request a TCP connection
 // on 127.0.0.1:<port>. A frame is a 24-byte header of big-endian integers (F1F1F108, XML length
 // + 16, 20000, 0, 1, XML length) and the XML: <Message ID=".." Direction="Request"> with Info,
-// Data/User (check searches) or Data/Check. The answer, one frame in one write, is the same
-// Message ID with Direction="Response", a Status whose Result 0 is success, and Data.
+// Data/User (check searches) or Data/Check (a Pay of FinancialStatus 2 is a loyalty payment). The
+// answer, one frame in one write, is the same Message ID with Direction="Response", a Status
+// whose Result 0 is success, and Data.
 using System;
 using System.Linq;
 using System.Net;
@@ -133,7 +134,8 @@ namespace PosStandIn
                 case "Pay":
                     int amount = int.Parse((string)asked.Attribute("Amount"));
                     var receipt = data.Elements("CustomerReceipt").Concat(data.Elements("ControlReceipt")).Elements("ReceiptLine").Select(x => x.Value);
-                    string refusal = _store.Pay(id, (string)asked.Attribute("CurrencyCode"), amount, (string)asked.Attribute("TransactionType") == "1",
+                    string refusal = (string)asked.Attribute("FinancialStatus") == "2" ? _store.PayLoyalty(id, amount, receipt)
+                        : _store.Pay(id, (string)asked.Attribute("CurrencyCode"), amount, (string)asked.Attribute("TransactionType") == "1",
                         (string)asked.Attribute("FreeSale") == "true", receipt);
                     if (refusal == null && (string)asked.Attribute("UnLock") == "true")
                     {

@@ -13,11 +13,13 @@ namespace PosStandIn
         private readonly OpiServer _opi;
         private readonly MobileManagerServer _mobileManager;
 
+        public readonly CheckStore Checks;
+
         public Pos(string checksFile, int opiPort, int mobileManagerPort)
         {
-            var checks = new CheckStore(checksFile);
-            _opi = new OpiServer(checks, opiPort);
-            _mobileManager = new MobileManagerServer(checks, mobileManagerPort);
+            Checks = new CheckStore(checksFile);
+            _opi = new OpiServer(Checks, opiPort);
+            _mobileManager = new MobileManagerServer(Checks, mobileManagerPort);
             _opi.Start();
             _mobileManager.Start();
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,6 +19,7 @@ namespace ValnoLio.Tests
     /// shipped script whose Driver.Settings point at the stand-in's ports, subscribed to the
     /// message handler as OnePayAtTable subscribes its workers. The terminal's replies go in as the
     /// NetsResponse XML the agent hands on; what the worker sends to the terminal is kept in Sent.
+    /// A registered flow has the worker OnePayAtTable makes from its MobileManager script instead.
     /// </summary>
     internal sealed class PayAtTableFlow : IDisposable
     {
@@ -30,7 +32,7 @@ namespace ValnoLio.Tests
         internal readonly TerminalWorker Worker;
         internal readonly List<XmlDocument> Sent = new List<XmlDocument>();
 
-        internal PayAtTableFlow(string scriptFile = "payattable_default.json", string currency = "978")
+        internal PayAtTableFlow(string scriptFile = "payattable_default.json", string currency = "978", Action<Script> edit = null, bool registered = false)
         {
             OnePayAtTable.FilePath = OnePayAtTable.FilePath ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ValnoLio.Tests")).FullName;
             int opiPort = Loopback.FreePort(), mobileManagerPort = Loopback.FreePort();
@@ -38,7 +40,18 @@ namespace ValnoLio.Tests
             var script = JsonConvert.DeserializeObject<Script>(File.ReadAllText(Path.Combine(OutputDir, "Scripts", scriptFile)));
             script.Driver.Settings["Url"] = "http://127.0.0.1:" + opiPort + "/";
             script.Driver.Settings["Port"] = mobileManagerPort.ToString();
+            edit?.Invoke(script);
             Handler.OnSendToCynolia += Collect;
+            if (registered)
+            {
+                var settings = ((IList<Script>)typeof(OnePayAtTable).GetField("_scripts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(OnePayAtTable.Instance))[0].Driver.Settings;
+                string port = settings["Port"];
+                settings["Port"] = mobileManagerPort.ToString();
+                Handler.AddTerminal(Terminal, currency, "en");
+                settings["Port"] = port;
+                Worker = (TerminalWorker)OnePayAtTable.Instance.TerminalWorkers.Single(w => w.TerminalId == Terminal);
+                return;
+            }
             Worker = new TerminalWorker(Terminal, currency, "en", script, OnePayAtTable.Instance.LoggingService);
             Handler.OnSendToEcr += Worker.ReceiveFromCynolia;
         }
@@ -47,6 +60,7 @@ namespace ValnoLio.Tests
 
         public void Dispose()
         {
+            Handler.RemoveTerminal(Terminal);
             Worker.Dispose();
             Handler.OnSendToCynolia -= Collect;
             Pos.Dispose();
@@ -54,9 +68,12 @@ namespace ValnoLio.Tests
 
         private void Collect(object sender, AgentEventArgs e)
         {
-            if (e.TerminalId == Terminal)
+            lock (Sent)
             {
-                Sent.Add(e.Xml);
+                if (e.TerminalId == Terminal)
+                {
+                    Sent.Add(e.Xml);
+                }
             }
         }
 
@@ -161,6 +178,27 @@ namespace ValnoLio.Tests
         internal string Last(string path)
         {
             return Sent.Last().SelectSingleNode("NetsRequest/" + path)?.InnerText;
+        }
+
+        /// <summary>
+        /// The text at a path under NetsRequest of a message the worker sends on a thread of its
+        /// own, once sent (within 5 s).
+        /// </summary>
+        internal string Await(string path)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                lock (Sent)
+                {
+                    var node = Sent.Select(x => x.SelectSingleNode("NetsRequest/" + path)).LastOrDefault(x => x != null);
+                    if (node != null)
+                    {
+                        return node.InnerText;
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            return null;
         }
 
         /// <summary>

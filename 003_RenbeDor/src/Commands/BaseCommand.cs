@@ -550,16 +550,16 @@ namespace RenbeDor.Commands
             // bill is not reused.
             this.Worker.SetSessionObject("SelectedCheck", checkInfo);
             this.Worker.SetSessionObject("LoyaltyCheck", null);
+            // The step and state are set before ExecuteCommand, so a payment command that the menu
+            // starts at once finds them. With loyalty on, the card is entered first; otherwise the
+            // flow goes straight to PIN.
+            this.Worker.PaymentSteps = this.IsLoyaltyEnabled ? PaymentSteps.EnterCard : PaymentSteps.EnterPIN;
+            this.Worker.TransactionStates = TransactionStates.Ready;
 
             if (checkInfo.TransactionType == "Refund")
             { this.Worker.ExecuteCommand("PaymentNegative", null); }
             else
             { this.Worker.ExecuteCommand("Payment", null); }
-            // The step and state are set after ExecuteCommand returns, so they overwrite whatever
-            // the started command set. With loyalty on, the card is entered first; otherwise the
-            // flow goes straight to PIN.
-            this.Worker.PaymentSteps = this.IsLoyaltyEnabled ? PaymentSteps.EnterCard : PaymentSteps.EnterPIN;
-            this.Worker.TransactionStates = TransactionStates.Ready;
         }
 
         /// <summary>
