@@ -96,7 +96,8 @@ namespace ValnoLio.Tests
             }
 
             // With card payment the only feature of the payment menu, it starts with the check.
-            using (var flow = new PayAtTableFlow(Opi, edit: script => script.Commands["Payment"].Settings.Features = new Dictionary<string, bool> { { "DirectCardPayment", true } }))
+            var cardOnly = new Dictionary<string, bool> { { "DirectCardPayment", true } };
+            using (var flow = new PayAtTableFlow(Opi, edit: script => script.Commands["Payment"].Settings.Features = cardOnly))
             {
                 OpenCheck(flow, 2, 1001);
                 AssertTransfer(flow, "48", 12500);
