@@ -39,12 +39,21 @@ namespace ValnoLio.Tests
             return (T)WaitFor(() => typeof(ValnoLio).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) is Form form && form.IsHandleCreated && form.Visible ? form : null);
         }
 
+        /// <summary>
+        /// Mono may make a shown window's handle anew while it loads; until then Invoke throws.
+        /// </summary>
         private static object WaitFor(Func<object> found)
         {
             object result = null;
-            for (var until = DateTime.Now.AddSeconds(20); (result = found()) == null && DateTime.Now < until;)
+            for (var until = DateTime.Now.AddSeconds(20); result == null && DateTime.Now < until; Thread.Sleep(50))
             {
-                Thread.Sleep(50);
+                try
+                {
+                    result = found();
+                }
+                catch (InvalidOperationException)
+                {
+                }
             }
             Assert.NotNull(result);
             return result;
@@ -68,10 +77,12 @@ namespace ValnoLio.Tests
             try
             {
                 Form window = Open<Form>("StartOnePayAtTableWindow", "_onePayTableWindow");
+                Func<string, string> cell = column => (string)OnUiThread(window, () => window.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>()
+                    .Where(r => Convert.ToString(r.Cells["TerminalId"].Value) == "10000001").Select(r => Convert.ToString(r.Cells[column].Value)).SingleOrDefault());
 
-                WaitFor(() => GridColumn(window, "TerminalId").Contains("10000001") ? "" : null);
-                Assert.Equal("Init", GridColumn(window, "LastExecutedCommand").Single());
-                Assert.Equal(OnePayAtTable.Instance.TerminalWorkers.Single().State.ToString(), GridColumn(window, "State").Single());
+                WaitFor(() => cell("LastExecutedCommand"));
+                Assert.Equal("Init", cell("LastExecutedCommand"));
+                Assert.Equal(OnePayAtTable.Instance.TerminalWorkers.Single(w => w.TerminalId == "10000001").State.ToString(), cell("State"));
                 OnUiThread(window, () => { window.Close(); return null; });
             }
             finally
