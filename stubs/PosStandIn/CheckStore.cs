@@ -122,7 +122,8 @@ namespace PosStandIn
         }
 
         /// <summary>
-        /// Takes a payment (or a return, which raises what is due) and keeps its receipt lines.
+        /// Takes a payment (or a return, which raises what is due by its size, whatever sign the
+        /// till gives it) and keeps its receipt lines.
         /// A free sale books a check of its own amount first. Returns the refusal, or null.
         /// </summary>
         public string Pay(string id, string currency, int amount, bool isReturn, bool freeSale, IEnumerable<string> receipt)
@@ -147,7 +148,7 @@ namespace PosStandIn
                 {
                     return "Check already paid";
                 }
-                check.AmountDue += isReturn ? amount : -amount;
+                check.AmountDue += isReturn ? Math.Abs(amount) : -amount;
                 check.Receipts.AddRange(receipt);
                 return null;
             }

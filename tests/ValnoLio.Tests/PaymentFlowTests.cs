@@ -182,11 +182,7 @@ namespace ValnoLio.Tests
             {
                 try
                 {
-                    OpenCheck(flow, 4, 1003);
-                    flow.Choose(1);
-                    Pay(flow, "48", 2200, "CARD 22.00");
-                    flow.Ready();
-                    flow.Ready();
+                    PayCheck1003(flow);
                     flow.Choose(4);
                     Assert.Equal("5003", flow.Worker.GetSessionObject<CheckInfo>("LastCheckPaid").ReceiptNo);
 
@@ -262,7 +258,7 @@ namespace ValnoLio.Tests
         /// <summary>
         /// Logs in and chooses a check by its number (option byNumber of the cashier menu).
         /// </summary>
-        private static void OpenCheck(PayAtTableFlow flow, int byNumber, int checkId)
+        internal static void OpenCheck(PayAtTableFlow flow, int byNumber, int checkId)
         {
             flow.LogIn();
             flow.Choose(byNumber);
@@ -270,10 +266,22 @@ namespace ValnoLio.Tests
         }
 
         /// <summary>
+        /// Check 1003 paid in full by card, up to the cashier menu after its receipt.
+        /// </summary>
+        internal static void PayCheck1003(PayAtTableFlow flow)
+        {
+            OpenCheck(flow, 4, 1003);
+            flow.Choose(1);
+            Pay(flow, "48", 2200, "CARD 22.00");
+            flow.Ready();
+            flow.Ready();
+        }
+
+        /// <summary>
         /// An amount entered on the terminal, the transfer it is asked for, its print text and its
         /// approval.
         /// </summary>
-        private static void Pay(PayAtTableFlow flow, string type, int amount, string printText)
+        internal static void Pay(PayAtTableFlow flow, string type, int amount, string printText)
         {
             Assert.Equal(12, (int)flow.Query["id"]);
             flow.Enter(12, amount);
@@ -299,7 +307,7 @@ namespace ValnoLio.Tests
             Assert.Equal("7000123=0000", flow.Await("Dfs13TransferCardData/Track2"));
         }
 
-        private static void AssertTransfer(PayAtTableFlow flow, string type, int amount)
+        internal static void AssertTransfer(PayAtTableFlow flow, string type, int amount)
         {
             Assert.Equal(type, flow.Last("Dfs13TransferAmount/TransactionType"));
             Assert.Equal(amount.ToString(), flow.Last("Dfs13TransferAmount/Amount1"));
@@ -308,12 +316,12 @@ namespace ValnoLio.Tests
         /// <summary>
         /// The fields of an approved local-mode result that the POS clients post.
         /// </summary>
-        private static string Approved(int amount)
+        internal static string Approved(int amount)
         {
             return "<TotalAmount>" + amount + "</TotalAmount><StanAuth>123456789012</StanAuth><TCC>T</TCC><SiteID>1</SiteID><TruncatedPAN>4000******0002</TruncatedPAN>";
         }
 
-        private static int Due(PayAtTableFlow flow, string checkId)
+        internal static int Due(PayAtTableFlow flow, string checkId)
         {
             return flow.Pos.Checks.Get(checkId).AmountDue;
         }

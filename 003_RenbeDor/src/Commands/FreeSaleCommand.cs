@@ -357,6 +357,7 @@ namespace RenbeDor.Commands
             Worker.SetSessionObject("FreeSale", true);
             // FreeSale is set before payment so returning here reuses the logged-in cashier.
             Worker.SetSessionObject("SelectedCheck", checkInfo);
+            Worker.SetSessionObject("SelectedSalesPointCheckCount", "1");
 
             // Payment starts at card reading with no transaction state, and the amount is passed
             // as the raw string typed.

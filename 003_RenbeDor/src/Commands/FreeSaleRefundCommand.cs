@@ -340,6 +340,7 @@ namespace RenbeDor.Commands
             //Set Session Values
             Worker.SetSessionObject("FreeSale",true);
             Worker.SetSessionObject("SelectedCheck", checkInfo);
+            Worker.SetSessionObject("SelectedSalesPointCheckCount", "1");
 
             Worker.PaymentSteps = PaymentSteps.CARD_READING;
             Worker.TransactionStates = TransactionStates.NONE; 

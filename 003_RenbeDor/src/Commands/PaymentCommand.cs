@@ -158,8 +158,9 @@ namespace RenbeDor.Commands
             }
             else 
             {
-                // A reply with no results goes to card payment.
-                Worker.NavigateToCommand(Constants.CardPayment);
+                // A reply with no results goes to a new refund, as a receipt number that is not
+                // the last one does.
+                Worker.NavigateToCommand(Constants.RefundPayment);
             }
         }
         private void ShowEnterReceiptNo()

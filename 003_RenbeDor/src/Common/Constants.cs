@@ -13,7 +13,6 @@ namespace RenbeDor.Common
         public const string BusinessSiteStep = "BusinessSite";
         public const string Payment = "Payment";
         public const string PaymentNegative = "PaymentNegative";
-        public const string CardPayment = "CardPayment";
         public const string RefundPayment = "RefundPayment";
         public const string ReversalPayment = "ReversalPayment";
 
