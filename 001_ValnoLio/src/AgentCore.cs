@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -221,9 +220,16 @@ namespace ValnoLio
                 return;
             }
             TcpClient client;
-            foreach (TcpClient to in broadcast ? _clients.Keys.ToArray() : _lastRequester.TryGetValue(converter, out client) ? new[] { client } : new TcpClient[0])
+            if (broadcast)
             {
-                Send(to, xml);
+                foreach (TcpClient to in _clients.Keys)
+                {
+                    Send(to, xml);
+                }
+            }
+            else if (_lastRequester.TryGetValue(converter, out client))
+            {
+                Send(client, xml);
             }
         }
 
