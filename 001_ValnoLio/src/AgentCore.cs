@@ -23,7 +23,8 @@ namespace ValnoLio
     /// Serves the tills on BaxiAgentPort: each message is NetsRequest XML in UTF-8 behind a 2-byte
     /// big-endian length, and replies are framed the same way. A request goes to the converter of
     /// the terminal its header names; the converter's output goes back to the till that last sent
-    /// it a request. Pay-at-table terminals are served by OnePayAtTable instead of a till.
+    /// it a request, and a terminal that leaves the link takes that till with it. Pay-at-table
+    /// terminals are served by OnePayAtTable instead of a till.
     /// </summary>
     public class AgentCore
     {
@@ -44,7 +45,7 @@ namespace ValnoLio
         {
             foreach (Terminal terminal in MultiTerminalService.BaxiTable.Values)
             {
-                terminal.Converter.OnOutput += HandleOutput;
+                Hook(terminal.Converter);
             }
             try
             {
@@ -102,13 +103,14 @@ namespace ValnoLio
             var terminal = (IAutoConnectedTerminal)term;
             if (toAdd)
             {
-                terminal.Converter.OnOutput += HandleOutput;
+                Hook(terminal.Converter);
                 terminal.Converter.Input(XmlUtils.XmlFromString("<NetsRequest><MessageHeader ECRID=\"BaxiCore\" TerminalID=\"" +
                     terminal.IpAndPortNoDots + "\" VersionNumber=\"\"/><Open/></NetsRequest>"));
             }
             else
             {
                 terminal.Converter.ClearOutput();
+                _lastRequester.TryRemove(terminal.Converter, out TcpClient _);
                 if (_payAtTable && !string.IsNullOrEmpty(terminal.TerminalId))
                 {
                     OnePayAtTable.Instance.MessageHandler.RemoveTerminal(terminal.TerminalId);
@@ -187,6 +189,7 @@ namespace ValnoLio
                 Send(client, Error(ErrorCodes.TERMINAL_NOT_CONNECTED, "TERMINAL_NOT_CONNECTED", ecrId, terminalId));
                 return;
             }
+            Hook(terminal.Converter);
             _lastRequester[terminal.Converter] = client;
             try
             {
@@ -227,9 +230,21 @@ namespace ValnoLio
                     Send(to, xml);
                 }
             }
-            else if (_lastRequester.TryGetValue(converter, out client))
+            else if (_lastRequester.TryGetValue(converter, out client) && client != null)
             {
                 Send(client, xml);
+            }
+        }
+
+        /// <summary>
+        /// Subscribes a converter's output once, also one a terminal added while the program runs;
+        /// it is kept in _lastRequester, with no till until one asks it.
+        /// </summary>
+        private void Hook(MessageConverter converter)
+        {
+            if (_lastRequester.TryAdd(converter, null))
+            {
+                converter.OnOutput += HandleOutput;
             }
         }
 

@@ -40,6 +40,11 @@ namespace MultiterminalConfiguration
                 _fields["Name"].Text = terminal.Name;
                 _fields["PosId"].Text = terminal.PosId;
                 _fields["ConnectionType"].Text = terminal.ConnectionType;
+                // The table holds no ini values; an empty field leaves its ini key as it is.
+                for (int i = 4; i < FieldNames.Length; i++)
+                {
+                    _fields[FieldNames[i]].Text = "";
+                }
             }
         }
 

@@ -72,14 +72,14 @@ namespace ValnoLio.Tests
             }
         }
 
-        private static TcpClient Connect(int port, string from)
+        internal static TcpClient Connect(int port, string from)
         {
             var client = new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0)) { ReceiveTimeout = 10000 };
             client.Connect(IPAddress.Loopback, port);
             return client;
         }
 
-        private static void Send(TcpClient client, byte[] message)
+        internal static void Send(TcpClient client, byte[] message)
         {
             // One write a frame: the terminal link takes a frame from one read.
             byte[] frame = new byte[message.Length + 2];
@@ -107,13 +107,13 @@ namespace ValnoLio.Tests
             return buffer;
         }
 
-        private static XmlDocument Ask(TcpClient till, string terminalId, string request)
+        internal static XmlDocument Ask(TcpClient till, string terminalId, string request)
         {
             Send(till, Encoding.UTF8.GetBytes("<NetsRequest><MessageHeader ECRID=\"ECR1\" TerminalID=\"" + terminalId + "\" VersionNumber=\"\"/>" + request + "</NetsRequest>"));
             return Answer(till);
         }
 
-        private static XmlDocument Answer(TcpClient till)
+        internal static XmlDocument Answer(TcpClient till)
         {
             return XmlUtils.XmlFromString(Encoding.UTF8.GetString(Receive(till)));
         }
@@ -160,32 +160,72 @@ namespace ValnoLio.Tests
             }
         }
 
+        /// <summary>
+        /// The till pays on a terminal of the link; until the agent has taken the terminal's id the
+        /// till hears 8013, until the terminal's library has it MethodRejected, and asks again.
+        /// Gives the terminal's answer as the till hears it.
+        /// </summary>
+        private static XmlDocument PayOnTheLink(TcpClient till, TcpClient terminal, string terminalId, string amount)
+        {
+            for (var until = DateTime.Now.AddSeconds(10); ; Thread.Sleep(100))
+            {
+                Send(till, Encoding.UTF8.GetBytes("<NetsRequest><MessageHeader ECRID=\"ECR1\" TerminalID=\"" + terminalId + "\" VersionNumber=\"\"/>" +
+                    "<Dfs13TransferAmount><OperId>0001</OperId><TransactionType>48</TransactionType><Amount1>" + amount + "</Amount1></Dfs13TransferAmount></NetsRequest>"));
+                while (terminal.Available == 0 && till.Available == 0)
+                {
+                    Assert.True(DateTime.Now < until);
+                    Thread.Sleep(10);
+                }
+                if (terminal.Available > 0)
+                {
+                    break;
+                }
+                var answer = Answer(till);
+                Assert.True(XmlUtils.GetNodeValue(answer, "/NetsResponse/Dfs13Error/ErrorCode") == "8013" || XPathUtil.XmlXpathMatch(answer, "/NetsResponse/MethodRejected"), answer.OuterXml);
+            }
+
+            string request = Encoding.UTF8.GetString(Receive(terminal));
+            Assert.StartsWith("A", request);
+            Assert.Contains("Amount1=" + amount, request);
+            Send(terminal, Encoding.UTF8.GetBytes("LResult=0\nTotalAmount=" + amount + "\nTerminalID=" + terminalId));
+            return Answer(till);
+        }
+
         [Fact]
         public void TerminalOnTheLinkIsReachableByItsIdAndItsAnswerReachesTheTill()
         {
             using (TcpClient terminal = ConnectTerminal("127.0.0.2", "TERM0042"))
             using (TcpClient till = Connect(_agentPort, "127.0.0.1"))
             {
-                // Until the agent has taken the terminal's id, the till hears 8013.
-                for (var until = DateTime.Now.AddSeconds(10); terminal.Available == 0; Thread.Sleep(100))
-                {
-                    if (till.Available > 0)
-                    {
-                        Assert.Equal("8013", XmlUtils.GetNodeValue(Answer(till), "/NetsResponse/Dfs13Error/ErrorCode"));
-                    }
-                    Assert.True(DateTime.Now < until);
-                    Send(till, Encoding.UTF8.GetBytes("<NetsRequest><MessageHeader ECRID=\"ECR1\" TerminalID=\"TERM0042\" VersionNumber=\"\"/>" +
-                        "<Dfs13TransferAmount><OperId>0001</OperId><TransactionType>48</TransactionType><Amount1>700</Amount1></Dfs13TransferAmount></NetsRequest>"));
-                }
+                var localMode = PayOnTheLink(till, terminal, "TERM0042", "700");
 
-                string request = Encoding.UTF8.GetString(Receive(terminal));
-                Assert.StartsWith("A", request);
-                Assert.Contains("Amount1=700", request);
-                Send(terminal, Encoding.UTF8.GetBytes("LResult=0\nTotalAmount=700\nTerminalID=TERM0042"));
-
-                var localMode = Answer(till);
                 Assert.Equal("TERM0042", XmlUtils.GetNodeValue(localMode, "/NetsResponse/MessageHeader/@TerminalID"));
                 Assert.Equal("700", XmlUtils.GetNodeValue(localMode, "/NetsResponse/Dfs13LocalMode/TotalAmount"));
+            }
+        }
+
+        [Fact]
+        public void ATerminalInTheSlotOfOneThatLeftIsNotHeardByTheTillThatAskedTheOneThatLeft()
+        {
+            using (TcpClient till = Connect(_agentPort, "127.0.0.1"))
+            {
+                using (TcpClient first = ConnectTerminal("127.0.0.4", "55500001"))
+                {
+                    PayOnTheLink(till, first, "55500001", "700");
+                }
+                // The link has pushed the slot back on its pool, so the next terminal takes it.
+                string log = Directory.GetFiles(Path.Combine(_folder, "logs"), "BaxiAgent_*.log")[0];
+                for (var until = DateTime.Now.AddSeconds(10); !File.ReadAllText(log).Contains("After disconnect"); Thread.Sleep(50))
+                {
+                    Assert.True(DateTime.Now < until, "the first terminal is not let go");
+                }
+
+                using (TcpClient next = ConnectTerminal("127.0.0.5", "55500004"))
+                {
+                    var localMode = PayOnTheLink(till, next, "55500004", "800");
+
+                    Assert.Equal("800", XmlUtils.GetNodeValue(localMode, "/NetsResponse/Dfs13LocalMode/TotalAmount"));
+                }
             }
         }
 

@@ -1,11 +1,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using MultiterminalXMLHandler;
 using RenbeDor;
+using RenbeDor.Models;
+using ValnoLio.PropertyHandlers;
+using ValnoLio.Xml;
 using Xunit;
 
 namespace ValnoLio.Tests
@@ -69,6 +73,29 @@ namespace ValnoLio.Tests
             return (string[])OnUiThread(form, () => form.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[column].Value)).OrderBy(x => x).ToArray());
         }
 
+        /// <summary>
+        /// Fills the fields given as Name=value;... and clicks the button.
+        /// </summary>
+        private static void Click(Form window, string button, string fields)
+        {
+            OnUiThread(window, () =>
+            {
+                foreach (string field in fields.Split(';'))
+                {
+                    window.Controls.Find("Txt" + field.Split('=')[0], false).Single().Text = field.Split('=')[1];
+                }
+                window.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+                return null;
+            });
+        }
+
+        private static Form OpenMultiterminalWindow(string config)
+        {
+            File.WriteAllText(ConfigFile, config);
+            MultiTerminalService.CreateInstancesForMultiterminal();
+            return Open<Form>("StartMultiterminalConfigWindow", "_multiterminal");
+        }
+
         [Fact]
         public void PayAtTableWindowListsTheWorkersWithTheirState()
         {
@@ -94,21 +121,11 @@ namespace ValnoLio.Tests
         [Fact]
         public void MultiterminalWindowListsAddsEditsAndRemovesTerminals()
         {
-            File.WriteAllText(ConfigFile, "<MultiBaxi><Terminal Id=\"12345678\" Name=\"Till 1\" PosId=\"0001\" Connection=\"TCP\"/></MultiBaxi>");
-            MultiTerminalService.CreateInstancesForMultiterminal();
-            Form window = Open<Form>("StartMultiterminalConfigWindow", "_multiterminal");
+            Form window = OpenMultiterminalWindow("<MultiBaxi><Terminal Id=\"12345678\" Name=\"Till 1\" PosId=\"0001\" Connection=\"TCP\"/></MultiBaxi>");
             WaitFor(() => GridColumn(window, "Id").SequenceEqual(new[] { "12345678" }) ? "" : null);
 
             Func<string, string> ini = name => File.ReadAllText(Path.Combine(IniFolder, name));
-            Action<string, string> click = (button, fields) => OnUiThread(window, () =>
-            {
-                foreach (string field in fields.Split(';'))
-                {
-                    window.Controls.Find("Txt" + field.Split('=')[0], false).Single().Text = field.Split('=')[1];
-                }
-                window.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
-                return null;
-            });
+            Action<string, string> click = (button, fields) => Click(window, button, fields);
 
             click("Add", "Id=33333333;Name=Till 3;PosId=0003;ConnectionType=TCP;SocketListener=1;SocketListenerPort=6100;ComPort=0;BaudRate=9600");
             Assert.Equal(new[] { "12345678", "33333333" }, GridColumn(window, "Id"));
@@ -125,6 +142,58 @@ namespace ValnoLio.Tests
             Assert.Contains("SocketListenerPort=6200", ini("backup_33333333_baxi.ini"));
             Assert.Equal(new[] { "12345678" }, GridColumn(window, "Id"));
             OnUiThread(window, () => { window.Close(); return null; });
+        }
+
+        [Fact]
+        public void ARowClickEmptiesTheIniFieldsSoAnEditOfTheNameKeepsTheTerminalsIni()
+        {
+            Form window = OpenMultiterminalWindow("<MultiBaxi/>");
+            Click(window, "Add", "Id=33333333;Name=Till 3;PosId=0003;ConnectionType=TCP;SocketListener=0;SocketListenerPort=0;ComPort=0;BaudRate=9600");
+            Click(window, "Add", "Id=43333333;Name=Till 4;PosId=0004;ConnectionType=TCP;SocketListener=1;SocketListenerPort=25028;ComPort=0;BaudRate=9600");
+
+            OnUiThread(window, () =>
+            {
+                var grid = window.Controls.OfType<DataGridView>().Single();
+                int row = grid.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells["Id"].Value) == "33333333").Index;
+                grid.CurrentCell = grid.Rows[row].Cells[0];
+                typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, row) });
+                return null;
+            });
+            Click(window, "Edit", "Name=Till Three");
+
+            string ini = File.ReadAllText(Path.Combine(IniFolder, "33333333_baxi.ini"));
+            Assert.Contains("Name=\"Till Three\"", File.ReadAllText(ConfigFile));
+            Assert.Contains("SocketListener=0", ini);
+            Assert.Contains("SocketListenerPort=0", ini);
+            OnUiThread(window, () => { window.Close(); return null; });
+        }
+
+        [Fact]
+        public void ATerminalAddedInTheWindowWhileTheProgramRunsIsServedToATill()
+        {
+            Setting.BaxiAgentPort = Loopback.FreePort();
+            Setting.BaxiAgentLogPath = OnePayAtTable.FilePath ?? Path.GetTempPath();
+            File.WriteAllText(ConfigFile, "<MultiBaxi/>");
+            var worker = new BaxiAgentWorker();
+            worker.Run();
+            WaitFor(() => worker.Core);
+            try
+            {
+                Form window = Open<Form>("StartMultiterminalConfigWindow", "_multiterminal");
+                Click(window, "Add", "Id=33333333;Name=Till 3;PosId=0003;ConnectionType=TCP;SocketListener=0;SocketListenerPort=0;ComPort=0;BaudRate=9600");
+                OnUiThread(window, () => { window.Close(); return null; });
+
+                using (TcpClient till = ServiceTests.Connect(Setting.BaxiAgentPort, "127.0.0.1"))
+                {
+                    Assert.True(XPathUtil.XmlXpathMatch(ServiceTests.Ask(till, "33333333", "<Open/>"), "/NetsResponse/Dfs13TerminalReady"));
+                }
+            }
+            finally
+            {
+                worker.StopListening();
+                // The program's core serves pay at table for good; this one leaves it to the other tests.
+                OnePayAtTable.Instance.MessageHandler.OnSendToCynolia -= (EventHandler<AgentEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<AgentEventArgs>), worker.Core, "SendToTerminal");
+            }
         }
     }
 }
