@@ -72,6 +72,22 @@ namespace ValnoLio.Tests
         }
 
         [Fact]
+        public void AFreeSaleOfNothingAsksForTheAmountAgain()
+        {
+            using (var flow = new PayAtTableFlow("FreeSale.json"))
+            {
+                flow.ChooseOnIdle(1);
+                flow.Enter(51, PayAtTableFlow.Cashier);
+                flow.Sent.Clear();
+                flow.Enter(12, 0);
+
+                Assert.Equal(12, (int)flow.Query["id"]);
+                flow.Enter(12, 1500);
+                AssertTransfer(flow, "48", 1500);
+            }
+        }
+
+        [Fact]
         public void ARefundTheTerminalRejectsLeavesTheCheckUnpaid()
         {
             using (var flow = new PayAtTableFlow())

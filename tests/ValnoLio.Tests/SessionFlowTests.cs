@@ -305,5 +305,22 @@ namespace ValnoLio.Tests
                 Assert.True(flow.IsFree("1003"));
             }
         }
+
+        [Fact]
+        public void ACardRemovedOnThePaymentMenuLeadsToTheCashierMenuAndReleasesTheCheck()
+        {
+            using (var flow = new PayAtTableFlow(MobileManager))
+            {
+                flow.LogIn();
+                flow.Choose(4);
+                flow.Enter(52, 1002);
+                Assert.False(flow.IsFree("1002"));
+
+                flow.RemoveCard();
+
+                Assert.Equal("Checks", (string)flow.Query["title"]);
+                Assert.True(flow.IsFree("1002"));
+            }
+        }
     }
 }

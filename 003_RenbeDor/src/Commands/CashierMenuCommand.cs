@@ -16,8 +16,13 @@ namespace RenbeDor.Commands
 
         public override void Process(AgentResponse message)
         {
-            // The selected check is cleared on every entry to the menu, so a later payment must
-            // choose a check again.
+            // The selected check is released at the POS and cleared on every entry to the menu, so
+            // a later payment must choose a check again.
+            var check = Worker.GetSessionObject<Models.PayAtTable.CheckInfo>("SelectedCheck");
+            if (check != null)
+            {
+                UnLockCheck(check);
+            }
             Worker.SetSessionObject("SelectedCheck", null);
 
             base.Process(message);

@@ -47,10 +47,8 @@ namespace RenbeDor.Commands
                         }
                         else
                         {
-                            // Recurses with the state left at RestartPayment and PaymentSteps at
-                            // CardPayment, so this branch is entered again with the same check and
-                            // amount.
-                            Process(null);
+                            // An amount not above 0 leaves as an incorrect amount does.
+                            Worker.NavigateToCommand(Worker.GetSessionObject<bool>("FreeSale") ? "FreeSale" : selectedCheck == null ? "CashierMenu" : "Payment");
                         }
                     }
                 }
@@ -553,7 +551,7 @@ namespace RenbeDor.Commands
                 int price = int.Parse(selectedCheckInfo.PaymentDue);
                 // The second test compares price with the value it was just parsed from, so only
                 // price <= 0 can be true here. In that case Process(null) sees CardPayment and
-                // RestartPayment and goes into the same branch again.
+                // RestartPayment and leaves as for an incorrect amount.
                 if (price <= 0 || price > int.Parse(selectedCheckInfo.PaymentDue))
                 {
                     Process(null);
