@@ -221,7 +221,7 @@ namespace ValnoLio
         {
             try
             {
-                var socketInfo = new SocketConnectionInfo { Buffer = new byte[BufferSize] };
+                var socketInfo = new SocketConnectionInfo { Buffer = new byte[BufferSize], Socket = _socket };
                 // Reads go through SslStream only after the handshake has set
                 // IsSslStreamHandshakeDone; until then the raw socket is read.
                 if (EnableTls && SslStream != null && IsSslStreamHandshakeDone)
@@ -374,14 +374,14 @@ namespace ValnoLio
 
         private void ReceiveCallBack(IAsyncResult ar)
         {
+            var socketInfo = (SocketConnectionInfo)ar.AsyncState;
             try
             {
-                // When the socket is gone or not connected, the callback does nothing and no new
-                // read is posted.
-                if (_socket != null && _socket.Connected)
+                // When the socket is gone, not connected or not the one the read was posted on (that
+                // connection was dropped and this terminal went back to the pool), the callback
+                // does nothing and no new read is posted.
+                if (_socket != null && _socket == socketInfo.Socket && _socket.Connected)
                 {
-                    var socketInfo = (SocketConnectionInfo)ar.AsyncState;
-
                     var receivedLen = 0;
 
                     if (EnableTls && SslStream != null)
@@ -405,7 +405,7 @@ namespace ValnoLio
                         receivedBytes = null;
                         StartReceiving();
                     }
-                    else
+                    else if (_socket == socketInfo.Socket)
                     {
                         Disconnect();
                     }
@@ -415,7 +415,10 @@ namespace ValnoLio
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
-                Disconnect();
+                if (_socket == socketInfo.Socket)
+                {
+                    Disconnect();
+                }
                 Console.WriteLine("****SOCKET INFO - ERROR SocketError****" + TerminalId);
                 Log.Logger.Warn("AutoTerminal.ReceiveCallBack", "****SOCKET INFO - ERROR SocketError****" + TerminalId);
                 Log.Logger.Warn("AutoTerminal.ReceiveCallBack", e.Message);

@@ -278,6 +278,7 @@ namespace ValnoLio
                             return;
                         }
 
+                        newTerminal.IsReleased = false;
                         newTerminal.Socket = acceptedClient.Client;
                         newTerminal.ConnectionTimestamp = DateTime.Now;
                         // ConnectionTimestamp drives the fixed check-list timeout. StartHandShake
@@ -491,7 +492,9 @@ namespace ValnoLio
                 return;
             }
 
-            if (terminal.IsPendingShutdown)
+            // A released terminal is shut down or back in the pool: a late disconnect, such as
+            // that of a read failing on its dropped connection, leaves it alone.
+            if (terminal.IsPendingShutdown || terminal.IsReleased)
             {
                 Log.Logger.Msg("TcpServerSocket.DisconnectTerminal", "Terminal already shutting down: " + terminal.IpAndPortNoDots);
                 return;

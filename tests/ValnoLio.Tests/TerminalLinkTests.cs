@@ -13,6 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using MultiterminalXMLHandler;
+using SocketAsyncServer;
 using ValnoLio.Interfaces;
 using ValnoLio.PropertyHandlers;
 using ValnoLio.Xml;
@@ -278,6 +279,47 @@ namespace ValnoLio.Tests
             {
                 Added(next);
             }
+        }
+
+        [Fact]
+        public void AReadOfADroppedConnectionThatEndsLateLeavesTheSlotToTheNextTerminalAndThePoolSound()
+        {
+            Setting.HandShakeTimeout = 1000;
+            Run();
+            IAutoConnectedTerminal slot;
+            IAsyncResult lateRead;
+            using (var first = new FakeTerminal())
+            {
+                slot = Added(first);
+                // A read posted on the first connection, as the terminal posts its reads; its end is
+                // handed to the terminal below, after the drop, in the order that timing may give.
+                lateRead = slot.Socket.BeginReceive(new byte[1], 0, 1, SocketFlags.None, null, new SocketConnectionInfo { Buffer = new byte[1], Socket = slot.Socket });
+                Assert.True(first.IsClosedByTheLink());
+                Until(() => slot.Socket == null);
+            }
+            // The disconnect a read failing late asks for, with the slot back in the pool.
+            slot.RemoveSocketConnection(slot);
+
+            using (var next = new FakeTerminal())
+            {
+                Assert.Same(slot, Added(next));
+                typeof(AutoTerminal).GetMethod("ReceiveCallBack", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(slot, new object[] { lateRead });
+
+                next.Send(0x63, "1001008TERM0009");
+                Until(() => _ids.Contains("TERM0009"));
+                // The pool of one holds the slot once: with the next terminal in it, another is refused.
+                using (var other = new FakeTerminal())
+                {
+                    Assert.True(other.IsClosedByTheLink());
+                }
+                Assert.Same(slot, TcpServerSocket.Instance.TerminalList[next.Key]);
+            }
+
+            // And the link stops, as the service does on SIGTERM.
+            _running = false;
+            var stop = new Thread(_worker.StopListening) { IsBackground = true };
+            stop.Start();
+            Assert.True(stop.Join(10000), "the link does not stop");
         }
 
         [Fact]
