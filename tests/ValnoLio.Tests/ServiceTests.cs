@@ -161,9 +161,10 @@ namespace ValnoLio.Tests
         }
 
         /// <summary>
-        /// The till pays on a terminal of the link; until the agent has taken the terminal's id the
-        /// till hears 8013, until the terminal's library has it MethodRejected, and asks again.
-        /// Gives the terminal's answer as the till hears it.
+        /// The till pays on a terminal of the link and gets the terminal's answer. Until the agent
+        /// has taken the terminal's id the till hears 8013 and asks again, until the terminal's
+        /// library has it MethodRejected; a request between the two is also answered by the
+        /// terminal's ready message.
         /// </summary>
         private static XmlDocument PayOnTheLink(TcpClient till, TcpClient terminal, string terminalId, string amount)
         {
@@ -181,14 +182,24 @@ namespace ValnoLio.Tests
                     break;
                 }
                 var answer = Answer(till);
-                Assert.True(XmlUtils.GetNodeValue(answer, "/NetsResponse/Dfs13Error/ErrorCode") == "8013" || XPathUtil.XmlXpathMatch(answer, "/NetsResponse/MethodRejected"), answer.OuterXml);
+                Assert.True(IsAnswerWhileTheTerminalIsNamed(answer), answer.OuterXml);
             }
 
             string request = Encoding.UTF8.GetString(Receive(terminal));
             Assert.StartsWith("A", request);
             Assert.Contains("Amount1=" + amount, request);
             Send(terminal, Encoding.UTF8.GetBytes("LResult=0\nTotalAmount=" + amount + "\nTerminalID=" + terminalId));
-            return Answer(till);
+            XmlDocument localMode;
+            while (IsAnswerWhileTheTerminalIsNamed(localMode = Answer(till)))
+            {
+            }
+            return localMode;
+        }
+
+        private static bool IsAnswerWhileTheTerminalIsNamed(XmlDocument answer)
+        {
+            return XmlUtils.GetNodeValue(answer, "/NetsResponse/Dfs13Error/ErrorCode") == "8013" || XPathUtil.XmlXpathMatch(answer, "/NetsResponse/MethodRejected")
+                || XPathUtil.XmlXpathMatch(answer, "/NetsResponse/Dfs13TerminalReady") && XmlUtils.GetNodeValue(answer, "/NetsResponse/MessageHeader/@ECRID") == "ECR1";
         }
 
         [Fact]
