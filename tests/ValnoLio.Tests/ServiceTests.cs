@@ -79,7 +79,7 @@ namespace ValnoLio.Tests
             return client;
         }
 
-        internal static void Send(TcpClient client, byte[] message)
+        private static void Send(TcpClient client, byte[] message)
         {
             // One write a frame: the terminal link takes a frame from one read.
             byte[] frame = new byte[message.Length + 2];
@@ -113,7 +113,7 @@ namespace ValnoLio.Tests
             return Answer(till);
         }
 
-        internal static XmlDocument Answer(TcpClient till)
+        private static XmlDocument Answer(TcpClient till)
         {
             return XmlUtils.XmlFromString(Encoding.UTF8.GetString(Receive(till)));
         }
@@ -161,45 +161,29 @@ namespace ValnoLio.Tests
         }
 
         /// <summary>
-        /// The till pays on a terminal of the link and gets the terminal's answer. Until the agent
-        /// has taken the terminal's id the till hears 8013 and asks again, until the terminal's
-        /// library has it MethodRejected; a request between the two is also answered by the
-        /// terminal's ready message.
+        /// Once the link terminal's ready message is out, named by its id, the till pays on it and
+        /// gets the terminal's answer.
         /// </summary>
-        private static XmlDocument PayOnTheLink(TcpClient till, TcpClient terminal, string terminalId, string amount)
+        private XmlDocument PayOnTheLink(TcpClient till, TcpClient terminal, string terminalId, string amount)
         {
-            for (var until = DateTime.Now.AddSeconds(10); ; Thread.Sleep(100))
-            {
-                Send(till, Encoding.UTF8.GetBytes("<NetsRequest><MessageHeader ECRID=\"ECR1\" TerminalID=\"" + terminalId + "\" VersionNumber=\"\"/>" +
-                    "<Dfs13TransferAmount><OperId>0001</OperId><TransactionType>48</TransactionType><Amount1>" + amount + "</Amount1></Dfs13TransferAmount></NetsRequest>"));
-                while (terminal.Available == 0 && till.Available == 0)
-                {
-                    Assert.True(DateTime.Now < until);
-                    Thread.Sleep(10);
-                }
-                if (terminal.Available > 0)
-                {
-                    break;
-                }
-                var answer = Answer(till);
-                Assert.True(IsAnswerWhileTheTerminalIsNamed(answer), answer.OuterXml);
-            }
+            WaitForTheLog("ECRID=\"BaxiCore\" TerminalID=\"" + terminalId + "\"");
+            Send(till, Encoding.UTF8.GetBytes("<NetsRequest><MessageHeader ECRID=\"ECR1\" TerminalID=\"" + terminalId + "\" VersionNumber=\"\"/>" +
+                "<Dfs13TransferAmount><OperId>0001</OperId><TransactionType>48</TransactionType><Amount1>" + amount + "</Amount1></Dfs13TransferAmount></NetsRequest>"));
 
             string request = Encoding.UTF8.GetString(Receive(terminal));
             Assert.StartsWith("A", request);
             Assert.Contains("Amount1=" + amount, request);
             Send(terminal, Encoding.UTF8.GetBytes("LResult=0\nTotalAmount=" + amount + "\nTerminalID=" + terminalId));
-            XmlDocument localMode;
-            while (IsAnswerWhileTheTerminalIsNamed(localMode = Answer(till)))
-            {
-            }
-            return localMode;
+            return Answer(till);
         }
 
-        private static bool IsAnswerWhileTheTerminalIsNamed(XmlDocument answer)
+        private void WaitForTheLog(string text)
         {
-            return XmlUtils.GetNodeValue(answer, "/NetsResponse/Dfs13Error/ErrorCode") == "8013" || XPathUtil.XmlXpathMatch(answer, "/NetsResponse/MethodRejected")
-                || XPathUtil.XmlXpathMatch(answer, "/NetsResponse/Dfs13TerminalReady") && XmlUtils.GetNodeValue(answer, "/NetsResponse/MessageHeader/@ECRID") == "ECR1";
+            string log = Directory.GetFiles(Path.Combine(_folder, "logs"), "BaxiAgent_*.log")[0];
+            for (var until = DateTime.Now.AddSeconds(10); !File.ReadAllText(log).Contains(text); Thread.Sleep(50))
+            {
+                Assert.True(DateTime.Now < until, "not in the log: " + text);
+            }
         }
 
         [Fact]
@@ -225,11 +209,7 @@ namespace ValnoLio.Tests
                     PayOnTheLink(till, first, "55500001", "700");
                 }
                 // The link has pushed the slot back on its pool, so the next terminal takes it.
-                string log = Directory.GetFiles(Path.Combine(_folder, "logs"), "BaxiAgent_*.log")[0];
-                for (var until = DateTime.Now.AddSeconds(10); !File.ReadAllText(log).Contains("After disconnect"); Thread.Sleep(50))
-                {
-                    Assert.True(DateTime.Now < until, "the first terminal is not let go");
-                }
+                WaitForTheLog("After disconnect");
 
                 using (TcpClient next = ConnectTerminal("127.0.0.5", "55500004"))
                 {
