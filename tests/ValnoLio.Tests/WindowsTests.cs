@@ -23,6 +23,19 @@ namespace ValnoLio.Tests
         private static readonly string ConfigFile = Path.Combine(Folder, "MultiterminalConfig.xml");
         private static readonly string IniFolder = Path.Combine(Folder, "BaxiIniFiles");
 
+        static WindowsTests()
+        {
+            // Mono's grid now and then throws from inside its own painting, and left to Mono that
+            // closes every window; an exception thrown in the program's own code still does.
+            Application.ThreadException += (sender, e) =>
+            {
+                if (e.Exception.TargetSite?.DeclaringType?.Namespace != typeof(Form).Namespace)
+                {
+                    Application.Exit();
+                }
+            };
+        }
+
         public void Dispose()
         {
             File.Delete(ConfigFile);
@@ -93,7 +106,17 @@ namespace ValnoLio.Tests
         {
             File.WriteAllText(ConfigFile, config);
             MultiTerminalService.CreateInstancesForMultiterminal();
-            return Open<Form>("StartMultiterminalConfigWindow", "_multiterminal");
+            return ShowMultiterminalWindow();
+        }
+
+        /// <summary>
+        /// The terminal table window once it has listed the terminals.
+        /// </summary>
+        private static Form ShowMultiterminalWindow()
+        {
+            Form window = Open<Form>("StartMultiterminalConfigWindow", "_multiterminal");
+            WaitFor(() => OnUiThread(window, () => window.Controls.OfType<DataGridView>().Single().DataSource));
+            return window;
         }
 
         [Fact]
@@ -179,7 +202,7 @@ namespace ValnoLio.Tests
             WaitFor(() => worker.Core);
             try
             {
-                Form window = Open<Form>("StartMultiterminalConfigWindow", "_multiterminal");
+                Form window = ShowMultiterminalWindow();
                 Click(window, "Add", "Id=33333333;Name=Till 3;PosId=0003;ConnectionType=TCP;SocketListener=0;SocketListenerPort=0;ComPort=0;BaudRate=9600");
                 OnUiThread(window, () => { window.Close(); return null; });
 
