@@ -148,18 +148,17 @@ namespace ValnoLio.Tests
             WaitFor(() => GridColumn(window, "Id").SequenceEqual(new[] { "12345678" }) ? "" : null);
 
             Func<string, string> ini = name => File.ReadAllText(Path.Combine(IniFolder, name));
-            Action<string, string> click = (button, fields) => Click(window, button, fields);
 
-            click("Add", "Id=33333333;Name=Till 3;PosId=0003;ConnectionType=TCP;SocketListener=1;SocketListenerPort=6100;ComPort=0;BaudRate=9600");
+            Click(window, "Add", "Id=33333333;Name=Till 3;PosId=0003;ConnectionType=TCP;SocketListener=1;SocketListenerPort=6100;ComPort=0;BaudRate=9600");
             Assert.Equal(new[] { "12345678", "33333333" }, GridColumn(window, "Id"));
             Assert.Contains("Name=\"Till 3\"", File.ReadAllText(ConfigFile));
             Assert.Contains("SocketListenerPort=6100", ini("33333333_baxi.ini"));
 
-            click("Edit", "Name=Till Three;SocketListenerPort=6200");
+            Click(window, "Edit", "Name=Till Three;SocketListenerPort=6200");
             Assert.Contains("Name=\"Till Three\"", File.ReadAllText(ConfigFile));
             Assert.Contains("SocketListenerPort=6200", ini("33333333_baxi.ini"));
 
-            click("Remove", "Id=33333333");
+            Click(window, "Remove", "Id=33333333");
             Assert.DoesNotContain("33333333", File.ReadAllText(ConfigFile));
             Assert.False(File.Exists(Path.Combine(IniFolder, "33333333_baxi.ini")));
             Assert.Contains("SocketListenerPort=6200", ini("backup_33333333_baxi.ini"));
