@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using NetsMessageConverter;
+using ValnoLio.Log;
 using ValnoLio.Xml;
 using Xunit;
 
@@ -73,7 +74,19 @@ namespace ValnoLio.Tests
             Send("<Open/>");
 
             Assert.Equal("12592", Value(Send("<Dfs13Administration><OperId>0001</OperId><AdmCode>12592</AdmCode></Dfs13Administration>").Single(), "Dfs13LocalMode/ResultData"));
-            var card = Send("<Dfs13TransferCardData><Origin>2</Origin><Track2>4571990000001234=2512</Track2></Dfs13TransferCardData>").Single();
+            string logDir = Logger.LogDir;
+            Logger.LogDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ValnoLio.Tests", "CardDataLog")).FullName;
+            XmlDocument card;
+            try
+            {
+                card = Send("<Dfs13TransferCardData><Origin>2</Origin><Track2>4571990000001234=2512</Track2></Dfs13TransferCardData>").Single();
+                Assert.DoesNotContain("4571990000001234", string.Concat(Directory.GetFiles(Logger.LogDir).Select(File.ReadAllText)));
+            }
+            finally
+            {
+                Directory.Delete(Logger.LogDir, true);
+                Logger.LogDir = logDir;
+            }
             Assert.Equal("2", Value(card, "Dfs13LocalMode/ResultData"));
             Assert.Equal("************1234", Value(card, "Dfs13LocalMode/TruncatedPAN"));
             var bib = Send("<Dfs13BibTransaction><Amount>500</Amount><TransactionData>gift</TransactionData></Dfs13BibTransaction>").Single();

@@ -52,7 +52,7 @@ namespace NetsMessageConverter.Conversion
             {
                 return text;
             }
-            return Regex.Replace(text, "<StoreBoxAuthToken>[^<]*</StoreBoxAuthToken>", "<StoreBoxAuthToken>***</StoreBoxAuthToken>");
+            return Regex.Replace(text, "<(StoreBoxAuthToken|Track2)>[^<]*</\\1>", "<$1>***</$1>");
         }
 
         private void CacheEcrId(XmlDocument xml)
@@ -386,6 +386,7 @@ namespace NetsMessageConverter.Conversion
                     "    <EnableEcrForm/>\n" +
                     "    <EcrFormLanguage/>\n" +
                     "    <PinByPass/>\n" +
+                    "    <UseMultiCurrency/>\n" +
                     "    <DelegateCommunication/>\n" +
                     "    <LinkControlTimeout/>\n" +
                     "    <EnableStoreBox/>\n" +
@@ -460,7 +461,11 @@ namespace NetsMessageConverter.Conversion
                 var name = node.Name;
                 var trimmedProperty = node.InnerText;
                 var property = _baxi.GetType().GetProperty(name);
-                var oldValue = property.GetValue(_baxi, null).ToString();
+                if (property == null)
+                {
+                    continue;
+                }
+                var oldValue = Convert.ToString(property.GetValue(_baxi, null));
                 if (property.PropertyType == typeof(int))
                 {
                     property.SetValue(_baxi, int.Parse(trimmedProperty), null);
