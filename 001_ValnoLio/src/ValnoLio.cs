@@ -358,8 +358,7 @@ namespace ValnoLio {
             {
                 //only in case it is a multi-software installation, we should allow communication with baxiCore because it is the "middle-man"
                 bcw = new BaxiCoreWorker();
-                // These callbacks may fire before baw has a Core. HandleAutoConnectedTerminal
-                // waits for it.
+                // These callbacks may fire before baw has a Core. Both wait for it.
                 bcw.Run(HandleAutoConnectedTerminal, HandleTerminalIdReceived);
             }
             Logger.Msg("ValnoLio.OnStart", "DelegateCommunication==" + Setting.DelegateCommunication);
@@ -401,6 +400,10 @@ namespace ValnoLio {
 
         private void HandleTerminalIdReceived(object term)
         {
+            while (baw.Core == null)
+            {
+                Thread.Sleep(100);
+            }
             baw.Core.SetTerminalId(term);
         }
 
