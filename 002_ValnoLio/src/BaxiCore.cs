@@ -156,7 +156,7 @@ namespace ValnoLio
             // A reply for an unknown terminal is dropped silently.
             if (session.Value == null) return;
 
-            TcpServerSocket.Instance.StartSending(session.Value, buffer);
+            TcpServerSocket.Instance.StartSending(session.Value, buffer.Take(length).ToArray());
         }
     }
 }

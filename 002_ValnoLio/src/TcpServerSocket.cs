@@ -163,9 +163,8 @@ namespace ValnoLio
         }
 
         /// <summary>
-        /// Returns false only when the certificate cannot be used. Errors from starting the
-        /// listener are logged and still return true. Both dictionaries are recreated on every
-        /// call.
+        /// Returns false when the certificate cannot be used or the listener cannot start. Both
+        /// dictionaries are recreated on every call.
         /// </summary>
         public bool StartListening()
         {
@@ -217,6 +216,7 @@ namespace ValnoLio
                 {
                     Console.WriteLine(ex.ToString());
                 }
+                return false;
             }
 
             return true;
@@ -642,9 +642,12 @@ namespace ValnoLio
                     Log.Logger.Msg("TcpServerSocket.StopListening", "Baxi Core listener stopped.");
                 }
 
-                // Only terminals in TerminalList are cleaned up here. Entries still in
-                // TerminalCheckList are left as they are.
+                // Terminals still in their TLS handshake are only in TerminalCheckList.
                 CleanUpTerminalList();
+                foreach (var terminal in TerminalCheckList.Values)
+                {
+                    DisconnectTerminal(terminal);
+                }
             }
             catch (SocketException ex)
             {

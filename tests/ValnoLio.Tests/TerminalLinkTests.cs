@@ -252,6 +252,8 @@ namespace ValnoLio.Tests
 
                 Assert.StartsWith("A", transfer);
                 Assert.Contains("Amount1=12500", transfer.Split('\n'));
+                BaxiCore.Instance.SendMessageToTerminalDelegate("TERM0003", Encoding.UTF8.GetBytes("Sok\0\0"), 3);
+                Assert.Equal("Sok", terminal.Read());
                 Assert.True(BaxiCore.Instance.IsOpenDelegate("TERM0003"));
                 Assert.False(BaxiCore.Instance.IsOpenDelegate("TERM9999"));
             }
@@ -364,11 +366,17 @@ namespace ValnoLio.Tests
         }
 
         [Fact]
-        public void WithTlsATerminalWithAValidCertificateIsHeardAndWithoutTheServerCertificateListeningFails()
+        public void WithTlsATerminalWithAValidCertificateIsHeardAndWithoutTheServerCertificateOrOnAPortInUseListeningFails()
         {
             TcpServerSocket.Instance.Init(new IPEndPoint(IPAddress.Loopback, Setting.BaxiCorePort), true, (client, toAdd) => { }, 0, 5000, 100, 1, 5000);
             Assert.False(TcpServerSocket.Instance.StartListening());
             TcpServerSocket.Instance.StopListening();
+            var taken = new TcpListener(IPAddress.Loopback, Setting.BaxiCorePort);
+            taken.Start();
+            TcpServerSocket.Instance.Init(new IPEndPoint(IPAddress.Loopback, Setting.BaxiCorePort), false, (client, toAdd) => { }, 0, 5000, 100, 1, 5000);
+            Assert.False(TcpServerSocket.Instance.StartListening());
+            TcpServerSocket.Instance.StopListening();
+            taken.Stop();
 
             // One self-signed certificate, in the legacy PKCS#12 form Mono reads, serves both sides.
             // Mono checks a client's certificate only against the trust anchors of its TLS settings.
