@@ -287,7 +287,7 @@ namespace MultiterminalXMLHandler
                 try
                 {
                     t = null;
-                    return true;
+                    return succeeded;
                 }
                 catch (Exception ex)
                 {
@@ -447,7 +447,7 @@ namespace MultiterminalXMLHandler
         {
             bool succeeded = true;
             var tcpComm = CreateKeyValuePropertiesForDelegateComm(delegateCom, socketPort);
-            string[] bkupList = Directory.GetFiles(_pathtoBaxiIniFolder, "backup_" + ipAddress + "*.ini", SearchOption.TopDirectoryOnly);
+            string[] bkupList = Directory.GetFiles(_pathtoBaxiIniFolder, "backup_" + ipAddress + "_*.ini", SearchOption.TopDirectoryOnly);
             if (bkupList.Length > 0)
             {
                 //now copy backup to new terminal and start using it
@@ -500,7 +500,7 @@ namespace MultiterminalXMLHandler
                         File.Move(pathToBaxiIni, _pathtoBaxiIniFolder + termId + "_baxi.ini");
                     }
                     //remove backup
-                    string[] bkupList = Directory.GetFiles(_pathtoBaxiIniFolder, "backup_" + ipAddress + "*.ini", SearchOption.TopDirectoryOnly);
+                    string[] bkupList = Directory.GetFiles(_pathtoBaxiIniFolder, "backup_" + ipAddress + "_" + termId + "_baxi.ini", SearchOption.TopDirectoryOnly);
                     if (bkupList.Length > 0)
                     {
                         File.Delete(bkupList[0]);

@@ -109,7 +109,7 @@ namespace MultiterminalXMLHandler
                 doc.Load(_pathtoXmlFile);
                 XmlElement root = doc.DocumentElement;
                 //Check if Terminal exist
-                if (!doc.InnerXml.Contains("Id=\"" + t.Id + "\""))
+                if (!doc.InnerXml.Contains(" Id=\"" + t.Id + "\""))
                 {
                     XmlElement newEl = doc.CreateElement("Terminal");
                     newEl.SetAttribute("Id", t.Id);

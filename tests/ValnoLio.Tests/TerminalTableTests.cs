@@ -116,5 +116,19 @@ namespace ValnoLio.Tests
             Assert.Contains("ComPort=3", IniLines("backup_22222222_baxi.ini"));
             Assert.False(MultiTerminalService.BaxiTable.ContainsKey("22222222"));
         }
+
+        [Fact]
+        public void ALinkTerminalTakesAndClearsOnlyTheBackupOfItsOwnAddress()
+        {
+            string other = Path.Combine(IniFolder, "backup_10-0-0-12_T2222_baxi.ini");
+            File.WriteAllText(other, "ComPort=9\r\n");
+
+            Assert.True(MultiTerminalService.AddNewTerminalForDelegateComm("1000150002222", "10-0-0-1", "1", "6004"));
+            Assert.DoesNotContain("ComPort=9", IniLines("1000150002222_baxi.ini"));
+            MultiTerminalService.ChangeIpAddressToTerminalId("1000150002222", "10-0-0-1", "T2222", "1", "6004");
+
+            Assert.True(File.Exists(other));
+            Assert.Contains("DelegateCommunication=1", IniLines("T2222_baxi.ini"));
+        }
     }
 }
