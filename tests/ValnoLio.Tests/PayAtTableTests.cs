@@ -170,9 +170,14 @@ namespace ValnoLio.Tests
         [Fact]
         public void OptionalDataIsStoredReadAndDeleted()
         {
+            // Made beside the assembly, whatever the working folder, and beside an unversioned file.
+            string cwd = Directory.GetCurrentDirectory();
+            File.WriteAllText(Path.Combine(OutputDir, "OptionalDataTest.db"), "");
+            Directory.SetCurrentDirectory(Path.GetTempPath());
             DatabaseProvider.CreateDataBase("OptionalDataTest.db", 1);
             try
             {
+                Assert.True(File.Exists(Path.Combine(OutputDir, "OptionalDataTest_1.db")));
                 DatabaseProvider.AddNewOptionalData("000000123456", "ECR1", "T1", "{\"od\":1}");
 
                 Assert.Equal("{\"od\":1}", DatabaseProvider.GetOptionalData("000000123456", "ECR1", "T1"));
@@ -184,7 +189,9 @@ namespace ValnoLio.Tests
             }
             finally
             {
-                File.Delete("OptionalDataTest_1.db");
+                Directory.SetCurrentDirectory(cwd);
+                File.Delete(Path.Combine(OutputDir, "OptionalDataTest.db"));
+                File.Delete(Path.Combine(OutputDir, "OptionalDataTest_1.db"));
             }
         }
     }

@@ -21,7 +21,7 @@ namespace CyreNor
 		{
 			try
 			{
-				string sFilename = filename.Replace(".", "_" + version.ToString() + ".");
+				string sFilename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), filename.Replace(".", "_" + version.ToString() + "."));
 				_connectionString = string.Format(CONNECTIONSTRING, sFilename);
 
 				DatabaseVersioning(filename, version);
@@ -43,23 +43,24 @@ namespace CyreNor
 			{
 				DirectoryInfo ApplicationFolder = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 				var dbFileNames = ApplicationFolder.GetFiles(filename.Replace(".", "*."));
+				string dbFile = Path.Combine(ApplicationFolder.FullName, filename.Replace(".", "_" + currentVer.ToString() + "."));
 
 				int fileVer = 0;
 				string currentDBFile = string.Empty;
 				if (dbFileNames != null && dbFileNames.Any())
 				{
 					currentDBFile = dbFileNames.First().Name;
-					int startIndex = currentDBFile.IndexOf("_") + 1;
+					int startIndex = currentDBFile.LastIndexOf("_") + 1;
 					int length = currentDBFile.LastIndexOf(".") - startIndex;
-					fileVer = int.Parse(currentDBFile.Substring(startIndex, length));
+					int.TryParse(currentDBFile.Substring(startIndex, length), out fileVer);
 				}
 
 				//_ den sonra dosyadaki versiyon yazan kisim
-				if (fileVer < 1) //versiyon yok veya eski
+				if (fileVer < 1 && !File.Exists(dbFile)) //versiyon yok veya eski
 				{
 					using (var db = new SqliteConnection(_connectionString))
 					{
-						SqliteConnection.CreateFile(filename.Replace(".", "_" + currentVer.ToString() + "."));
+						SqliteConnection.CreateFile(dbFile);
 
 						db.Open();
 						SqliteCommand command = new SqliteCommand("CREATE TABLE TERMINAL_LAST_PAIDCHECK" +
@@ -86,11 +87,11 @@ namespace CyreNor
 				}
 
 				//Dosya onceden var ve rename gerekiyor ise
-				if (!string.IsNullOrEmpty(currentDBFile))
+				if (!string.IsNullOrEmpty(currentDBFile) && !File.Exists(dbFile))
 				{
 					//daha sonra rename et ki yeni veya degismis versiyonda zaten yeni file isminle gelirse patlamasin
 					//current dbfilename devam
-					File.Move(currentDBFile, filename.Replace(".", "_" + currentVer.ToString() + "."));
+					File.Move(Path.Combine(ApplicationFolder.FullName, currentDBFile), dbFile);
 				}
 			}
 			catch (Exception ex)

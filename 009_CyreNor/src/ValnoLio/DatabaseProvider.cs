@@ -17,7 +17,7 @@ namespace ValnoLio
         {
             try
             {
-                string databasePathToCheck = filename.Replace(".", "_" + version + ".");
+                string databasePathToCheck = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), filename.Replace(".", "_" + version + "."));
                 _connectionString = string.Format(CONNECTIONSTRING, databasePathToCheck);
 
                 DatabaseVersioning(filename, version);
@@ -34,6 +34,7 @@ namespace ValnoLio
             {
                 DirectoryInfo dirInfo = new DirectoryInfo(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                 var filteredListSrc = dirInfo.GetFiles(filename.Replace(".", "*."));
+                var dbFile = System.IO.Path.Combine(dirInfo.FullName, filename.Replace(".", "_" + currentVer + "."));
 
                 var srcVersion = 0;
                 var srcFile = string.Empty;
@@ -41,18 +42,18 @@ namespace ValnoLio
                 if ((filteredListSrc != null) && filteredListSrc.Any())
                 {
                     srcFile = filteredListSrc.First().Name;
-                    var srcStartPoint = srcFile.IndexOf("_") + 1;
+                    var srcStartPoint = srcFile.LastIndexOf("_") + 1;
                     var srcEndPoint = srcFile.LastIndexOf(".") - srcStartPoint;
-                    srcVersion = int.Parse(srcFile.Substring(srcStartPoint, srcEndPoint));
+                    int.TryParse(srcFile.Substring(srcStartPoint, srcEndPoint), out srcVersion);
                 }
 
                 //for clean database
-                if (srcVersion < 1)
+                if (srcVersion < 1 && !File.Exists(dbFile))
                 {
                     //to force the database to be really created
                     using (var con = new SQLiteConnection(_connectionString))
                     {
-                        SQLiteConnection.CreateFile(filename.Replace(".", "_" + currentVer + "."));
+                        SQLiteConnection.CreateFile(dbFile);
                         con.Open();
 
                         string cmdText = "CREATE TABLE OptionalData (RRN VARCHAR(20) PRIMARY KEY, EcrId VARCHAR(20), TerminalId VARCHAR(20), OptionalData VARCHAR(1024), TimeStamp Datetime)";
@@ -63,9 +64,9 @@ namespace ValnoLio
                     }
                 }
 
-                if (!string.IsNullOrEmpty(srcFile))
+                if (!string.IsNullOrEmpty(srcFile) && !File.Exists(dbFile))
                 {
-                    File.Move(srcFile, filename.Replace(".", "_" + currentVer + "."));
+                    File.Move(System.IO.Path.Combine(dirInfo.FullName, srcFile), dbFile);
                 }
             }
             catch (Exception ex)
