@@ -127,7 +127,7 @@ namespace BaxiNetAxeptService
                         var value = info.GetValue(obj, null);
                         if (value != null)
                         {
-                            url += string.Format("{0}={1}&", info.Name, Uri.EscapeUriString(value.ToString()));
+                            url += string.Format("{0}={1}&", info.Name, Uri.EscapeDataString(value.ToString()));
                         }
                     }
                 }
@@ -138,41 +138,43 @@ namespace BaxiNetAxeptService
                 Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept request: {0}", url));
                 // GetResponse throws WebException for 4xx and 5xx statuses, so those reach the
                 // outer catch, not the else branch.
-                var getresponse = (HttpWebResponse)request.GetResponse();
-                if (getresponse.StatusCode == HttpStatusCode.OK)
+                using (var getresponse = (HttpWebResponse)request.GetResponse())
                 {
-                    var dataStream = getresponse.GetResponseStream();
-                    if (dataStream != null)
+                    if (getresponse.StatusCode == HttpStatusCode.OK)
                     {
-                        var reader = new StreamReader(dataStream);
+                        var dataStream = getresponse.GetResponseStream();
+                        if (dataStream != null)
+                        {
+                            var reader = new StreamReader(dataStream);
 
-                        var responseFromServer = reader.ReadToEnd();
-                        Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept response: {0} {1}",
-                            Environment.NewLine, XmlUtils.PrettyXml(responseFromServer)));
+                            var responseFromServer = reader.ReadToEnd();
+                            Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept response: {0} {1}",
+                                Environment.NewLine, XmlUtils.PrettyXml(responseFromServer)));
                         
-                        // deserialize xml content
-                        try
-                        {
-                            // A reply whose root is not TReceive is treated as an error reply. If
-                            // it is not an ExceptionResponse either, the throw reaches the outer
-                            // catch and null is returned.
-                            response.Response = DeserializeFromXml<TReceive>(responseFromServer);
-                            response.Successful = true;
-                        }
-                        catch
-                        {
-                            // Exception response
-                            response.Exception =
-                                DeserializeFromXml<ExceptionResponse>(responseFromServer);
-                            response.Successful = false;
-                        }
+                            // deserialize xml content
+                            try
+                            {
+                                // A reply whose root is not TReceive is treated as an error reply. If
+                                // it is not an ExceptionResponse either, the throw reaches the outer
+                                // catch and null is returned.
+                                response.Response = DeserializeFromXml<TReceive>(responseFromServer);
+                                response.Successful = true;
+                            }
+                            catch
+                            {
+                                // Exception response
+                                response.Exception =
+                                    DeserializeFromXml<ExceptionResponse>(responseFromServer);
+                                response.Successful = false;
+                            }
 
-                        return response;
+                            return response;
+                        }
                     }
-                }
-                else
-                {
-                    Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept response: {0} ", getresponse.StatusDescription));
+                    else
+                    {
+                        Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept response: {0} ", getresponse.StatusDescription));
+                    }
                 }
             }
             catch (Exception ex)
@@ -199,7 +201,7 @@ namespace BaxiNetAxeptService
                         var value = info.GetValue(obj, null);
                         if (value != null)
                         {
-                            url += string.Format("{0}={1}&", info.Name, Uri.EscapeUriString(value.ToString()));
+                            url += string.Format("{0}={1}&", info.Name, Uri.EscapeDataString(value.ToString()));
                         }
                     }
                 }
@@ -213,10 +215,12 @@ namespace BaxiNetAxeptService
                 // Only the base Url is logged here, not the query parameters.
                 Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept request: {0}", obj.Url));
 
-                var getresponse = (HttpWebResponse)request.GetResponse();
-                var responseCode = GetResponseCodeFromTerminalResponse(getresponse);
-                Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept Terminal response: {0}",responseCode));
-                return responseCode;
+                using (var getresponse = (HttpWebResponse)request.GetResponse())
+                {
+                    var responseCode = GetResponseCodeFromTerminalResponse(getresponse);
+                    Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept Terminal response: {0}",responseCode));
+                    return responseCode;
+                }
             }
             catch (Exception ex)
             {
