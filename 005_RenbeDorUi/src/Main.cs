@@ -77,14 +77,14 @@ namespace RenbeDor.Ui
                     throw;
                 }
 
-                // Cancellation is checked only between refreshes, so the task ends as cancelled
-                // within about 500 ms of closing.
+                Thread.Sleep(500); 
+
+                // Cancellation is checked only between refreshes, after the pause, so the task
+                // ends as cancelled within about 500 ms of closing.
                 if (_taskToken.Token.IsCancellationRequested)
                 {
                     _taskToken.Token.ThrowIfCancellationRequested();
                 }
-
-                Thread.Sleep(500); 
             }
 
             // ReSharper disable once FunctionNeverReturns
