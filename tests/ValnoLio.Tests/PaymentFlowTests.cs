@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using CyreNor;
 using RenbeDor;
+using RenbeDor.Models;
 using RenbeDor.Models.PayAtTable;
 using Xunit;
 
@@ -255,6 +256,135 @@ namespace ValnoLio.Tests
             });
         }
 
+        [Fact]
+        public void ARetryOfARefusedPaymentKeepsItsNumberSoThePaidCheckCanBeReversed()
+        {
+            using (var flow = new PayAtTableFlow(MobileManager))
+            {
+                // The POS refuses the first payment: the check is then in another currency.
+                var check = flow.Pos.Checks.Get("1003");
+                OpenCheck(flow, 4, 1003);
+                flow.Choose(1);
+                check.Currency = "578";
+                Pay(flow, "48", 2200, "CARD 22.00");
+                check.Currency = "978";
+                flow.Ready();
+                flow.Enter(69, "");
+                flow.Choose(1);
+                Pay(flow, "48", 2200, "CARD 22.00");
+                flow.Ready();
+                flow.Ready();
+
+                flow.Choose(4);
+                flow.Enter(52, 1004);
+                flow.Enter(73, 5003);
+                AssertTransfer(flow, "50", 4000);
+            }
+        }
+
+        [Fact]
+        public void TheLoyaltyStepRestartedAfterTheBillIsPaidPaysTheBonusOfThePaidCheck()
+        {
+            WithLoyalty(() =>
+            {
+                // By card, in cash and offline; the Cancel key restarts the step.
+                foreach (int option in new[] { 1, 2, 3 })
+                {
+                    using (var flow = new PayAtTableFlow(MobileManager))
+                    {
+                        OpenCheck(flow, 4, 1001);
+                        flow.Choose(option);
+                        flow.Send(LoyaltyCard);
+                        if (option == 2)
+                        {
+                            flow.Enter(12, 12000);
+                        }
+                        else
+                        {
+                            Pay(flow, option == 1 ? "48" : "64", 12000, "PAID 120.00");
+                            flow.Ready();
+                        }
+                        flow.CancelMenu();
+                        AssertTransfer(flow, "62", 500);
+                    }
+                }
+            });
+        }
+
+        [Fact]
+        public void ADirectPaymentLeftWithoutItsCheckOrWithNothingDueLeavesAsAnIncorrectAmountDoes()
+        {
+            // The POS gone during a card payment, then the card choice once more.
+            using (var flow = new PayAtTableFlow(Opi))
+            {
+                OpenCheck(flow, 2, 1003);
+                flow.Choose(1);
+                flow.Choose(1);
+                flow.Pos.Dispose();
+                flow.LocalMode(0, Approved(2200));
+                flow.Ready();
+                Assert.Equal(70, (int)flow.Query["id"]);
+                flow.Choose(1);
+                Assert.Equal("Checks", (string)flow.Query["title"]);
+            }
+
+            // A loyalty card that takes all that is due, in cash and offline.
+            WithLoyalty(() =>
+            {
+                foreach (int option in new[] { 2, 3 })
+                {
+                    using (var flow = new PayAtTableFlow(Opi, edit: OnMobileManager))
+                    {
+                        flow.Pos.Checks.Get("1001").AmountDue = 500;
+                        OpenCheck(flow, 2, 1001);
+                        flow.Choose(1);
+                        flow.Choose(option);
+                        flow.Send(LoyaltyCard);
+                        Assert.Equal("0.00 EUR", (string)flow.Query["title"]);
+                    }
+                }
+            });
+        }
+
+        [Fact]
+        public void ADirectLoyaltyPaymentThePosRefusesIsShownAndOneTheCardLeavesIsAskedForAgain()
+        {
+            WithLoyalty(() =>
+            {
+                // By card, in cash and offline.
+                foreach (int option in new[] { 1, 2, 3 })
+                {
+                    using (var flow = new PayAtTableFlow(Opi, edit: OnMobileManager))
+                    {
+                        var check = flow.Pos.Checks.Get("1001");
+                        OpenCheck(flow, 2, 1001);
+                        flow.Choose(1);
+                        flow.Choose(option);
+                        flow.Send(LoyaltyCard);
+                        if (option != 2)
+                        {
+                            flow.LocalMode(0, Approved(12000));
+                            flow.Ready();
+                        }
+                        flow.Ready();
+
+                        // The POS refuses the bonus once.
+                        PresentLoyaltyCard(flow);
+                        check.LoyaltyAmount = 0;
+                        flow.LocalMode(0, Approved(500));
+                        check.LoyaltyAmount = 500;
+                        flow.Ready();
+                        Assert.Equal(69, (int)flow.Query["id"]);
+
+                        flow.Ready();
+                        PresentLoyaltyCard(flow);
+                        flow.RemoveCard();
+                        AssertTransfer(flow, "62", 500);
+                    }
+                }
+            });
+        }
+
         /// <summary>
         /// Logs in and chooses a check by its number (option byNumber of the cashier menu).
         /// </summary>
@@ -302,9 +432,29 @@ namespace ValnoLio.Tests
             Pay(flow, "48", 12000, "CARD 120.00");
             flow.Ready();
             flow.Ready();
+            PresentLoyaltyCard(flow);
+        }
+
+        /// <summary>
+        /// The loyalty payment of check 1001's bonus asked of the terminal, which asks for the card
+        /// and is handed it by the worker.
+        /// </summary>
+        private static void PresentLoyaltyCard(PayAtTableFlow flow)
+        {
             AssertTransfer(flow, "62", 500);
+            flow.Sent.Clear();
             flow.Send("<Dfs13DisplayText><Text>PRESENT CARD</Text></Dfs13DisplayText>");
             Assert.Equal("7000123=0000", flow.Await("Dfs13TransferCardData/Track2"));
+        }
+
+        /// <summary>
+        /// The direct payments of the OPI script against the MobileManager stand-in, which answers
+        /// loyalty requests.
+        /// </summary>
+        private static void OnMobileManager(Script script)
+        {
+            script.Driver.Type = PosDriverType.MobileManager;
+            script.Driver.Settings["Server"] = "127.0.0.1";
         }
 
         internal static void AssertTransfer(PayAtTableFlow flow, string type, int amount)

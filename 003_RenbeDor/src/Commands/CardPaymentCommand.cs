@@ -66,8 +66,8 @@ namespace RenbeDor.Commands
                         Worker.TransactionStates = TransactionStates.AMOUNT_SELECTED;
                         break;
                     case PaymentSteps.PAYMENT:
-                        var selectedCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
-                        ProcessLoyaltyPayment(selectedCheck);
+                        var loyaltyCheck = Worker.GetSessionObject<CheckInfo>("LoyaltyCheck");
+                        ProcessLoyaltyPayment(loyaltyCheck);
                         break;
 
                 }
@@ -352,8 +352,8 @@ namespace RenbeDor.Commands
             }
 
 
-            // Both branches increment the sequence number; every pay request sends a fresh value,
-            // e.g. 4 becomes 5.
+            // Both branches increment the sequence number, e.g. 4 becomes 5; a refused request
+            // gives its number back below, so the retry sends it again.
             if (lastTrasNxtInfo != null && lastTrasNxtInfo.Id != "0" && selectedCheck.Id == lastTrasNxtInfo.Id)
             {
                 selectedCheck.SequnceNbr++;
@@ -455,7 +455,8 @@ namespace RenbeDor.Commands
                 if (paymentStatus.RespCode == "15")
                 {
                     // UNSUPPORTED CURRENCY
-                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck.SequnceNbr - 1);
+                    selectedCheck.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                     Worker.SetSessionObject("SelectedCheckPrintData", null);
                     Worker.SetSessionObject("SelectedCheck", null);
 
@@ -465,7 +466,8 @@ namespace RenbeDor.Commands
                 else
                 {
                     // CHECK ALREADY PAIED
-                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck.SequnceNbr - 1);
+                    selectedCheck.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                     Worker.SetSessionObject("LastCheckPaid", null);
                     Worker.TransactionStates = TransactionStates.RECEIPT_NOT_PRINTED;
                 }
@@ -537,7 +539,7 @@ namespace RenbeDor.Commands
                 UnLockCheck(selectedCheck);
                 Worker.SetSessionObject("LastCheckPaid", null);
                 Worker.SetSessionObject("SelectedCheck", selectedCheck);
-                Worker.SetSessionObject("LoyaltyCheck", null);
+                Worker.SetSessionObject("LoyaltyCheck", selectedCheck);
                 return;
             }
 
@@ -632,7 +634,8 @@ namespace RenbeDor.Commands
                 if (paymentStatus.RespCode == "15")
                 {
                     // UNSUPPORTED CURRENCY
-                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck.SequnceNbr - 1);
+                    selectedCheck.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                     Worker.SetSessionObject("SelectedCheckPrintData", null);
                     Worker.SetSessionObject("SelectedCheck", null);
                     Worker.TransactionStates = TransactionStates.UNSUPPORTED_CURRENCY;
@@ -640,7 +643,8 @@ namespace RenbeDor.Commands
                 else
                 {
                     // CHECK ALREADY PAIED
-                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck.SequnceNbr - 1);
+                    selectedCheck.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                     Worker.SetSessionObject("LastCheckPaid", null);
                     Worker.TransactionStates = TransactionStates.RECEIPT_NOT_PRINTED;
                 }

@@ -55,9 +55,9 @@ namespace RenbeDor.Commands
                         Worker.TransactionStates = TransactionStates.CashPaymentPending;
                         break;
                     case PaymentSteps.LoyaltyPayment:
-                        // The loyalty payment reads the selected check, which must be set when
-                        // this step is reached.
-                        CheckInfo loyaltyCheckInfo = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
+                        // The loyalty payment uses the check stored after the cash payment, not the
+                        // selected check, which is cleared once the bill is paid.
+                        CheckInfo loyaltyCheckInfo = Worker.GetSessionObject<CheckInfo>("LoyaltyCheck");
                         ProcessLoyaltyPayment(loyaltyCheckInfo);
                         break;
                 }
@@ -308,7 +308,7 @@ namespace RenbeDor.Commands
             if (loyaltyCheckInfo == null)
                 return;
 
-            // Result 2 returns the check to the selected slot and clears the loyalty check. Any
+            // Result 2 returns the check to the selected slot and keeps the loyalty check. Any
             // other non-zero result except 3 only unlocks the check. Result 3 with a non-"0"
             // rejection source keeps the loyalty check for another try. Only 0, or 3 from source
             // "0", goes on to the server payment.
@@ -317,7 +317,7 @@ namespace RenbeDor.Commands
                 UnLockCheck(loyaltyCheckInfo);
                 Worker.SetSessionObject("LastCheckPaid", null);
                 Worker.SetSessionObject("SelectedCheck", loyaltyCheckInfo);
-                Worker.SetSessionObject("LoyaltyCheck", null);
+                Worker.SetSessionObject("LoyaltyCheck", loyaltyCheckInfo);
             }
             else if (msg.Result != 0 && msg.Result != 3)
             {
@@ -393,16 +393,18 @@ namespace RenbeDor.Commands
                 {
                     if (result.RespCode == "15")
                     {
-                        // On failure the previous sequence number is stored so the next attempt
+                        // On failure the sequence number is set back by one so the next attempt
                         // reuses the number this one took.
-                        Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo.SequnceNbr - 1);
+                        loyaltyCheckInfo.SequnceNbr--;
+                        Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo);
                         Worker.SetSessionObject("SelectedCheckPrintData", null);
                         Worker.SetSessionObject("SelectedCheck", null);
                         Worker.TransactionStates = TransactionStates.ErrorInvalidCurrencyMsgPending;
                     }
                     else
                     {
-                        Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo.SequnceNbr - 1);
+                        loyaltyCheckInfo.SequnceNbr--;
+                        Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo);
                         Worker.SetSessionObject("LastCheckPaid", null);
                         Worker.TransactionStates = TransactionStates.CashLoyaltyPaymentMessagePending;
                     }
@@ -661,9 +663,9 @@ namespace RenbeDor.Commands
                     return;
                 }
 
-                // On failure the sequence number used is rolled back by one in the session so a
-                // retry can reuse it.
-                Worker.SetSessionObject("LastTrasNxtInfo", checkInfo.SequnceNbr - 1);
+                // On failure the sequence number used is rolled back by one so a retry reuses it.
+                checkInfo.SequnceNbr--;
+                Worker.SetSessionObject("LastTrasNxtInfo", checkInfo);
                 Worker.SetSessionObject("SelectedCheckPrintData", null);
                 Worker.TransactionStates = TransactionStates.CashScreenMessagePending;
                 ShowPaymentStatus(69); 

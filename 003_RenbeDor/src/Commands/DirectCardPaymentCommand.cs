@@ -37,11 +37,8 @@ namespace RenbeDor.Commands
                     Worker.TransactionStates = TransactionStates.RestartPayment;
                     if (Worker.TransactionStates == TransactionStates.RestartPayment)
                     {
-                        // The parse runs before the null test that follows it, so the
-                        // selectedCheck null test on the next line never guards this dereference,
-                        // and a non-numeric PaymentDue throws here.
-                        int price = int.Parse(selectedCheck.PaymentDue);
-                        if (selectedCheck != null && price > 0)
+                        // A non-numeric PaymentDue throws here.
+                        if (selectedCheck != null && int.Parse(selectedCheck.PaymentDue) > 0)
                         {
                             StartCardPayment(selectedCheck.PaymentDue);
                         }
@@ -295,7 +292,7 @@ namespace RenbeDor.Commands
                 return;
             }
             // Both branches add one, so the sequence number goes up on every booking attempt. The
-            // failure paths store that number minus one.
+            // failure paths set it back by one.
             if (lastTransactionDeclinedCheck != null && lastTransactionDeclinedCheck.Id != "0" && selectedCheckInfo.Id == lastTransactionDeclinedCheck.Id)
             {
                 selectedCheckInfo.SequnceNbr = selectedCheckInfo.SequnceNbr + 1;
@@ -358,7 +355,8 @@ namespace RenbeDor.Commands
             else if (paymentStatus.RespCode == "15")
             {
                 // invalid currency
-                Worker.SetSessionObject("LastTrasNxtInfo",selectedCheckInfo.SequnceNbr - 1);
+                selectedCheckInfo.SequnceNbr--;
+                Worker.SetSessionObject("LastTrasNxtInfo", selectedCheckInfo);
                 Worker.SetSessionObject("SelectedCheckPrintData", null);
                 Worker.SetSessionObject("SelectedCheck", null);
                 Worker.TransactionStates = TransactionStates.InvalidCurrency;
@@ -366,7 +364,8 @@ namespace RenbeDor.Commands
             }
             else
             {
-                Worker.SetSessionObject("LastTrasNxtInfo", selectedCheckInfo.SequnceNbr - 1);
+                selectedCheckInfo.SequnceNbr--;
+                Worker.SetSessionObject("LastTrasNxtInfo", selectedCheckInfo);
                 Worker.SetSessionObject("LastCheckPaid", null);
                 Worker.TransactionStates = TransactionStates.paymentFailed;
             }
@@ -408,7 +407,7 @@ namespace RenbeDor.Commands
                 Worker.SetSessionObject("LastCheckPaid", null);
                 Worker.SetSessionObject("SelectedCheck", loyaltyCheckInfo);
                 
-                Worker.SetSessionObject("LoyaltyCheck", null);
+                Worker.SetSessionObject("LoyaltyCheck", loyaltyCheckInfo);
                 Worker.TransactionStates = TransactionStates.LaunchLoyaltyPayment;
                 return;
             }
@@ -483,7 +482,8 @@ namespace RenbeDor.Commands
             else if (paymentStatus.RespCode == "15")
             {
                 // invalid currency
-                Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo.SequnceNbr - 1);
+                loyaltyCheckInfo.SequnceNbr--;
+                Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo);
                 Worker.SetSessionObject("SelectedCheckPrintData", null);
                 Worker.SetSessionObject("SelectedCheck", null);
                 Worker.TransactionStates = TransactionStates.InvalidCurrency;
@@ -491,8 +491,10 @@ namespace RenbeDor.Commands
             }
             else
             {
-                Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo.SequnceNbr - 1);
+                loyaltyCheckInfo.SequnceNbr--;
+                Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo);
                 Worker.SetSessionObject("LastCheckPaid", null);
+                Worker.TransactionStates = TransactionStates.paymentFailed;
             }
         }
 
@@ -612,9 +614,7 @@ namespace RenbeDor.Commands
                 if (Worker.PaymentSteps == PaymentSteps.CardPayment && (Worker.TransactionStates == TransactionStates.initial || Worker.TransactionStates ==  TransactionStates.RestartPayment))
                 {
                     
-                    // As in Process, the parse runs before the selectedCheckInfo null test.
-                    int price = int.Parse(selectedCheckInfo.PaymentDue);
-                    if (selectedCheckInfo != null && price > 0)
+                    if (selectedCheckInfo != null && int.Parse(selectedCheckInfo.PaymentDue) > 0)
                     {
                         StartCardPayment(selectedCheckInfo.PaymentDue);
                     }

@@ -46,20 +46,18 @@ namespace RenbeDor.Commands
                 }
                 // Step4. Enter Tip  (PaymentSteps is 1)
                 // Send Start Cash Payment
-                else if (Worker.PaymentSteps == PaymentSteps.CheckBalanceDue && Worker.TransactionStates == TransactionStates.Init)
+                else if (Worker.PaymentSteps == PaymentSteps.CheckBalanceDue && (Worker.TransactionStates == TransactionStates.Init || Worker.TransactionStates == TransactionStates.StartCashPayment))
                 {
                     // Default is cash payment
                     Worker.TransactionStates = TransactionStates.StartCashPayment;
                     // This check always holds because the state was assigned just above.
                     if (Worker.TransactionStates == TransactionStates.StartCashPayment)
                     {
-                        // int.Parse throws if PaymentDue is null or not an integer. With nothing
-                        // due, Process(null) runs again with TransactionStates now
-                        // StartCashPayment, which matches no branch of the null-message path, so
-                        // the call does nothing.
+                        // int.Parse throws if PaymentDue is null or not an integer. With no check
+                        // or nothing due, it leaves as an incorrect amount does.
                         if (checkInfo == null || int.Parse(checkInfo.PaymentDue) <= 0)
                         {
-                            Process(null);
+                            Worker.NavigateToCommand(checkInfo == null ? "CashierMenu" : "Payment");
                             return;
                         }
 
@@ -401,7 +399,7 @@ namespace RenbeDor.Commands
                 UnLockCheck(loyaltyCheckInfo);
                 Worker.SetSessionObject(Constants.LastCheckPaid, null);
                 Worker.SetSessionObject(Constants.SelectedCheck, loyaltyCheckInfo);
-                Worker.SetSessionObject(Constants.LoyaltyCheck, null);
+                Worker.SetSessionObject(Constants.LoyaltyCheck, loyaltyCheckInfo);
                 Worker.TransactionStates = TransactionStates.LoyaltyPayment;
                 return;
             }
@@ -441,8 +439,8 @@ namespace RenbeDor.Commands
                 return;
             }
 
-            // Both branches increment, so the sequence number always goes up by one for each Pay
-            // attempt.
+            // Both branches increment, so the sequence number goes up by one for each Pay attempt;
+            // a refused attempt gives it back below.
             if (lastIdCheckInfo != null && lastIdCheckInfo.Id != "0" && loyaltyCheckInfo.Id == lastIdCheckInfo.Id)
             {
                 loyaltyCheckInfo.SequnceNbr++;
@@ -488,9 +486,10 @@ namespace RenbeDor.Commands
             {
                 if (payResult.RespCode == "15")
                 {
-                    // On failure the decremented sequence number is stored, so the next attempt
+                    // On failure the sequence number is set back by one, so the next attempt
                     // reuses the number just sent (for example 5 goes back to 4, then 5 again).
-                    Worker.SetSessionObject(Constants.LastTrasNxtInfo, loyaltyCheckInfo.SequnceNbr - 1);
+                    loyaltyCheckInfo.SequnceNbr--;
+                    Worker.SetSessionObject(Constants.LastTrasNxtInfo, loyaltyCheckInfo);
                     Worker.SetSessionObject(Constants.SelectedCheckPrintData, null);
                     Worker.SetSessionObject(Constants.SelectedCheck, null);
                     // This assignment is overwritten at once by the next line, so the flow ends in
@@ -501,8 +500,10 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    Worker.SetSessionObject(Constants.LastTrasNxtInfo, loyaltyCheckInfo.SequnceNbr - 1);
+                    loyaltyCheckInfo.SequnceNbr--;
+                    Worker.SetSessionObject(Constants.LastTrasNxtInfo, loyaltyCheckInfo);
                     Worker.SetSessionObject(Constants.LastCheckPaid, null);
+                    Worker.TransactionStates = TransactionStates.PopMessageNoPrint;
                 }
             }
         }
@@ -616,8 +617,9 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    // Keeps SequnceNbr - 1 so a retry sends the same sequence number again.
-                    Worker.SetSessionObject(Constants.LastTrasNxtInfo, checkInfo.SequnceNbr - 1);
+                    // Sets SequnceNbr back by one so a retry sends the same sequence number again.
+                    checkInfo.SequnceNbr--;
+                    Worker.SetSessionObject(Constants.LastTrasNxtInfo, checkInfo);
                     Worker.SetSessionObject(Constants.SelectedCheckPrintData, null);
                     Worker.TransactionStates = TransactionStates.Init;
                     ShowPaymentStatus(69);

@@ -43,12 +43,11 @@ namespace RenbeDor.Commands
                     {
                         // PaymentDue is a string, and int.Parse throws if it is not an integer.
                         var numPayAmount = checkInfo == null ? 0 : int.Parse(checkInfo.PaymentDue);
-                        // With no check, or nothing left to pay, Process(null) is called again in
-                        // this same state. It recurses with nothing to stop it unless that state
-                        // changes.
+                        // With no check, or nothing left to pay, it leaves as an incorrect amount
+                        // does.
                         if (checkInfo == null || numPayAmount <= 0)
                         {
-                            Process(null);
+                            Worker.NavigateToCommand(checkInfo == null ? "CashierMenu" : "Payment", null);
                         }
                         else
                         {
@@ -352,16 +351,18 @@ namespace RenbeDor.Commands
                 // screen.
                 if (response.RespCode == "15")
                 {
-                    // The sequence number was incremented before Pay, so storing it minus one
-                    // records the number that was in use before this attempt.
-                    Worker.SetSessionObject("LastTrasNxtInfo", checkInfo.SequnceNbr - 1);
+                    // The sequence number was incremented before Pay, so setting it back by one
+                    // restores the number that was in use before this attempt.
+                    checkInfo.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", checkInfo);
                     Worker.SetSessionObject("SelectedCheckPrintData", null);
                     Worker.SetSessionObject("SelectedCheck", null);
                     Worker.TransactionStates = TransactionStates.BAXI_INVALID_AMOUNT;
                 }
                 else
                 {
-                    Worker.SetSessionObject("LastTrasNxtInfo", checkInfo.SequnceNbr - 1);
+                    checkInfo.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", checkInfo);
                     Worker.SetSessionObject("LastCheckPaid", null);
                     Worker.TransactionStates = TransactionStates.BAXI_ADVICE;
                 }
@@ -402,7 +403,7 @@ namespace RenbeDor.Commands
                 //Same check should be paid again
                 Worker.SetSessionObject("LastCheckPaid", null);
                 Worker.SetSessionObject("SelectedCheck", checkInfo);
-                Worker.SetSessionObject("LoyaltyCheck", null);
+                Worker.SetSessionObject("LoyaltyCheck", checkInfo);
                 Worker.TransactionStates = TransactionStates.PROCESS_LOYALTY_PAYMENT;
                 return;
             }
@@ -473,15 +474,18 @@ namespace RenbeDor.Commands
             {
                 if (response.RespCode == "15")
                 {
-                    Worker.SetSessionObject("LastTrasNxtInfo", checkInfo.SequnceNbr - 1);
+                    checkInfo.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", checkInfo);
                     Worker.SetSessionObject("SelectedCheckPrintData", null);
                     Worker.SetSessionObject("SelectedCheck", null);
                     Worker.TransactionStates = TransactionStates.BAXI_INVALID_AMOUNT;
                 }
                 else
                 {   
-                    Worker.SetSessionObject("LastTrasNxtInfo", checkInfo.SequnceNbr - 1);
+                    checkInfo.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", checkInfo);
                     Worker.SetSessionObject("LastCheckPaid", null);
+                    Worker.TransactionStates = TransactionStates.BAXI_ADVICE;
                 }
             }
         }

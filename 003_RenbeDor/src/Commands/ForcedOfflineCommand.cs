@@ -48,7 +48,7 @@ namespace RenbeDor.Commands
                         Worker.TransactionStates = TransactionStates.AMOUNT_PAID;
                         break;
                     case PaymentSteps.FIRST_CARD_PAYMENT_WITH_LOYALTY:
-                        Models.PayAtTable.CheckInfo loyaltyCheckInfo = Worker.GetSessionObject<Models.PayAtTable.CheckInfo>("SelectedCheck");
+                        Models.PayAtTable.CheckInfo loyaltyCheckInfo = Worker.GetSessionObject<Models.PayAtTable.CheckInfo>("LoyaltyCheck");
                         ProcessLoyaltyPayment(loyaltyCheckInfo);
                         break;
                 }
@@ -282,8 +282,8 @@ namespace RenbeDor.Commands
             // nothing was stored.
             if (amountPaid == 0) return;
 
-            // Both branches increment SequnceNbr by one, so the sequence number always advances by
-            // exactly one per Pay call whether or not the check matches the last partly paid one.
+            // Both branches increment SequnceNbr by one per Pay call whether or not the check
+            // matches the last partly paid one; a refused call gives its number back below.
             if (lastTransInfo != null && lastTransInfo.Id != "0"  && (selectedCheck.Id == lastTransInfo.Id))
                 selectedCheck.SequnceNbr = selectedCheck.SequnceNbr + 1;
             else
@@ -363,17 +363,18 @@ namespace RenbeDor.Commands
                 // offline loyalty response instead.
                 if (paymentStatus.RespCode == "15")
                 {
-                    // The stored value here is the integer sequence number minus one, undoing the
-                    // increment made before Pay, while other paths store a CheckInfo under the
-                    // same key.
-                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck.SequnceNbr - 1);
+                    // The sequence number is set back by one, undoing the increment made before
+                    // Pay, so a retry sends the same number.
+                    selectedCheck.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                     Worker.SetSessionObject("SelectedCheckPrintData", null);
                     Worker.SetSessionObject("SelectedCheck", null);
                     Worker.TransactionStates = TransactionStates.SHOW_CURRENCY_ERROR;
                 }
                 else
                 {
-                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck.SequnceNbr - 1);
+                    selectedCheck.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                     Worker.SetSessionObject("LastCheckPaid", null);
                     Worker.TransactionStates = TransactionStates.SHOW_LOYALTY_CARD_OFFLINE_RESPONSE;
                 }
@@ -431,7 +432,7 @@ namespace RenbeDor.Commands
                 UnLockCheck(loyaltyCheckInfo);
                 Worker.SetSessionObject("LastCheckPaid", null);
                 Worker.SetSessionObject("SelectedCheck", loyaltyCheckInfo);
-                Worker.SetSessionObject("LoyaltyCheck", null);
+                Worker.SetSessionObject("LoyaltyCheck", loyaltyCheckInfo);
                 return;
             }
 
@@ -458,8 +459,8 @@ namespace RenbeDor.Commands
             int amountPaid = Worker.GetSessionObject<int>("AmountPaid");
             if (amountPaid == 0) return;
 
-            // Both branches add one to SequnceNbr, so every loyalty Pay call advances it by
-            // exactly one regardless of the last partly paid check.
+            // Both branches add one to SequnceNbr for every loyalty Pay call regardless of the
+            // last partly paid check; a refused call gives its number back below.
             if (lastTransInfo != null && lastTransInfo.Id != "0" && (loyaltyCheckInfo.Id == lastTransInfo.Id))
                 loyaltyCheckInfo.SequnceNbr = loyaltyCheckInfo.SequnceNbr + 1;
             else
@@ -501,17 +502,18 @@ namespace RenbeDor.Commands
             {
                 if (paymentStatus.RespCode == "15")
                 {
-                    // Stores the sequence number minus one, reverting the increment made before
-                    // this Pay call; readers that expect a CheckInfo under this key get a
-                    // different type here.
-                    Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo.SequnceNbr - 1);
+                    // Sets the sequence number back by one, reverting the increment made before
+                    // this Pay call.
+                    loyaltyCheckInfo.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo);
                     Worker.SetSessionObject("SelectedCheckPrintData", null);
                     Worker.SetSessionObject("SelectedCheck", null);
                     Worker.TransactionStates = TransactionStates.SHOW_CURRENCY_ERROR;
                 }
                 else
                 {
-                    Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo.SequnceNbr - 1);
+                    loyaltyCheckInfo.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", loyaltyCheckInfo);
                     Worker.SetSessionObject("LastCheckPaid", null);
                     Worker.TransactionStates = TransactionStates.SHOW_LOYALTY_CARD_OFFLINE_RESPONSE;
                 }

@@ -92,8 +92,7 @@ namespace RenbeDor.Commands
 
         private void ProcessJson(CardInfoMsg msg)
         {
-            // The check is not null-checked here, but it is dereferenced in the ChangeAmount call
-            // and in UnLockCheck.
+            // Without a check there is nothing to change or unlock, and the cashier menu follows.
             CheckInfo check = Worker.GetSessionObject<CheckInfo>(Constants.SelectedCheck);
             var cashierId = Worker.GetSessionObject<string>(Constants.CashierId);
             if (string.IsNullOrEmpty(cashierId))
@@ -123,7 +122,7 @@ namespace RenbeDor.Commands
                 var sessionId = Worker.GetSessionObject<string>(Constants.SessionId);
             // PaymentDue goes to the POS as the plain string of its stored value, with no scaling
             // to major units.
-            ChangeAmountResponse response =  Worker.PosClient.ChangeAmount(cashierId, salesPoint, Worker.TerminalId,Worker.CurrencyCode,check.Id, Convert.ToString(check.PaymentDue),ci,sessionId,check.ReceiptNo);
+            ChangeAmountResponse response = check == null ? null : Worker.PosClient.ChangeAmount(cashierId, salesPoint, Worker.TerminalId,Worker.CurrencyCode,check.Id, Convert.ToString(check.PaymentDue),ci,sessionId,check.ReceiptNo);
             if (response != null && response.Success)
             {
                 // On success the terminal shows the POS info text with an Ok option, and the check
@@ -134,10 +133,11 @@ namespace RenbeDor.Commands
 
             // On failure or no response the check is unlocked before leaving, whatever UnLockCheck
             // returns.
-            UnLockCheck(check);
+            if (check != null)
+            {
+                UnLockCheck(check);
+            }
 
-            // A null check here would already have thrown in the ChangeAmount call, so the
-            // CashierMenu branch is reached only if that call gets past it.
             Worker.NavigateToCommand(check == null ?  "CashierMenu" : "Payment");
             Worker.State = TerminalState.ProcessString;
 }

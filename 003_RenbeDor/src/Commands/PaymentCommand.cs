@@ -115,16 +115,14 @@ namespace RenbeDor.Commands
         private void ProcessJson(DeviceAttribute msg, AgentResponse message)
         {
            
-            // msg.Da is read here before the null check below, so that check does not cover this
-            // line.
+            if (msg.Da == null)
+            {
+                return;
+            }
             if (msg.Da.T2Ra != null && msg.Da.T2Ra.Results != null && msg.Da.T2Ra.Results.Any())
             {
 
                 var result = msg.Da.T2Ra.Results.First();
-                if (msg.Da == null)
-                {
-                    return;
-                }
 
                 if ((msg.Da.Type == (int)DaTypes.STC_TYPE_ECR_INPUT && msg.Da.Action == (int)EcrInputActions.VT_INP_ALPHANUM))
                 {
