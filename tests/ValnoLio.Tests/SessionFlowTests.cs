@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using CyreNor;
 using RenbeDor;
+using RenbeDor.Models;
 using RenbeDor.Models.PayAtTable;
 using Xunit;
 
@@ -125,6 +127,42 @@ namespace ValnoLio.Tests
                 flow.Choose(2);
                 flow.Enter(52, 1001);
                 AssertPaymentMenu(flow, "1001", "125.00 EUR");
+            }
+        }
+
+        [Fact]
+        public void AMenuChoiceRunsTheOptionShownAtThatPlace()
+        {
+            // The features of the cashier, discount and direct payment menus in the reverse order
+            // of the script's commands.
+            using (var flow = new PayAtTableFlow(MobileManager, edit: script => Reverse(script, "CashierMenu", "ChangeAmount")))
+            {
+                flow.LogIn();
+                Assert.Equal(new[] { "Check by number", "Check by name", "Check by table", "Open checks" }, flow.Options);
+                flow.Choose(1);
+                flow.Enter(52, 1003);
+                flow.Choose(5);
+                Assert.Equal(new[] { "Cash", "Card" }, flow.Options);
+                flow.Choose(2);
+                Assert.Equal("CardPayment", flow.Worker.LastExecutedCommand);
+            }
+            using (var flow = new PayAtTableFlow(Opi, edit: script => Reverse(script, "DirectPayment")))
+            {
+                PaymentFlowTests.OpenCheck(flow, 2, 1003);
+                flow.Choose(1);
+                Assert.Equal(new[] { "Card offline", "Cash", "Card" }, flow.Options);
+                Assert.NotEqual(TerminalState.Error, flow.Worker.State);
+                flow.Choose(3);
+                PaymentFlowTests.AssertTransfer(flow, "48", 2200);
+            }
+        }
+
+        private static void Reverse(Script script, params string[] commands)
+        {
+            foreach (string command in commands)
+            {
+                var settings = script.Commands[command].Settings;
+                settings.Features = settings.Features.Reverse().ToDictionary(x => x.Key, x => x.Value);
             }
         }
 

@@ -204,9 +204,8 @@ namespace RenbeDor.Commands
             if (message.Da.Type == 999 && message.Da.Action == 998 && resultItem.Id == 1)
             {
                 // The device reports the chosen option as a 1-based position, so option "2" maps
-                // to EnabledFeatures[1]. The options shown to the user come from Script.Commands
-                // filtered by EnabledFeatures, so both lists must keep the same order or the wrong
-                // command runs.
+                // to EnabledFeatures[1]. The options shown to the user are listed in
+                // EnabledFeatures order for that reason.
                 var commandName = this.EnabledFeatures[int.Parse(resultItem.Value) - 1];
                 this.Worker.ExecuteCommand(commandName, null);
                 return;
@@ -234,7 +233,7 @@ namespace RenbeDor.Commands
             {
                 // FirstOrDefault on a dictionary yields a default pair with a null key when the
                 // name is not in Script.Commands, so that null key is passed to ExecuteCommand.
-                var command = this.Script.Commands.Where(x => x.Key == this.EnabledFeatures[0]).FirstOrDefault();
+                var command = this.Script.Commands.Where(x => x.Key.Equals(this.EnabledFeatures[0], StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
                 this.Worker.ExecuteCommand(command.Key, null);
                 this.Worker.State = TerminalState.AgentProcessing;
                 return;
@@ -261,7 +260,7 @@ namespace RenbeDor.Commands
                                 Mode = 6,
                                 Target = 1,
                                 Title = GetTranslatedMessage(this.Script.Commands[Name].Settings.Messages),
-                                Options = this.Script.Commands.Where(x => this.EnabledFeatures.Any(xx => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase))).Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray(),
+                                Options = this.EnabledFeatures.SelectMany(xx => this.Script.Commands.Where(x => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase))).Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray(),
                             }
                         }
                     }

@@ -77,8 +77,8 @@ namespace RenbeDor.Commands
             var resultItem = message.Da.T2Ra.Results.First();
             if (message.Da.Type == 999 && message.Da.Action == 998 && resultItem.Id == 1)
             {
-                // Menu numbers start at 1, so a reply of "2" selects EnabledFeatures[1]. This
-                // relies on the options being sent in EnabledFeatures order.
+                // Menu numbers start at 1, so a reply of "2" selects EnabledFeatures[1], as the
+                // options are sent in EnabledFeatures order.
                 var enabledCommand = EnabledFeatures[int.Parse(resultItem.Value) - 1];
                 Worker.ExecuteCommand(enabledCommand, null);
             }
@@ -94,7 +94,7 @@ namespace RenbeDor.Commands
             if (EnabledFeatures.Length == 1)
             {
                 // The result of FirstOrDefault is used without a null check.
-                var cmd = Script.Commands.Where(x => x.Key == EnabledFeatures[0]).FirstOrDefault();
+                var cmd = Script.Commands.Where(x => x.Key.Equals(EnabledFeatures[0], StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
                 Worker.ExecuteCommand(cmd.Key, null);
                 Worker.State = TerminalState.T1Processing;
                 return;
@@ -124,8 +124,8 @@ namespace RenbeDor.Commands
                                 Title =
                                     GetTranslatedMessage(
                                         this.Script.Commands[this.Name].Settings.Messages),
-                                Options = this.Script.Commands.Where(x =>
-                                        EnabledFeatures.Any(xx =>
+                                Options = EnabledFeatures.SelectMany(xx =>
+                                        this.Script.Commands.Where(x =>
                                             xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
                                     .Select(x =>
                                         GetTranslatedMessage(x.Value.Settings.Messages)).ToArray()

@@ -81,7 +81,7 @@ namespace RenbeDor.Commands
             {
                 // With one feature the menu is skipped; a key missing from Commands yields a
                 // default pair whose null Key is passed on.
-                var myCmd = Script.Commands.Where(x => x.Key == EnabledFeatures[0]).FirstOrDefault();
+                var myCmd = Script.Commands.Where(x => x.Key.Equals(EnabledFeatures[0], StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
                 Worker.ExecuteCommand(myCmd.Key, null);
                 return;
             }
@@ -107,16 +107,15 @@ namespace RenbeDor.Commands
                                         Mode = 6,
                                         Target = 1,
                                         Title = GetTranslatedMessage(Script.Commands[Name].Settings.Messages),
-                                        Options = Script.Commands
-                                            .Where(x => EnabledFeatures.Any(xx => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
+                                        Options = EnabledFeatures
+                                            .SelectMany(xx => Script.Commands.Where(x => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
                                             .Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray()
                                     }
                         }
                     }
                 }
             };
-            // Error state is set while the menu is shown, before the JSON is sent.
-            Worker.State = TerminalState.Error;
+            Worker.State = TerminalState.AgentProcessing;
             Worker.SendJson(command);
         }
     }
