@@ -230,6 +230,11 @@ namespace ValnoLio.Tests
                 flow.Ready();
                 Assert.Equal("Payment", flow.Worker.LastExecutedCommand);
                 Assert.Equal("22.00 EUR", (string)flow.Query["title"]);
+
+                // A reply without results also leaves the pre-check for the payment menu.
+                flow.Choose(preCheck);
+                flow.Send(PayAtTableFlow.Reply(998, 3, ""));
+                Assert.Equal("22.00 EUR", (string)flow.Query["title"]);
             }
         }
 

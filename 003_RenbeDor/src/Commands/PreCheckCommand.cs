@@ -111,8 +111,9 @@ namespace RenbeDor.Commands
             {
                 
                 // A reply with no results leaves the pre-bill. A selected check goes to the
-                // refund/reversal step here, while ProcessTerminalReady picks by transaction type.
-                Worker.NavigateToCommand(check == null ?   Constants.CashierMenu : Constants.PaymentNegative);
+                // refund/reversal step or to payment by its transaction type, as in
+                // ProcessTerminalReady.
+                Worker.NavigateToCommand(check == null ?   Constants.CashierMenu : check.TransactionType == "Refund" ? Constants.PaymentNegative : Constants.Payment);
                 return;
             }
             
@@ -138,10 +139,10 @@ namespace RenbeDor.Commands
             CheckInfo check = Worker.GetSessionObject<CheckInfo>(Constants.SelectedCheck);
 
             var cashierId = Worker.GetSessionObject<string>(Constants.CashierId);
-            if (string.IsNullOrEmpty(cashierId))
+            if (string.IsNullOrEmpty(cashierId) || check == null)
             {
-                // Returns null without a cashier id. The check is not null-checked, and a missing
-                // sales point is not checked either.
+                // Returns null without a cashier id or a check. A missing sales point is not
+                // checked.
                 return null;
             }
             var salesPoint =  Worker.SalesPoint.ToString();

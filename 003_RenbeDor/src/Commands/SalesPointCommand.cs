@@ -104,7 +104,7 @@ namespace RenbeDor.Commands
                     return;
                 }
             }
-            else if (msg.Da.Type == 998 && msg.Da.Action == 3)
+            else if (msg.Da?.Type == 998 && msg.Da.Action == 3)
             {
                 Worker.NavigateToCommand("BusinessSite");
             }
