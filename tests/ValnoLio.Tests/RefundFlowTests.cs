@@ -1,4 +1,6 @@
 using System.Linq;
+using RenbeDor.Models;
+using RenbeDor.Models.PayAtTable;
 using Xunit;
 using static ValnoLio.Tests.PaymentFlowTests;
 
@@ -109,6 +111,92 @@ namespace ValnoLio.Tests
                 Assert.Equal(-4000, Due(flow, "1004"));
                 Assert.True(flow.IsFree("1004"));
             }
+        }
+
+        [Fact]
+        public void APartRefundOrReversalPrintsItsReceiptThenOffersTheRest()
+        {
+            using (var flow = new PayAtTableFlow())
+            {
+                OpenCheck(flow, 4, 1004);
+                flow.Choose(1);
+                PartOf1004(flow, "REFUND 40.00");
+                Assert.Equal(new[] { "Refund", "Cancel" }, flow.Options);
+                flow.Choose(1);
+                AssertTransfer(flow, "49", 2000);
+            }
+            using (var flow = new PayAtTableFlow())
+            {
+                PayCheck1003(flow);
+                flow.Choose(4);
+                flow.Enter(52, 1004);
+                flow.Enter(73, 5003);
+                PartOf1004(flow, "REVERSAL 40.00");
+                Assert.Equal(73, (int)flow.Query["id"]);
+            }
+        }
+
+        [Fact]
+        public void ARefundOrReversalThePosRefusesKeepsTheCheckForARetryWithTheSameNumber()
+        {
+            using (var flow = new PayAtTableFlow())
+            {
+                OpenCheck(flow, 4, 1004);
+                flow.Choose(1);
+                AssertRefusedKeepsTheCheck(flow);
+            }
+            using (var flow = new PayAtTableFlow())
+            {
+                PayCheck1003(flow);
+                flow.Choose(4);
+                flow.Enter(52, 1004);
+                flow.Enter(73, 5003);
+                AssertRefusedKeepsTheCheck(flow);
+            }
+        }
+
+        [Fact]
+        public void AFreeRefundAsksForTheCashierWhenThePosDoesNotAnswerTheLogOff()
+        {
+            using (var flow = new PayAtTableFlow("FreeSale.json", edit: script => script.Driver.Type = PosDriverType.OpiInterface))
+            {
+                // Logged in at the POS, then idle again with the cashier kept.
+                flow.ChooseOnIdle(2);
+                flow.Enter(51, PayAtTableFlow.Cashier);
+                flow.Enter(24, "");
+                flow.Pos.Dispose();
+
+                flow.ChooseOnIdle(2);
+                Assert.Equal(51, (int)flow.Query["id"]);
+            }
+        }
+
+        /// <summary>
+        /// 40.00 of check 1004 approved while another return at the till made it -60.00: the
+        /// receipt printed, then what is left offered.
+        /// </summary>
+        private static void PartOf1004(PayAtTableFlow flow, string printText)
+        {
+            flow.Pos.Checks.Get("1004").AmountDue = -6000;
+            flow.PrintText(printText);
+            flow.LocalMode(0, Approved(4000));
+            Assert.Equal(-2000, Due(flow, "1004"));
+            flow.Ready();
+            Assert.Contains(printText, flow.Printed);
+            flow.Ready();
+        }
+
+        /// <summary>
+        /// The approval of 40.00 for check 1004, which the till has refunded meanwhile: the check
+        /// stays selected and is the last transaction, its number lowered again for the retry.
+        /// </summary>
+        private static void AssertRefusedKeepsTheCheck(PayAtTableFlow flow)
+        {
+            flow.Pos.Checks.Get("1004").AmountDue = 0;
+            flow.LocalMode(0, Approved(4000));
+            var check = flow.Worker.GetSessionObject<CheckInfo>("SelectedCheck");
+            Assert.Same(check, flow.Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo"));
+            Assert.Equal(0, check.SequnceNbr);
         }
 
         /// <summary>

@@ -131,6 +131,7 @@ namespace RenbeDor.Commands
                         Worker.NavigateToCommand(selectCheck == null ? "CashierMenu" : "PaymentNegative");
 
                     Worker.TransactionStates = TransactionStates.MANAGE_CHECK;
+                    return;
                 }
 
                 if (Worker.TransactionStates == TransactionStates.NO_MONEY_RECEIVED)
@@ -285,6 +286,7 @@ namespace RenbeDor.Commands
                 Worker.SetSessionObject("LastTrasNxtInfo", currentCheck);
 
                 var ticketReceiptWithAmountDue = GetECRReceipt(currentCheck, output.PrintData);
+                Worker.SetSessionObject("SelectedCheckPrintData", ticketReceiptWithAmountDue);
                 currentCheck.PaymentDue = Convert.ToString(output.AmountDue);
                 // PAYMENT_DUE waits for READY to print the receipt first; with no receipt it goes
                 // straight to PAYMENT_DUE_COMPLETED.
@@ -298,9 +300,8 @@ namespace RenbeDor.Commands
                 // invalid currency screen instead of the payment status screen.
                 if (output.RespCode == "15")
                 {
-                    // This stores the sequence number, not a CheckInfo, under a key that is read
-                    // elsewhere as CheckInfo.
-                    Worker.SetSessionObject("LastTrasNxtInfo", currentCheck.SequnceNbr - 1);
+                    currentCheck.SequnceNbr--;
+                    Worker.SetSessionObject("LastTrasNxtInfo", currentCheck);
                     Worker.SetSessionObject("SelectedCheckPrintData", null);
                     Worker.SetSessionObject("SelectedCheck", null);
 
@@ -308,7 +309,8 @@ namespace RenbeDor.Commands
                     return;
                 }
 
-                Worker.SetSessionObject("LastTrasNxtInfo", currentCheck.SequnceNbr - 1);
+                currentCheck.SequnceNbr--;
+                Worker.SetSessionObject("LastTrasNxtInfo", currentCheck);
 
                 Worker.TransactionStates = TransactionStates.NO_MONEY_RECEIVED;
             }

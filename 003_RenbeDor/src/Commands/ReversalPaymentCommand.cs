@@ -119,12 +119,12 @@ namespace RenbeDor.Commands
             else
             {
                 CheckInfo SelectedCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
-                // ShowNextPayment is reset to Init after navigating, so the checks below fall
-                // through to the branch for a missing check or thank-you state.
+                // ShowNextPayment is reset to Init after navigating, and nothing else is done.
                 if (Worker.TransactionStates == TransactionStates.ShowNextPayment)
                 {
                     Worker.NavigateToCommand(SelectedCheck == null ? "CashierMenu" : "PaymentNegative");
                     Worker.TransactionStates = TransactionStates.Init;
+                    return;
                 }
 
                 if (Worker.TransactionStates == TransactionStates.CardPaymentFailed)
@@ -238,8 +238,8 @@ namespace RenbeDor.Commands
             // The message sent to the till carries the charged amount and the tip and surcharge
             // from the last paid check, as whole numbers; "0" when it has no local-mode data.
             msg.TotalAmount = amount.ToString();
-            msg.SurchargeAmount = LastCheckPaymentInfo.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.SurchargeAmount).ToString() : "0";
-            msg.TipAmount = LastCheckPaymentInfo.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.TipAmount).ToString() : "0";
+            msg.SurchargeAmount = LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.SurchargeAmount).ToString() : "0";
+            msg.TipAmount = LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.TipAmount).ToString() : "0";
             PaymentStatus status = Worker.PosClient.Pay(cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode, selectedCheck.Id, Convert.ToString(selectedCheck.PaymentDue), userName, userFirstName, "03", "1", sessionId, msg, selectedCheck.ReceiptNo, selectedCheck.SequnceNbr);
             // Connection loss is checked before the status, and the selected check is dropped so
             // the flow does not continue with it.
@@ -279,6 +279,7 @@ namespace RenbeDor.Commands
                     {
                         Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                         receiptData = GetECRReceipt(selectedCheck, status.PrintData);
+                        Worker.SetSessionObject("SelectedCheckPrintData", receiptData);
                         // On a partial payment the check stays selected with the new remaining
                         // amount, so the next payment charges only what is still due.
                         selectedCheck.PaymentDue = Convert.ToString(status.AmountDue);
@@ -291,7 +292,8 @@ namespace RenbeDor.Commands
                     // pending receipt are cleared so the flow restarts.
                     if (status.RespCode == "15")
                     {
-                         Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck.SequnceNbr - 1);
+                        selectedCheck.SequnceNbr--;
+                        Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                         Worker.SetSessionObject("SelectedCheckPrintData", null);
                         Worker.SetSessionObject("SelectedCheck", null);
                         Worker.TransactionStates = TransactionStates.INVALID_CURRENCY;
@@ -299,7 +301,8 @@ namespace RenbeDor.Commands
                     else
                     {
                                               
-                        Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck.SequnceNbr - 1);
+                        selectedCheck.SequnceNbr--;
+                        Worker.SetSessionObject("LastTrasNxtInfo", selectedCheck);
                         Worker.TransactionStates = TransactionStates.CardPaymentFailed;
                     }
                 }
@@ -326,12 +329,11 @@ namespace RenbeDor.Commands
         {
             CheckInfo SelectedCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
             
-            // With no selected check this calls Process(null) again, which calls back here; it
-            // repeats while the check stays unset.
+            // With no selected check there is nothing to charge, so the cashier menu is shown.
             if (SelectedCheck == null)
             {
               
-                Process(null);
+                Worker.NavigateToCommand("CashierMenu");
             }
             else
             {
@@ -373,18 +375,17 @@ namespace RenbeDor.Commands
                 if (msg.Da.Type == 998 && msg.Da.Action == 3)
                 {
                     CheckInfo CurrentLastCheck = Worker.GetSessionObject<CheckInfo>("LastCheckPaid");
-                    // The charge is the absolute due plus tip and surcharge of the last paid
-                    // check, e.g. due -1000, tip 100, surcharge 50 gives 1150. SelectedCheck is
-                    // dereferenced here before the null check below.
-                    int Amount = Math.Abs(int.Parse(SelectedCheck.PaymentDue)) +
-                        (CurrentLastCheck.LocalMode != null ? Convert.ToInt32(CurrentLastCheck.LocalMode.TipAmount) : 0) +
-                        (CurrentLastCheck.LocalMode != null ? Convert.ToInt32(CurrentLastCheck.LocalMode.SurchargeAmount) : 0);
                     if (SelectedCheck == null)
                     {
                         Process(null);
                     }
                     else
                     {
+                        // The charge is the absolute due plus tip and surcharge of the last paid
+                        // check, e.g. due -1000, tip 100, surcharge 50 gives 1150.
+                        int Amount = Math.Abs(int.Parse(SelectedCheck.PaymentDue)) +
+                            (CurrentLastCheck?.LocalMode != null ? Convert.ToInt32(CurrentLastCheck.LocalMode.TipAmount) : 0) +
+                            (CurrentLastCheck?.LocalMode != null ? Convert.ToInt32(CurrentLastCheck.LocalMode.SurchargeAmount) : 0);
                         StartCardPayment(Amount.ToString());
                     }
                 }
