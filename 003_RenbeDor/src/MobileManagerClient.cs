@@ -68,7 +68,7 @@ namespace RenbeDor
                     // The frame is a 24-byte header followed by the XML bytes. Every header
                     // integer is written big-endian: on little-endian hosts the bytes from
                     // BitConverter are reversed first.
-                    byte[] bytePayload = Encoding.ASCII.GetBytes(xmlPayload);
+                    byte[] bytePayload = UTF8noBOM.GetBytes(xmlPayload);
                     // Example: a 100-byte payload gives a 124-byte frame.
                     byte[] data = new byte[bytePayload.Length + 24];
 
@@ -101,8 +101,16 @@ namespace RenbeDor
 
                     // Send message.
                     socket.Send(data);
-                    // Receive response.
-                    bytesReceived = socket.Receive(responseData);
+                    // Receive response. A reply may come in several reads, so reading goes on
+                    // until the header and the XML length it gives are in, or the server closes.
+                    bytesReceived = 0;
+                    int read;
+                    do
+                    {
+                        read = socket.Receive(responseData, bytesReceived, responseData.Length - bytesReceived, SocketFlags.None);
+                        bytesReceived += read;
+                    }
+                    while (read > 0 && (bytesReceived < 24 || bytesReceived < 24 + IPAddress.NetworkToHostOrder(BitConverter.ToInt32(responseData, 20))));
                     // Shutting down both directions before disposal tells the server this request
                     // is finished. Each call uses its own connection.
                     socket.Shutdown(SocketShutdown.Both);
@@ -626,7 +634,7 @@ namespace RenbeDor
                 return null;
             }
 
-            if (response != null && response.Data.Checks.Any())
+            if (response != null && response.Data != null && response.Data.Checks != null && response.Data.Checks.Any())
             {
                 // AmountDue from the first returned check tells the caller what is still left to
                 // pay. It stays 0 when no checks are returned.
@@ -702,7 +710,7 @@ namespace RenbeDor
             }
 
             // An empty InfoText from the server is replaced with a default text.
-            if (response != null && response.Data.Checks.Any())
+            if (response != null && response.Data != null && response.Data.Checks != null && response.Data.Checks.Any())
             {
                 newAmount = Convert.ToInt32(response.Data.Checks.First().NewAmount);
                 InfoText = response.Data.Checks.First().InfoText;
@@ -757,7 +765,7 @@ namespace RenbeDor
 
             IsServerConnected = response != null;
 
-            if (response == null)
+            if (response == null || response.Data == null)
                 return null;
 
             return Print(response.Data.ReceiptLines);
@@ -889,20 +897,22 @@ namespace RenbeDor
                 return null;
             }
 
-            if (response != null && response.Data.Checks.Any())
+            // A reply without checks leaves the check's loyalty values empty.
+            var check = response.Data != null && response.Data.Checks != null ? response.Data.Checks.FirstOrDefault() : null;
+            if (check != null)
             {
                 // LoyaltyAmount must parse as an Int32 or Convert throws. It stays 0 when no
                 // checks are returned.
-                loyaltyAmount = Convert.ToInt32(response.Data.Checks.First().LoyaltyAmount);
+                loyaltyAmount = Convert.ToInt32(check.LoyaltyAmount);
             }
 
             var response1 = new LoyaltyRequestStatus
             {
                 Success = response.Status.Result == 0,
-                CheckChkID = response.Data.Checks.First().ChkId,
-                IssuerID = response.Data.Checks.First().IssuerId,
-                BAN = response.Data.Checks.First().Ban,
-                BANExpiryDate = response.Data.Checks.First().BANExpiryDate,
+                CheckChkID = check?.ChkId,
+                IssuerID = check?.IssuerId,
+                BAN = check?.Ban,
+                BANExpiryDate = check?.BANExpiryDate,
                 LoyaltyAmount = loyaltyAmount
             };
 

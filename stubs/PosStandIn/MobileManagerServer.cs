@@ -3,7 +3,8 @@
 // + 16, 20000, 0, 1, XML length) and the XML: <Message ID=".." Direction="Request"> with Info,
 // Data/User (check searches) or Data/Check (a Pay of FinancialStatus 2 is a loyalty payment). The
 // answer, one frame in one write, is the same Message ID with Direction="Response", a Status
-// whose Result 0 is success, and Data.
+// whose Result 0 is success, and Data when it has something to say (nothing of a check it does not
+// know).
 using System;
 using System.Linq;
 using System.Net;
@@ -142,7 +143,7 @@ namespace PosStandIn
                         _store.Unlock(id, terminal);
                     }
                     status = Status(refusal == null, refusal);
-                    answer.Add(new XElement("Check", new XAttribute("ChkID", id), new XAttribute("AmountDue", _store.Get(id)?.AmountDue ?? 0)));
+                    answer.Add(_store.Get(id) == null ? null : new XElement("Check", new XAttribute("ChkID", id), new XAttribute("AmountDue", _store.Get(id).AmountDue)));
                     break;
                 case "Receipt":
                 case "PreReceipt":
@@ -157,19 +158,19 @@ namespace PosStandIn
                     var changed = _store.ChangeAmount(id, int.Parse((string)asked.Attribute("OriginalAmount")), (string)asked.Attribute("BAN"),
                         (string)asked.Attribute("BANExpiryDate"), (string)asked.Attribute("IssuerID"));
                     status = Status(changed != null, "No such check");
-                    answer.Add(new XElement("Check", new XAttribute("ChkID", id), new XAttribute("NewAmount", changed?.Item1 ?? 0), new XAttribute("InfoText", changed?.Item2 ?? "")));
+                    answer.Add(changed == null ? null : new XElement("Check", new XAttribute("ChkID", id), new XAttribute("NewAmount", changed.Item1), new XAttribute("InfoText", changed.Item2)));
                     break;
                 case "Loyalty":
                     status = Status(check?.Ban != null, "No loyalty card on the check");
-                    answer.Add(new XElement("Check", new XAttribute("ChkID", id), new XAttribute("IssuerID", check?.BanIssuer ?? ""), new XAttribute("BAN", check?.Ban ?? ""),
-                        new XAttribute("BANExpiryDate", check?.BanExpiryDate ?? ""), new XAttribute("LoyaltyAmount", check?.LoyaltyAmount ?? 0)));
+                    answer.Add(check == null ? null : new XElement("Check", new XAttribute("ChkID", id), new XAttribute("IssuerID", check.BanIssuer ?? ""), new XAttribute("BAN", check.Ban ?? ""),
+                        new XAttribute("BANExpiryDate", check.BanExpiryDate ?? ""), new XAttribute("LoyaltyAmount", check.LoyaltyAmount)));
                     break;
                 default:
                     status = Status(false, "Unknown message");
                     break;
             }
             return new XElement("Message", new XAttribute("ID", (string)request.Attribute("ID")), new XAttribute("Direction", "Response"),
-                new XAttribute("Sender", "PosStandIn"), status, info, answer);
+                new XAttribute("Sender", "PosStandIn"), status, info, answer.HasElements ? answer : null);
         }
     }
 }

@@ -111,7 +111,7 @@ namespace PosStandIn
 
         /// <summary>
         /// TransType "01" is a purchase, any other a return. The receipt line names the amount and
-        /// the payment's time as the request gives it.
+        /// the payment's time as the request gives it. A check it does not know has no PaymentDue.
         /// </summary>
         private XElement Pay(XElement request, bool loggedIn)
         {
@@ -128,7 +128,7 @@ namespace PosStandIn
             var check = _store.Get(V("CheckNum"));
             string code = refusal == null ? "00" : check != null && check.Currency != V("TransCurrency") ? "15" : "01";
             return Response("PostPaymentResponse", code, refusal ?? "OK",
-                new XElement("PaymentDue", check?.AmountDue ?? 0),
+                new XElement("PaymentDue", check?.AmountDue),
                 new XElement("PrintData", check == null ? "" : string.Join("#", _store.Receipt(check))));
         }
     }

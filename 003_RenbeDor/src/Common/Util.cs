@@ -75,8 +75,9 @@ namespace RenbeDor.Common
                 }
 
                 // ToArray is read after the writer is disposed, so all buffered output has been
-                // flushed into the stream.
-                return encoding.GetString(memoryStream.ToArray());
+                // flushed into the stream. A byte order mark the encoding writes is not text and is
+                // left out.
+                return encoding.GetString(memoryStream.ToArray()).TrimStart('\uFEFF');
             }
         }
 
