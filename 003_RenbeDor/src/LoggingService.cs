@@ -22,6 +22,8 @@ namespace RenbeDor
 
         private readonly BlockingCollection<LogMessage> _bc;
 
+        private Task _consumer;
+
         public LoggingService(string path, LogLevel level, bool writeToConsole)
         {
             _level = level;
@@ -74,40 +76,53 @@ namespace RenbeDor
 
         public void Dispose()
         {
+            // The consumer writes what is still queued and ends before the collection is disposed.
             _bc.CompleteAdding();
+            _consumer.Wait();
             _bc.Dispose();
         }
 
         private void StartLogging()
         {
-            Task.Factory.StartNew(() =>
+            _consumer = Task.Factory.StartNew(() =>
             {
                 foreach (var message in _bc.GetConsumingEnumerable())
                 {
-                    var fileName = getFileName();
-                    var path = System.IO.Path.Combine(_path, fileName);
-                    using (StreamWriter sw = File.AppendText(path))
+                    try
                     {
-                        switch (message.Level)
+                        var fileName = getFileName();
+                        var path = System.IO.Path.Combine(_path, fileName);
+                        using (StreamWriter sw = File.AppendText(path))
                         {
-                            case LogLevel.Debug:
-                                Log(sw, string.Format("[Debug] - {0} - {1}", message.Timestamp, message.Message));
-                                break;
+                            switch (message.Level)
+                            {
+                                case LogLevel.Debug:
+                                    Log(sw, string.Format("[Debug] - {0} - {1}", message.Timestamp, message.Message));
+                                    break;
 
-                            case LogLevel.Error:
+                                case LogLevel.Error:
 
-                                Exception ex = message.Exception;
-                                while (ex != null)
-                                {
-                                    sw.WriteLine("[Error] - {0} - {1} \n {2} \n {3}", message.Timestamp, message.Message, ex.Message, ex.StackTrace);
-                                    ex = ex.InnerException;
-                                }
-                                break;
+                                    // An error without an exception is written once, with empty
+                                    // exception parts.
+                                    Exception ex = message.Exception;
+                                    do
+                                    {
+                                        sw.WriteLine("[Error] - {0} - {1} \n {2} \n {3}", message.Timestamp, message.Message, ex?.Message, ex?.StackTrace);
+                                        ex = ex?.InnerException;
+                                    }
+                                    while (ex != null);
+                                    break;
 
-                            case LogLevel.Info:
-                                Log(sw, string.Format("[Info] - {0} - {1}", message.Timestamp, message.Message));
-                                break;
+                                case LogLevel.Info:
+                                    Log(sw, string.Format("[Info] - {0} - {1}", message.Timestamp, message.Message));
+                                    break;
+                            }
                         }
+                    }
+                    catch (Exception)
+                    {
+                        // A message that cannot be written (file locked, folder missing) is
+                        // dropped; the next one is tried again.
                     }
                 }
             });

@@ -149,13 +149,13 @@ namespace RenbeDor
                     return;
                 }
                 LoggingService.Info("Try to remove Terminal setup: " + terminalId);
-                if (_state.TryRemove(terminalId, out ITerminalWorker terminalWorker))
+                if (_state.TryGetValue(terminalId, out ITerminalWorker terminalWorker))
                 {
                     // Unsubscribe before removal so the old worker no longer receives till
                     // messages.
                     OnePayAtTable.Instance.MessageHandler.OnSendToEcr -= terminalWorker.ReceiveFromCynolia;
-                    // Here TryRemove has already taken the entry out, so this call finds no key,
-                    // logs and returns without the paid-bill or unlock steps.
+                    // The entry is still there, so this call saves the last paid bill, unlocks
+                    // the selected bill and disposes the old worker.
                     RemoveTerminal(terminalId);
                 }
             }
@@ -322,9 +322,9 @@ namespace RenbeDor
 
             if (IsPayAtTableEnabled(terminalId))
             {
-                // Throws if no script lists this terminal or the script has no Init command; only
-                // features set to true are returned.
-                options = _scripts.First(x => x.Terminals.Any(xx => xx == terminalId)).Commands["Init"].Settings.Features.Where(x => x.Value).Select(x => x.Key).ToList();
+                // A terminal no script lists has the first script, as setup gives it; throws if
+                // the script has no Init command. Only features set to true are returned.
+                options = (_scripts.FirstOrDefault(x => x.Terminals.Any(xx => xx == terminalId)) ?? _scripts.First()).Commands["Init"].Settings.Features.Where(x => x.Value).Select(x => x.Key).ToList();
             }
             return options;
         }

@@ -139,6 +139,49 @@ namespace ValnoLio.Tests
         }
 
         [Fact]
+        public void TerminalAddedAgainBeforeItAnsweredHandsOverItsLastPaidCheck()
+        {
+            Handler.AddTerminal(TerminalB, "978", "en");
+            var first = Worker(TerminalB);
+            first.SetSessionObject("LastCheckPaid", new CheckInfo { Id = "78", ReceiptNo = "4712", PaymentDue = "0", SalesPoint = "0", CurrencyCode = "978" });
+
+            Handler.AddTerminal(TerminalB, "978", "en");
+            try
+            {
+                Assert.NotSame(first, Worker(TerminalB));
+                var rows = PayTableDatabaseProvider.GetDataFromTable("CheckId", "TERMINAL_LAST_PAIDCHECK", "WHERE TerminalId='" + TerminalB + "'", "");
+                Assert.Equal("78", Assert.Single(rows.Rows.Cast<System.Data.DataRow>())["CheckId"]);
+            }
+            finally
+            {
+                PayTableDatabaseProvider.DeleteDataFromTable("TERMINAL_LAST_PAIDCHECK", "WHERE TerminalId='" + TerminalB + "'");
+            }
+        }
+
+        [Fact]
+        public void LoggingServiceWritesEveryMessageAndGoesOnAfterAFailedWrite()
+        {
+            string folder = Path.Combine(OnePayAtTable.FilePath, Guid.NewGuid().ToString("N"));
+            var log = new LoggingService(folder, LogLevel.Info, false);
+            // The folder is missing: this message cannot be written.
+            log.Info("Lost");
+            Thread.Sleep(500);
+            Directory.CreateDirectory(folder);
+
+            log.Error("Error without exception", null);
+            for (int i = 1; i <= 100; i++)
+            {
+                log.Info("Message " + i);
+            }
+            log.Dispose();
+
+            string text = File.ReadAllText(Directory.GetFiles(folder).Single());
+            Directory.Delete(folder, true);
+            Assert.Contains("Error without exception", text);
+            Assert.Contains("Message 100", text);
+        }
+
+        [Fact]
         public void SettingsComeFromTheIniAndChangesAreWrittenBack()
         {
             string ini = Path.Combine(OutputDir, "payattable.ini");
