@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using CyreNor;
 using RenbeDor;
 using RenbeDor.Models;
@@ -133,11 +134,14 @@ namespace ValnoLio.Tests
         [Fact]
         public void AMenuChoiceRunsTheOptionShownAtThatPlace()
         {
-            // The features of the cashier, discount and direct payment menus in the reverse order
-            // of the script's commands.
-            using (var flow = new PayAtTableFlow(MobileManager, edit: script => Reverse(script, "CashierMenu", "ChangeAmount")))
+            // The features of the idle, cashier, discount and direct payment menus in the reverse
+            // order of the script's commands.
+            using (var flow = new PayAtTableFlow(MobileManager, edit: script => Reverse(script, "Init", "CashierMenu", "ChangeAmount")))
             {
-                flow.LogIn();
+                flow.Ready();
+                Assert.Equal(new[] { "Administration", "Log in" }, flow.Sent.Last().SelectNodes("NetsRequest/InitPayAtTable/Options/Option").Cast<XmlNode>().Select(x => x.InnerText));
+                flow.ChooseOnIdle(2);
+                flow.Enter(51, PayAtTableFlow.Cashier);
                 Assert.Equal(new[] { "Check by number", "Check by name", "Check by table", "Open checks" }, flow.Options);
                 flow.Choose(1);
                 flow.Enter(52, 1003);

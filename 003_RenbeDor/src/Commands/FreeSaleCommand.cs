@@ -238,9 +238,9 @@ namespace RenbeDor.Commands
                 if (cashierId != null && sessionId != null)
                 {
                     var disconnectResponse = Worker.PosClient.Disconnect(cashierId, Worker.TerminalId, sessionId);
-                    // Session values are cleared only on "00"; on any other code the cashier stays
-                    // logged in locally.
-                    if (disconnectResponse.RespCode == "00")
+                    // Session values are cleared only on "00"; on any other code, or no answer, the
+                    // cashier stays logged in locally.
+                    if (disconnectResponse != null && disconnectResponse.RespCode == "00")
                     {
                         Worker.SetSessionObject("CashierId", null);
                         Worker.SetSessionObject("SessionId", null);

@@ -57,7 +57,7 @@ namespace RenbeDor.Commands
             Worker.State = TerminalState.SendingDisplayCommand;
             Worker.SendXml(Util.GenerateInitCommand(Worker.TerminalId, OnePayAtTable.Instance.EcrId,
                                                 GetTranslatedMessage(Script.Commands[Name].Settings.Messages),
-                                                Script.Commands.Where(x => EnabledFeatures.Any(xx => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
+                                                EnabledFeatures.SelectMany(xx => Script.Commands.Where(x => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
                                                 .Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray()));
         }
 
@@ -72,8 +72,8 @@ namespace RenbeDor.Commands
                 {
                     if (qryResult.Id == 999)
                     {
-                        // The reply is a 1-based choice, so "1" selects EnabledFeatures[0]. This
-                        // assumes both lists keep the same order.
+                        // The reply is a 1-based choice, so "1" selects EnabledFeatures[0], the
+                        // order the options are shown in.
                         string selectedCmd = EnabledFeatures[int.Parse(qryResult.Value) - 1];
                         Worker.ExecuteCommand(selectedCmd);
                         return;

@@ -101,7 +101,7 @@ namespace RenbeDor.Commands
             if (check == null && cashier != null && sessionId != null)
             {
                 var ret = Worker.PosClient.Disconnect(cashier, Worker.TerminalId, sessionId);
-                if (ret.RespCode == "00")
+                if (ret != null && ret.RespCode == "00")
                 {
                     this.Worker.SetSessionObject("CashierId", null);
                     this.Worker.SetSessionObject("SessionId", null);
