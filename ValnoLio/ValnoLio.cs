@@ -528,14 +528,14 @@ namespace ValnoLio {
         {
             // Runs the form on its own STA thread with its own message loop, so the tray menu
             // stays responsive. As a background thread it does not keep the process alive.
-            var thread2 = new Thread(() =>
+            var thread = new Thread(() =>
             {
                 StartMultiterminalConfigWindow();
             });
 
-            thread2.IsBackground = true;
-            thread2.SetApartmentState(ApartmentState.STA);
-            thread2.Start();
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
         }
 
         /// <summary>
@@ -547,14 +547,14 @@ namespace ValnoLio {
         {
             // Same threading as the Multiterminal window: a separate STA background thread. Each
             // click opens a new window.
-            var thread2 = new Thread(() =>
+            var thread = new Thread(() =>
             {
                 StartOnePayAtTableWindow();
             });
 
-            thread2.IsBackground = true;
-            thread2.SetApartmentState(ApartmentState.STA);
-            thread2.Start();
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
         }
 
         /// <summary>
