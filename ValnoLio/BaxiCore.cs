@@ -95,7 +95,7 @@ namespace ValnoLio
         public void HandleClientMessage(IAutoConnectedTerminal terminal)
         {
             // Byte 0 of the message is its type.
-            var messageType = (byte)terminal.ResponseFromTerminal.Buffer[0];
+            var messageType = terminal.ResponseFromTerminal.Buffer[0];
             switch (messageType)
             {
                 // This type carries the terminal ID. It is forwarded to the library only when an
