@@ -522,10 +522,10 @@ namespace ValnoLio
 
             if (EnableTls)
             {
-                var d = System.Text.Encoding.UTF8.GetDecoder();
+                var decoder = System.Text.Encoding.UTF8.GetDecoder();
                 var stringBuilder = new System.Text.StringBuilder();
-                var chars = new Char[d.GetCharCount(receivedBytes, 0, 1)];
-                d.GetChars(receivedBytes, 0, 1, chars, 0);
+                var chars = new Char[decoder.GetCharCount(receivedBytes, 0, 1)];
+                decoder.GetChars(receivedBytes, 0, 1, chars, 0);
                 stringBuilder.Append(chars);
 
                 if (stringBuilder.ToString().IndexOf("<EOF>") != -1)
