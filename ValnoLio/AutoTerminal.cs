@@ -400,9 +400,7 @@ namespace ValnoLio
                     if (receivedLen > 1)
                     {
                         LastReceiveTimeStamp = DateTime.Now;
-                        var receivedBytes = socketInfo.Buffer;
-                        ProcessReceived(receivedBytes, receivedLen);
-                        receivedBytes = null;
+                        ProcessReceived(socketInfo.Buffer, receivedLen);
                         StartReceiving();
                     }
                     else if (_socket == socketInfo.Socket)
