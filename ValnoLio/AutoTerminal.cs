@@ -541,8 +541,7 @@ namespace ValnoLio
                 ushort messageLength = 0;
                 for (var i = 1; i >= 0; i--)
                 {
-                    var tmp = (ushort)(bin.ReadByte() << (8 * i));
-                    messageLength |= tmp;
+                    messageLength |= (ushort)(bin.ReadByte() << (8 * i));
                 }
 
                 // A length over the 4096-byte message buffer rejects the whole chunk.
