@@ -350,7 +350,7 @@ namespace ValnoLio
         /// </summary>
         private void OnTimedEvent(object sender, ElapsedEventArgs e)
         {
-            Task listForTerminalRemToDetor = null;
+            Task disconnectTask = null;
             
             /********************************************/
             // look for TLS / Device Attributes timeouts
@@ -371,7 +371,7 @@ namespace ValnoLio
 
                 if (terminalsToDisconnect.Count > 0)
                 {
-                    listForTerminalRemToDetor = Task.Run(() =>
+                    disconnectTask = Task.Run(() =>
                     {
                         terminalsToDisconnect.ForEach(terminal =>
                         {
