@@ -673,10 +673,10 @@ namespace ValnoLio
         {
             while (!TerminalList.IsEmpty)
             {
-                var enu = TerminalList.First();
-                if (enu.Value != null)
+                var entry = TerminalList.First();
+                if (entry.Value != null)
                 {
-                    DisconnectTerminal(enu.Value);
+                    DisconnectTerminal(entry.Value);
                 }
             }
         }
