@@ -9,13 +9,13 @@ namespace ValnoLio
 
         private Thread _workerThread;
 
-        public void Run(TerminalHandlingEvent terminalAcceptedEventHandler,
+        public void Run(TerminalHandlingEvent terminalHandleEvent,
             TerminalIdReceivedEventHandler terminalIdReceivedEventHandler)
         {
             _workerObject = new Worker();
             _workerThread = new Thread(() =>
             {
-                _workerObject.DoWork(terminalAcceptedEventHandler, terminalIdReceivedEventHandler);
+                _workerObject.DoWork(terminalHandleEvent, terminalIdReceivedEventHandler);
             });
 
             _workerThread.Start();
