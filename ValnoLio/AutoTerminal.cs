@@ -400,9 +400,7 @@ namespace ValnoLio
                     if (receivedLen > 1)
                     {
                         LastReceiveTimeStamp = DateTime.Now;
-                        var receivedBytes = socketInfo.Buffer;
-                        ProcessReceived(receivedBytes, receivedLen);
-                        receivedBytes = null;
+                        ProcessReceived(socketInfo.Buffer, receivedLen);
                         StartReceiving();
                     }
                     else if (_socket == socketInfo.Socket)
@@ -522,10 +520,10 @@ namespace ValnoLio
 
             if (EnableTls)
             {
-                var d = System.Text.Encoding.UTF8.GetDecoder();
+                var decoder = System.Text.Encoding.UTF8.GetDecoder();
                 var stringBuilder = new System.Text.StringBuilder();
-                var chars = new Char[d.GetCharCount(receivedBytes, 0, 1)];
-                d.GetChars(receivedBytes, 0, 1, chars, 0);
+                var chars = new Char[decoder.GetCharCount(receivedBytes, 0, 1)];
+                decoder.GetChars(receivedBytes, 0, 1, chars, 0);
                 stringBuilder.Append(chars);
 
                 if (stringBuilder.ToString().IndexOf("<EOF>") != -1)
@@ -543,8 +541,7 @@ namespace ValnoLio
                 ushort messageLength = 0;
                 for (var i = 1; i >= 0; i--)
                 {
-                    var tmp = (ushort)(bin.ReadByte() << (8 * i));
-                    messageLength |= tmp;
+                    messageLength |= (ushort)(bin.ReadByte() << (8 * i));
                 }
 
                 // A length over the 4096-byte message buffer rejects the whole chunk.
