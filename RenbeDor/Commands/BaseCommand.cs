@@ -260,7 +260,7 @@ namespace RenbeDor.Commands
                                 Mode = 6,
                                 Target = 1,
                                 Title = GetTranslatedMessage(this.Script.Commands[Name].Settings.Messages),
-                                Options = this.EnabledFeatures.SelectMany(xx => this.Script.Commands.Where(x => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase))).Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray(),
+                                Options = this.EnabledFeatures.SelectMany(featureName => this.Script.Commands.Where(x => featureName.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase))).Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray(),
                             }
                         }
                     }
@@ -491,7 +491,7 @@ namespace RenbeDor.Commands
                     rows[i++] = r;
                 }
 
-                var topupResponse = new PrintMsg()
+                var printMsg = new PrintMsg()
                 {
                     PM = new PrintMessageDefinition
                     {
@@ -499,7 +499,7 @@ namespace RenbeDor.Commands
                         Rows = rows
                     }
                 };
-                this.Worker.SendJson(topupResponse);
+                this.Worker.SendJson(printMsg);
             }
         }
 

@@ -124,9 +124,9 @@ namespace RenbeDor.Commands
                                 Title =
                                     GetTranslatedMessage(
                                         this.Script.Commands[this.Name].Settings.Messages),
-                                Options = EnabledFeatures.SelectMany(xx =>
+                                Options = EnabledFeatures.SelectMany(featureName =>
                                         this.Script.Commands.Where(x =>
-                                            xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
+                                            featureName.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
                                     .Select(x =>
                                         GetTranslatedMessage(x.Value.Settings.Messages)).ToArray()
                             }

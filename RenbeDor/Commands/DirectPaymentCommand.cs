@@ -51,15 +51,15 @@ namespace RenbeDor.Commands
         private void ExecuteSelectedCommand(Models.Messages.DeviceAttribute message, AgentResponse agentMsg)
         {
             // Assumes Da, T2Ra and at least one result are present; First() throws otherwise.
-            var msg = message.Da.T2Ra.Results.First();
+            var resultItem = message.Da.T2Ra.Results.First();
             if (message.Da.Type == 999 && message.Da.Action == 998)
             {
-                if (msg.Id == 1)
+                if (resultItem.Id == 1)
                 {
                     int selection;
                     // Selections are numbered from 1 in EnabledFeatures order; anything outside
                     // 1..Length is ignored.
-                    if (int.TryParse(msg.Value, out selection) && selection >= 1 && selection <= EnabledFeatures.Length)
+                    if (int.TryParse(resultItem.Value, out selection) && selection >= 1 && selection <= EnabledFeatures.Length)
                     {
                         var command = EnabledFeatures[selection - 1];
                         Worker.ExecuteCommand(command, agentMsg);
@@ -108,7 +108,7 @@ namespace RenbeDor.Commands
                                         Target = 1,
                                         Title = GetTranslatedMessage(Script.Commands[Name].Settings.Messages),
                                         Options = EnabledFeatures
-                                            .SelectMany(xx => Script.Commands.Where(x => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
+                                            .SelectMany(featureName => Script.Commands.Where(x => featureName.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
                                             .Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray()
                                     }
                         }
