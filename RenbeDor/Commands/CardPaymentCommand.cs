@@ -256,11 +256,11 @@ namespace RenbeDor.Commands
                 {
 
                     string selectedSalesPointCheckCount = Worker.GetSessionObject<string>("SelectedSalesPointCheckCount");
-                    var cashierPz = Worker.GetCommandConfig("CashierMenu");
+                    var cashierMenu = Worker.GetCommandConfig("CashierMenu");
                     // The admin session ends automatically only when there is no open check, the
                     // cashier menu has exactly one feature and the sales point had at most two
                     // checks. int.Parse throws if the stored count is null or not numeric.
-                    if (selectedCheck == null && cashierPz.Settings.Features.Count == 1 && int.Parse(selectedSalesPointCheckCount) <= 2)
+                    if (selectedCheck == null && cashierMenu.Settings.Features.Count == 1 && int.Parse(selectedSalesPointCheckCount) <= 2)
                     {
                         if (Worker.AutoLogin == AutoLoginType.REMEMBER_ME)
                         {
@@ -733,13 +733,13 @@ namespace RenbeDor.Commands
                         // int.Parse throws on non-numeric input. The amount must be positive and
                         // no more than PaymentDue, so with 6000 due, 6001 is rejected and 6000 is
                         // accepted.
-                        int val = int.Parse(result.Value);
-                        if (selectedCheck == null || val <= 0)
+                        int amount = int.Parse(result.Value);
+                        if (selectedCheck == null || amount <= 0)
                         {
                             // Restarts the current payment step from the beginning.
                             Process(null); // ANY ERROR THEN RESTART
                         }
-                        else if (val > int.Parse(selectedCheck.PaymentDue))
+                        else if (amount > int.Parse(selectedCheck.PaymentDue))
                         {
                             ShowInvalidAmountMsg();
                             Worker.TransactionStates = TransactionStates.UNKNOWN;

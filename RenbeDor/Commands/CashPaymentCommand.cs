@@ -71,16 +71,16 @@ namespace RenbeDor.Commands
                     // terminal answer to a prompt.
                     if (Worker.TransactionStates == TransactionStates.GetLoyaltyCard)
                     {
-                        CardInfoMsg CIMsg =
+                        CardInfoMsg cardInfoMsg =
                            Util.GetJsonObject<CardInfoMsg>(message.Dfs13JsonReceived);
-                        ProcessJson(CIMsg);
+                        ProcessJson(cardInfoMsg);
                     }
                     else
                     {
-                        DeviceAttribute Dfs13JsonReceived =
+                        DeviceAttribute deviceAttribute =
                             Util.GetJsonObject<DeviceAttribute>(message.Dfs13JsonReceived);
 
-                        ProcessJson(Dfs13JsonReceived);
+                        ProcessJson(deviceAttribute);
                     }
 
                     break;

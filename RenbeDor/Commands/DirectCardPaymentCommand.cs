@@ -676,7 +676,7 @@ namespace RenbeDor.Commands
         /// </summary>
         private void ShowEnterNewAmount()
         {
-            DeviceAttribute add = new DeviceAttribute
+            DeviceAttribute message = new DeviceAttribute
             {
                 Da = new DeviceAttributeDefinition
                 {
@@ -703,13 +703,13 @@ namespace RenbeDor.Commands
                     }
                 }
             };
-            Worker.SendJson(add);
+            Worker.SendJson(message);
 
         }
 
         private void ShowNewAmount(string title, string[] options)
         {
-            DeviceAttribute add = new DeviceAttribute
+            DeviceAttribute message = new DeviceAttribute
             {
                 Da = new DeviceAttributeDefinition
                 {
@@ -736,7 +736,7 @@ namespace RenbeDor.Commands
                     }
                 }
             };
-            Worker.SendJson(add);
+            Worker.SendJson(message);
         }
     }
 }

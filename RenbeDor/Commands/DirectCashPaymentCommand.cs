@@ -91,8 +91,8 @@ namespace RenbeDor.Commands
                             {
                                 // The DetectCard state means this JSON is taken as the card-read
                                 // reply; any other state takes it as a device-attribute message.
-                                var checkInfoMsg = Util.GetJsonObject<CardInfoMsg>(message.Dfs13JsonReceived);
-                                ProcessJson(checkInfoMsg);
+                                var cardInfoMsg = Util.GetJsonObject<CardInfoMsg>(message.Dfs13JsonReceived);
+                                ProcessJson(cardInfoMsg);
                             }
                             // Step5. Insert Card
                             // Step6. Remove Card else wait

@@ -122,8 +122,8 @@ namespace RenbeDor.Commands
                 // the loyalty card number. The loyalty status is then cleared so it is used once
                 // only.
                 case TransactionStates.WAITING_FOR_LOYALTY:
-                    var loyalityStaus = Worker.GetSessionObject<LoyaltyRequestStatus>("LoyaltyStatus");
-                    QueueTransferCardData(loyalityStaus.BAN, "0000");
+                    var loyaltyRequestStatus = Worker.GetSessionObject<LoyaltyRequestStatus>("LoyaltyStatus");
+                    QueueTransferCardData(loyaltyRequestStatus.BAN, "0000");
                     Worker.SetSessionObject("LoyaltyStatus",null);
                     Worker.TransactionStates = TransactionStates.PROCESS_COMPLETED;
                     break;
@@ -261,7 +261,7 @@ namespace RenbeDor.Commands
             Worker.SetSessionObject("PrintMessage", null);
            
             var checkInfo = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
-            var checkThrutrasNxt = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
+            var lastTransactionInfo = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
             if (checkInfo == null)
             {
                 return;
@@ -292,7 +292,7 @@ namespace RenbeDor.Commands
                 return;
             }
 
-            if (checkThrutrasNxt != null && checkThrutrasNxt.Id != "0" && checkInfo.Id == checkThrutrasNxt.Id)
+            if (lastTransactionInfo != null && lastTransactionInfo.Id != "0" && checkInfo.Id == lastTransactionInfo.Id)
             {
                 // Both branches add one, so SequnceNbr goes up by one on every Pay attempt
                 // whatever LastTrasNxtInfo holds. For example, 4 becomes 5 for this call.
@@ -390,7 +390,7 @@ namespace RenbeDor.Commands
             Worker.SetSessionObject("PrintMessage", null);
 
             var checkInfo = Worker.GetSessionObject<CheckInfo>("LoyaltyCheck");
-            var checkThrutrasNxt = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
+            var lastTransactionInfo = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
             if (checkInfo == null)
             {
                 return;
@@ -436,7 +436,7 @@ namespace RenbeDor.Commands
                 return;
             }
 
-            if (checkThrutrasNxt != null && checkThrutrasNxt.Id != "0" && checkInfo.Id == checkThrutrasNxt.Id)
+            if (lastTransactionInfo != null && lastTransactionInfo.Id != "0" && checkInfo.Id == lastTransactionInfo.Id)
             {
                 checkInfo.SequnceNbr = checkInfo.SequnceNbr + 1;
             }
@@ -533,13 +533,13 @@ namespace RenbeDor.Commands
             string sessionId = Worker.GetSessionObject<string>("SessionId");
             // The POS server recalculates the bill using the loyalty card data. selectedCheck is
             // not null-checked here, so this call needs a selected check.
-            ChangeAmountResponse newAmount = Worker.PosClient.ChangeAmount (cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode,
+            ChangeAmountResponse response = Worker.PosClient.ChangeAmount (cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode,
                                                 selectedCheck.Id, Convert.ToString(selectedCheck.PaymentDue), msg.CI, sessionId, selectedCheck.ReceiptNo);
 
-            if (newAmount != null && newAmount.Success) {
-                selectedCheck.PaymentDue = newAmount.NewAmount.ToString();
+            if (response != null && response.Success) {
+                selectedCheck.PaymentDue = response.NewAmount.ToString();
                 selectedCheck.loyaltyInfo = new LoyatyCardData {
-                    cardInfo = msg.CI, ChangeAmountResponse = newAmount
+                    cardInfo = msg.CI, ChangeAmountResponse = response
                 };
 
                 Worker.SetSessionObject ("SelectedCheck", selectedCheck);
@@ -567,7 +567,7 @@ namespace RenbeDor.Commands
         private void ProcessJson(DeviceAttribute msg)
         {
             var selectedCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
-            var currCheckInfo = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
+            var lastTransactionInfo = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
             if (msg.Da == null)
             {
                 return;
@@ -586,8 +586,8 @@ namespace RenbeDor.Commands
 
                 if (Worker.PaymentSteps == PaymentSteps.CardReading && (Worker.TransactionStates == TransactionStates.READ_REQUEST ||
                     Worker.TransactionStates == TransactionStates.TEXT_PRINT)) {
-                    var amountPaid = selectedCheck == null ? 0 : int.Parse(selectedCheck.PaymentDue);
-                    if (selectedCheck == null || amountPaid <= 0) {
+                    var amountDue = selectedCheck == null ? 0 : int.Parse(selectedCheck.PaymentDue);
+                    if (selectedCheck == null || amountDue <= 0) {
                         Process (null);
                     } else {
                         StartCardPayment (selectedCheck.PaymentDue);
