@@ -482,13 +482,12 @@ namespace RenbeDor.Commands
                 int i = 0;
                 foreach (string line in receiptLines)
                 {
-                    Rows r = new Rows()
+                    rows[i++] = new Rows()
                     {
                         Type = "txt",
                         data = line.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
                         Align = "left"
                     };
-                    rows[i++] = r;
                 }
 
                 var printMsg = new PrintMsg()

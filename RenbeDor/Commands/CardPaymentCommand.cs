@@ -771,13 +771,12 @@ namespace RenbeDor.Commands
             Worker.SetSessionObject("AmountPaid", int.Parse(amount));
 
 
-            var repPosEvent = new OnePaTSendEventArgs()
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs()
             {
                 TerminalId = Worker.TerminalId,
                 Object = Util.GenerateCardPayment(Worker.TerminalId,
                         OnePayAtTable.Instance.EcrId, amount, "48")
-            };
-            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(repPosEvent);
+            });
 
 
         }
@@ -846,8 +845,7 @@ namespace RenbeDor.Commands
             }
 
             var spID = Worker.SalesPoint.ToString();
-            var receiptToPrint = Worker.PosClient.GetECRReceipt(cashierID, spID, Worker.TerminalId, check.Id, printData);
-            return receiptToPrint;
+            return Worker.PosClient.GetECRReceipt(cashierID, spID, Worker.TerminalId, check.Id, printData);
 
 
         }
