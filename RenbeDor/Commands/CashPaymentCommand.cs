@@ -685,8 +685,8 @@ namespace RenbeDor.Commands
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 998,
-                    Action = 3,
+                    Type = (int)DeviceAttributType.NUMBER_CAPTURE,
+                    Action = (int)Ra2TAction.CONFIGURE,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -694,10 +694,10 @@ namespace RenbeDor.Commands
                         Query = new object[]
                         {
                             new Query {
-                                Id = 12,
+                                Id = (int)ButtonTitle.NUMBER_CAPTURE,
                                 Exp = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyExponent"),
                                 Currmode = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyMode"),
-                                Mode = 1,
+                                Mode = (int)NumberCaptureMode.PROMPT_1,
                                 Target = 1,
                                 Max = 8,
                                 Min = 1
@@ -717,8 +717,8 @@ namespace RenbeDor.Commands
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 998,
-                    Action = 3,
+                    Type = (int)DeviceAttributType.NUMBER_CAPTURE,
+                    Action = (int)Ra2TAction.CONFIGURE,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -726,7 +726,7 @@ namespace RenbeDor.Commands
                         Query = new object[]
                         {
                             new Query {
-                                Id = 67,
+                                Id = (int)StatusMessagesId.INVALID_AMOUNT_ENTERED_TRY_AGAIN,
                                 Mode = 5,
                                 Target = 1,
                                 Max = 8,
@@ -751,8 +751,8 @@ namespace RenbeDor.Commands
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 999,
-                    Action = 998,
+                    Type = (int)DeviceAttributType.AMOUNT_INFORMATION,
+                    Action = (int)Ra2TAction.ACTIVATE_BUTTONS,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -760,10 +760,10 @@ namespace RenbeDor.Commands
                         Query = new object[]
                         {
                             new Query {
-                                Id = 1,
+                                Id = (int)ButtonTitle.AMOUNT_INFORMATION,
                                 Time = 0,
-                                Numbering = 1,
-                                Mode = 6,
+                                Numbering = (int)AmountNumbering.CUSTOM,
+                                Mode = (int)AmountDisplayingType.LIST,
                                 Target = 1,
                                 Title = title,
                                 Options = options

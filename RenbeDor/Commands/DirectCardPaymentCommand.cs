@@ -681,8 +681,8 @@ namespace RenbeDor.Commands
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 998,
-                    Action = 3,
+                    Type = (int)Common.Enum.DeviceAttributType.NUMBER_CAPTURE,
+                    Action = (int)Common.Enum.Ra2TAction.CONFIGURE,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -691,10 +691,10 @@ namespace RenbeDor.Commands
                         {
                         new Query
                         {
-                            Id = 12,
+                            Id = (int)Common.Enum.ButtonTitle.NUMBER_CAPTURE,
                             Exp = 2,
                             Currmode = 0,
-                            Mode = 1,
+                            Mode = (int)Common.Enum.NumberCaptureMode.PROMPT_1,
                             Target = 1,
                             Max = 8,
                             Min = 1
@@ -714,8 +714,8 @@ namespace RenbeDor.Commands
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 999,
-                    Action = 998,
+                    Type = (int)Common.Enum.DeviceAttributType.AMOUNT_INFORMATION,
+                    Action = (int)Common.Enum.Ra2TAction.ACTIVATE_BUTTONS,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -724,10 +724,10 @@ namespace RenbeDor.Commands
                         {
                         new Query
                         {
-                            Id = 1,
+                            Id = (int)Common.Enum.ButtonTitle.AMOUNT_INFORMATION,
                             Time = 0,
-                            Numbering = 1,
-                            Mode = 6,
+                            Numbering = (int)Common.Enum.AmountNumbering.CUSTOM,
+                            Mode = (int)Common.Enum.AmountDisplayingType.LIST,
                             Target = 1,
                             Title = title,
                             Options = options

@@ -643,8 +643,8 @@ namespace RenbeDor.Commands
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 998,
-                    Action = 3,
+                    Type = (int)DeviceAttributType.NUMBER_CAPTURE,
+                    Action = (int)Ra2TAction.CONFIGURE,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -653,10 +653,10 @@ namespace RenbeDor.Commands
                         {
                             new Query
                             {
-                                Id = 12,
+                                Id = (int)ButtonTitle.NUMBER_CAPTURE,
                                 Exp = 2,
                                 Currmode = 0,
-                                Mode = 1,
+                                Mode = (int)NumberCaptureMode.PROMPT_1,
                                 Target = 1,
                                 Max = 8,
                                 Min = 1
@@ -678,8 +678,8 @@ namespace RenbeDor.Commands
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 999,
-                    Action = 998,
+                    Type = (int)DeviceAttributType.AMOUNT_INFORMATION,
+                    Action = (int)Ra2TAction.ACTIVATE_BUTTONS,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -688,10 +688,10 @@ namespace RenbeDor.Commands
                         {
                             new Query
                             {
-                                Id = 1,
+                                Id = (int)ButtonTitle.AMOUNT_INFORMATION,
                                 Time = 0,
-                                Numbering = 1,
-                                Mode = 6,
+                                Numbering = (int)AmountNumbering.CUSTOM,
+                                Mode = (int)AmountDisplayingType.LIST,
                                 Target = 1,
                                 Title = title,
                                 Options = options
