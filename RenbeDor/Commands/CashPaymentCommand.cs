@@ -219,7 +219,7 @@ namespace RenbeDor.Commands
 
             if (Worker.TransactionStates == TransactionStates.CashLoyaltyPaymentMessagePending)
             {
-                ShowPaymentStatus(69);
+                ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                 Worker.TransactionStates = Worker.PaymentSteps == PaymentSteps.LoyaltyDiscount
                   ? TransactionStates.None
                   : TransactionStates.GetCheckInfoForLoyaltyPending;
@@ -252,7 +252,7 @@ namespace RenbeDor.Commands
             }
             else
             {
-                ShowPaymentStatus(69);
+                ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
             }
         }
 
@@ -668,7 +668,7 @@ namespace RenbeDor.Commands
                 Worker.SetSessionObject("LastTrasNxtInfo", checkInfo);
                 Worker.SetSessionObject("SelectedCheckPrintData", null);
                 Worker.TransactionStates = TransactionStates.CashScreenMessagePending;
-                ShowPaymentStatus(69); 
+                ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED); 
             }
         }
         #endregion

@@ -202,7 +202,7 @@ namespace RenbeDor.Commands
             }
             else if (Worker.TransactionStates == TransactionStates.paymentFailed)
             {
-                ShowPaymentStatus(69);
+                ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                 Worker.TransactionStates = Worker.PaymentSteps == PaymentSteps.CardPayment ? TransactionStates.initial : TransactionStates.LaunchLoyaltyPayment;
                 return;
             }
@@ -233,7 +233,7 @@ namespace RenbeDor.Commands
             }
             else
             {
-                ShowPaymentStatus(69);
+                ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
             }
         }
 

@@ -214,7 +214,7 @@ namespace RenbeDor.Commands
                 var checkInfo = Worker.GetSessionObject<CheckInfo>(Constants.SelectedCheck);
                 if (Worker.TransactionStates == TransactionStates.PopMessageNoPrint)
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = Worker.PaymentSteps == PaymentSteps.CheckBalanceDue ? TransactionStates.Init : TransactionStates.LoyaltyPayment;
                 }
                 else if (checkInfo == null || Worker.TransactionStates == TransactionStates.ECRReceiptPrinted)
@@ -241,7 +241,7 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                 }
             }
         }
@@ -600,7 +600,7 @@ namespace RenbeDor.Commands
                 else
                 {
                     Worker.TransactionStates = TransactionStates.PopMessageNoPrint;
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                 }
             }
             else
@@ -622,7 +622,7 @@ namespace RenbeDor.Commands
                     Worker.SetSessionObject(Constants.LastTrasNxtInfo, checkInfo);
                     Worker.SetSessionObject(Constants.SelectedCheckPrintData, null);
                     Worker.TransactionStates = TransactionStates.Init;
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                 }
             }
         }

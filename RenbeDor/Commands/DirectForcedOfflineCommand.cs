@@ -195,7 +195,7 @@ namespace RenbeDor.Commands
                 }
                 else if (Worker.TransactionStates == TransactionStates.BAXI_ADVICE)
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = Worker.PaymentSteps == PaymentSteps.CardReading ? TransactionStates.READ_REQUEST : TransactionStates.PROCESS_LOYALTY_PAYMENT;
                 }
                 else if (selectedCheck == null || Worker.TransactionStates == TransactionStates.LOYALTY_CLOSING)
@@ -220,7 +220,7 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                 }
 
             }
