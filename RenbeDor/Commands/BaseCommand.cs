@@ -101,7 +101,7 @@ namespace RenbeDor.Commands
         public virtual void ProcessLocalMode(LocalMode msg)
         {
             // Removing Card
-            if (msg.Result == 2)
+            if (msg.Result == (int)Common.Enum.LocalResultCardResult.MODE_CARD_REMOVED)
             {
 
                 this.Worker.State = TerminalState.LocalMode;
@@ -114,7 +114,7 @@ namespace RenbeDor.Commands
         public virtual void ProcessLoyaltyLocalMode(LocalMode msg)
         {
             // Removing Card
-            if (msg.Result == 2)
+            if (msg.Result == (int)Common.Enum.LocalResultCardResult.MODE_CARD_REMOVED)
             {
 
                 this.Worker.State = TerminalState.LocalMode;
