@@ -101,7 +101,7 @@ namespace RenbeDor.Commands
         public virtual void ProcessLocalMode(LocalMode msg)
         {
             // Removing Card
-            if (msg.Result == 2)
+            if (msg.Result == (int)Common.Enum.LocalResultCardResult.MODE_CARD_REMOVED)
             {
 
                 this.Worker.State = TerminalState.LocalMode;
@@ -114,7 +114,7 @@ namespace RenbeDor.Commands
         public virtual void ProcessLoyaltyLocalMode(LocalMode msg)
         {
             // Removing Card
-            if (msg.Result == 2)
+            if (msg.Result == (int)Common.Enum.LocalResultCardResult.MODE_CARD_REMOVED)
             {
 
                 this.Worker.State = TerminalState.LocalMode;
@@ -260,7 +260,7 @@ namespace RenbeDor.Commands
                                 Mode = 6,
                                 Target = 1,
                                 Title = GetTranslatedMessage(this.Script.Commands[Name].Settings.Messages),
-                                Options = this.EnabledFeatures.SelectMany(xx => this.Script.Commands.Where(x => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase))).Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray(),
+                                Options = this.EnabledFeatures.SelectMany(featureName => this.Script.Commands.Where(x => featureName.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase))).Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray(),
                             }
                         }
                     }
@@ -482,16 +482,15 @@ namespace RenbeDor.Commands
                 int i = 0;
                 foreach (string line in receiptLines)
                 {
-                    Rows r = new Rows()
+                    rows[i++] = new Rows()
                     {
                         Type = "txt",
                         data = line.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
                         Align = "left"
                     };
-                    rows[i++] = r;
                 }
 
-                var topupResponse = new PrintMsg()
+                var printMsg = new PrintMsg()
                 {
                     PM = new PrintMessageDefinition
                     {
@@ -499,7 +498,7 @@ namespace RenbeDor.Commands
                         Rows = rows
                     }
                 };
-                this.Worker.SendJson(topupResponse);
+                this.Worker.SendJson(printMsg);
             }
         }
 

@@ -202,7 +202,7 @@ namespace RenbeDor.Commands
             }
             else if (Worker.TransactionStates == TransactionStates.paymentFailed)
             {
-                ShowPaymentStatus(69);
+                ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                 Worker.TransactionStates = Worker.PaymentSteps == PaymentSteps.CardPayment ? TransactionStates.initial : TransactionStates.LaunchLoyaltyPayment;
                 return;
             }
@@ -233,7 +233,7 @@ namespace RenbeDor.Commands
             }
             else
             {
-                ShowPaymentStatus(69);
+                ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
             }
         }
 
@@ -676,13 +676,13 @@ namespace RenbeDor.Commands
         /// </summary>
         private void ShowEnterNewAmount()
         {
-            DeviceAttribute add = new DeviceAttribute
+            DeviceAttribute message = new DeviceAttribute
             {
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 998,
-                    Action = 3,
+                    Type = (int)Common.Enum.DeviceAttributType.NUMBER_CAPTURE,
+                    Action = (int)Common.Enum.Ra2TAction.CONFIGURE,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -691,10 +691,10 @@ namespace RenbeDor.Commands
                         {
                         new Query
                         {
-                            Id = 12,
+                            Id = (int)Common.Enum.ButtonTitle.NUMBER_CAPTURE,
                             Exp = 2,
                             Currmode = 0,
-                            Mode = 1,
+                            Mode = (int)Common.Enum.NumberCaptureMode.PROMPT_1,
                             Target = 1,
                             Max = 8,
                             Min = 1
@@ -703,19 +703,19 @@ namespace RenbeDor.Commands
                     }
                 }
             };
-            Worker.SendJson(add);
+            Worker.SendJson(message);
 
         }
 
         private void ShowNewAmount(string title, string[] options)
         {
-            DeviceAttribute add = new DeviceAttribute
+            DeviceAttribute message = new DeviceAttribute
             {
                 Da = new DeviceAttributeDefinition
                 {
                     Ver = "1.0",
-                    Type = 999,
-                    Action = 998,
+                    Type = (int)Common.Enum.DeviceAttributType.AMOUNT_INFORMATION,
+                    Action = (int)Common.Enum.Ra2TAction.ACTIVATE_BUTTONS,
                     Ra2T = new Ra2TDefinition
                     {
                         Ver = "1.0",
@@ -724,10 +724,10 @@ namespace RenbeDor.Commands
                         {
                         new Query
                         {
-                            Id = 1,
+                            Id = (int)Common.Enum.ButtonTitle.AMOUNT_INFORMATION,
                             Time = 0,
-                            Numbering = 1,
-                            Mode = 6,
+                            Numbering = (int)Common.Enum.AmountNumbering.CUSTOM,
+                            Mode = (int)Common.Enum.AmountDisplayingType.LIST,
                             Target = 1,
                             Title = title,
                             Options = options
@@ -736,7 +736,7 @@ namespace RenbeDor.Commands
                     }
                 }
             };
-            Worker.SendJson(add);
+            Worker.SendJson(message);
         }
     }
 }

@@ -91,8 +91,8 @@ namespace RenbeDor.Commands
                             {
                                 // The DetectCard state means this JSON is taken as the card-read
                                 // reply; any other state takes it as a device-attribute message.
-                                var checkInfoMsg = Util.GetJsonObject<CardInfoMsg>(message.Dfs13JsonReceived);
-                                ProcessJson(checkInfoMsg);
+                                var cardInfoMsg = Util.GetJsonObject<CardInfoMsg>(message.Dfs13JsonReceived);
+                                ProcessJson(cardInfoMsg);
                             }
                             // Step5. Insert Card
                             // Step6. Remove Card else wait
@@ -214,7 +214,7 @@ namespace RenbeDor.Commands
                 var checkInfo = Worker.GetSessionObject<CheckInfo>(Constants.SelectedCheck);
                 if (Worker.TransactionStates == TransactionStates.PopMessageNoPrint)
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = Worker.PaymentSteps == PaymentSteps.CheckBalanceDue ? TransactionStates.Init : TransactionStates.LoyaltyPayment;
                 }
                 else if (checkInfo == null || Worker.TransactionStates == TransactionStates.ECRReceiptPrinted)
@@ -241,7 +241,7 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                 }
             }
         }
@@ -600,7 +600,7 @@ namespace RenbeDor.Commands
                 else
                 {
                     Worker.TransactionStates = TransactionStates.PopMessageNoPrint;
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                 }
             }
             else
@@ -622,7 +622,7 @@ namespace RenbeDor.Commands
                     Worker.SetSessionObject(Constants.LastTrasNxtInfo, checkInfo);
                     Worker.SetSessionObject(Constants.SelectedCheckPrintData, null);
                     Worker.TransactionStates = TransactionStates.Init;
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)Common.Enum.StatusMessagesId.BILL_ALREADY_PAYED);
                 }
             }
         }
