@@ -28,7 +28,7 @@ namespace RenbeDor
 
         private IList<Script> _scripts;
 
-        private readonly ConcurrentDictionary<string, ITerminalWorker> _state;
+        private readonly ConcurrentDictionary<string, ITerminalWorker> _workers;
         private readonly LanguageMessages _languageMessages;
         private readonly IOnePayAtTableMessageHandler _messageHandler;
         private readonly IScriptManager _scriptManager;
@@ -74,7 +74,7 @@ namespace RenbeDor
             _messageHandler.OnAddTerminal += AddTerminal;
             _messageHandler.OnRemoveTerminal += RemoveTerminal;
             _payatTableHandler = new PayatTableHandler(_loggingService);
-            _state = new ConcurrentDictionary<string, ITerminalWorker>();
+            _workers = new ConcurrentDictionary<string, ITerminalWorker>();
             _settings = new ConcurrentDictionary<string, object>();
             _taskToken = new CancellationTokenSource();
 
@@ -136,20 +136,20 @@ namespace RenbeDor
         {
             // A connected terminal keeps its worker and only takes the new currency; any other
             // worker is replaced with a new one.
-            if (_state.ContainsKey(terminalId))
+            if (_workers.ContainsKey(terminalId))
             {
-                var terminal = _state.FirstOrDefault(k => k.Key == terminalId).Value;
+                var terminal = _workers.FirstOrDefault(k => k.Key == terminalId).Value;
                 if (terminal != null && terminal.TerminalConnectionStatus == TerminalConnectionStatus.Connected)
                 {
                     LoggingService.Info("Terminal setup is done: " + terminalId);
                     // The key was just seen, so this normally returns the stored worker; if it was
                     // removed in between, a null is added and the next line throws.
-                    var updateTerminal = _state.GetOrAdd(terminalId, oldValue => null);
+                    var updateTerminal = _workers.GetOrAdd(terminalId, oldValue => null);
                     updateTerminal.CurrencyCode = currCode;
                     return;
                 }
                 LoggingService.Info("Try to remove Terminal setup: " + terminalId);
-                if (_state.TryGetValue(terminalId, out ITerminalWorker terminalWorker))
+                if (_workers.TryGetValue(terminalId, out ITerminalWorker terminalWorker))
                 {
                     // Unsubscribe before removal so the old worker no longer receives till
                     // messages.
@@ -165,7 +165,7 @@ namespace RenbeDor
 
             // TryAdd fails if another thread added the id first; the new worker is then left
             // unsubscribed.
-            if (_state.TryAdd(terminalId, worker))
+            if (_workers.TryAdd(terminalId, worker))
             {
                 LoggingService.Info("Setup terminal: " + terminalId);
                 OnePayAtTable.Instance.MessageHandler.OnSendToEcr += worker.ReceiveFromCynolia;
@@ -178,7 +178,7 @@ namespace RenbeDor
 
         private void RemoveTerminal(string terminalId)
         {
-            if (!_state.ContainsKey(terminalId))
+            if (!_workers.ContainsKey(terminalId))
             {
                 LoggingService.Debug("Failed to remove terminal Try1: " + terminalId);
                 return;
@@ -186,7 +186,7 @@ namespace RenbeDor
 
             // The as-cast assumes the stored worker is a TerminalWorker; any other type gives null
             // and the next line throws.
-            var worker = _state[terminalId] as TerminalWorker;
+            var worker = _workers[terminalId] as TerminalWorker;
 
             // The last paid bill is written to the database before the worker is disposed, so it
             // survives removal.
@@ -220,7 +220,7 @@ namespace RenbeDor
                 }
             }
 
-            if (_state.TryRemove(terminalId, out ITerminalWorker terminalWorker))
+            if (_workers.TryRemove(terminalId, out ITerminalWorker terminalWorker))
             {
                 terminalWorker.Dispose();
                 LoggingService.Debug("Removed terminal setup: " + terminalId);
@@ -304,12 +304,12 @@ namespace RenbeDor
             get
             {
                 var workers = new List<ITerminalWorker>();
-                foreach (string terminal in _state.Keys)
+                foreach (string terminalId in _workers.Keys)
                 {
-                    ITerminalWorker monitor;
-                    if (_state.TryGetValue(terminal, out monitor))
+                    ITerminalWorker worker;
+                    if (_workers.TryGetValue(terminalId, out worker))
                     {
-                        workers.Add(monitor);
+                        workers.Add(worker);
                     }
                 }
                 return workers;
@@ -324,7 +324,7 @@ namespace RenbeDor
             {
                 // A terminal no script lists has the first script, as setup gives it; throws if
                 // the script has no Init command. Only features set to true are returned.
-                options = (_scripts.FirstOrDefault(x => x.Terminals.Any(xx => xx == terminalId)) ?? _scripts.First()).Commands["Init"].Settings.Features.Where(x => x.Value).Select(x => x.Key).ToList();
+                options = (_scripts.FirstOrDefault(x => x.Terminals.Any(id => id == terminalId)) ?? _scripts.First()).Commands["Init"].Settings.Features.Where(x => x.Value).Select(x => x.Key).ToList();
             }
             return options;
         }
@@ -337,22 +337,22 @@ namespace RenbeDor
         {
             if (_settings.ContainsKey(key))
             {
-                object temp;
-                if (_settings.TryGetValue(key, out temp))
+                object oldValue;
+                if (_settings.TryGetValue(key, out oldValue))
                 {
-                    _settings.TryUpdate(key, value, temp);
+                    _settings.TryUpdate(key, value, oldValue);
                 }
 
                 string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + _directoryDelimiter + "payattable.ini";
-                List<string> arrLine = new List<string>(File.ReadAllLines(path));
+                List<string> lines = new List<string>(File.ReadAllLines(path));
 
                 // This is a prefix match, so a key such as Script also matches a line for
                 // ScriptName; only the first match is rewritten.
-                int lineToEdit = arrLine.FindIndex(line => line.StartsWith(key));
+                int lineToEdit = lines.FindIndex(line => line.StartsWith(key));
                 if (lineToEdit != -1)
                 {
-                    arrLine[lineToEdit] = key + " = " + (value != null ? value.ToString() : null);
-                    File.WriteAllLines(path, arrLine);
+                    lines[lineToEdit] = key + " = " + (value != null ? value.ToString() : null);
+                    File.WriteAllLines(path, lines);
                 }
             }
             else
