@@ -216,7 +216,7 @@ namespace RenbeDor
                 var selectedCheck = (worker.SessionObjects["SelectedCheck"]) as CheckInfo;
                 if (selectedCheck != null)
                 {
-                    this.UnLockCheck(selectedCheck, (TerminalWorker)worker);
+                    this.UnLockCheck(selectedCheck, worker);
                 }
             }
 
