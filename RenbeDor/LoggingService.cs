@@ -20,7 +20,7 @@ namespace RenbeDor
 
         private readonly bool _writeToConsole;
 
-        private readonly BlockingCollection<LogMessage> _bc;
+        private readonly BlockingCollection<LogMessage> _queue;
 
         private Task _consumer;
 
@@ -29,7 +29,7 @@ namespace RenbeDor
             _level = level;
             _path = path;
             _writeToConsole = writeToConsole;
-            _bc = new BlockingCollection<LogMessage>();
+            _queue = new BlockingCollection<LogMessage>();
 
             StartLogging();
         }
@@ -44,7 +44,7 @@ namespace RenbeDor
         {
             if (_level <= LogLevel.Info)
             {
-                _bc.Add(new LogMessage { Level = LogLevel.Info, Message = message, Timestamp = DateTime.Now.TimeOfDay.ToString() });
+                _queue.Add(new LogMessage { Level = LogLevel.Info, Message = message, Timestamp = DateTime.Now.TimeOfDay.ToString() });
             }
         }
 
@@ -56,7 +56,7 @@ namespace RenbeDor
         {
             if (_level <= LogLevel.Error)
             {
-                _bc.Add(new LogMessage { Level = LogLevel.Error, Message = message, Exception = ex, Timestamp = DateTime.Now.TimeOfDay.ToString() });
+                _queue.Add(new LogMessage { Level = LogLevel.Error, Message = message, Exception = ex, Timestamp = DateTime.Now.TimeOfDay.ToString() });
             }
         }
 
@@ -68,7 +68,7 @@ namespace RenbeDor
         {
             if (_level <= LogLevel.Debug)
             {
-                _bc.Add(new LogMessage { Level = LogLevel.Debug, Message = message, Timestamp = DateTime.Now.TimeOfDay.ToString() });
+                _queue.Add(new LogMessage { Level = LogLevel.Debug, Message = message, Timestamp = DateTime.Now.TimeOfDay.ToString() });
             }
         }
 
@@ -77,16 +77,16 @@ namespace RenbeDor
         public void Dispose()
         {
             // The consumer writes what is still queued and ends before the collection is disposed.
-            _bc.CompleteAdding();
+            _queue.CompleteAdding();
             _consumer.Wait();
-            _bc.Dispose();
+            _queue.Dispose();
         }
 
         private void StartLogging()
         {
             _consumer = Task.Factory.StartNew(() =>
             {
-                foreach (var message in _bc.GetConsumingEnumerable())
+                foreach (var message in _queue.GetConsumingEnumerable())
                 {
                     try
                     {
