@@ -569,8 +569,8 @@ namespace RenbeDor
                 var optionalData = localMode.OptionalData;
                 if (!string.IsNullOrWhiteSpace(optionalData))
                 {
-                    var o = Newtonsoft.Json.Linq.JObject.Parse(optionalData);
-                    sBoxId = o["od"] == null ? null : o["od"]["xfer2ecr"] == null ? null : o["od"]["xfer2ecr"]["sbox"] == null ? null : o["od"]["xfer2ecr"]["sbox"]["id"] == null ? null : o["od"]["xfer2ecr"]["sbox"]["id"].ToString();
+                    var json = Newtonsoft.Json.Linq.JObject.Parse(optionalData);
+                    sBoxId = json["od"] == null ? null : json["od"]["xfer2ecr"] == null ? null : json["od"]["xfer2ecr"]["sbox"] == null ? null : json["od"]["xfer2ecr"]["sbox"]["id"] == null ? null : json["od"]["xfer2ecr"]["sbox"]["id"].ToString();
                 }
             }
 
