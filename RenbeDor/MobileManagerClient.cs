@@ -641,13 +641,11 @@ namespace RenbeDor
                 amtDue = Convert.ToInt32(response.Data.Checks.First().AmountDue);
             }
 
-            var paymentStatus = new PaymentStatus
+            return new PaymentStatus
             {
                 Success = response.Status.Result == 0,
                 AmountDue = amtDue
             };
-
-            return paymentStatus;
         }
 
         /// <summary>
@@ -720,14 +718,12 @@ namespace RenbeDor
                 }
             }
 
-            var paymentStatus = new ChangeAmountResponse
+            return new ChangeAmountResponse
             {
                 Success = response.Status.Result == 0,
                 NewAmount = newAmount,
                 InfoText = InfoText
             };
-
-            return paymentStatus;
         }
 
         /// <summary>
@@ -906,7 +902,7 @@ namespace RenbeDor
                 loyaltyAmount = Convert.ToInt32(check.LoyaltyAmount);
             }
 
-            var response1 = new LoyaltyRequestStatus
+            return new LoyaltyRequestStatus
             {
                 Success = response.Status.Result == 0,
                 CheckChkID = check?.ChkId,
@@ -915,8 +911,6 @@ namespace RenbeDor
                 BANExpiryDate = check?.BANExpiryDate,
                 LoyaltyAmount = loyaltyAmount
             };
-
-            return response1;
         }
     }
 }
