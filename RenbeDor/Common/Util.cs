@@ -81,9 +81,9 @@ namespace RenbeDor.Common
             }
         }
 
-        internal static T DeserializeJson<T>(string obj)
+        internal static T DeserializeJson<T>(string json)
         {
-            return JsonConvert.DeserializeObject<T>(obj);
+            return JsonConvert.DeserializeObject<T>(json);
            
         }
         /// <summary>
@@ -122,9 +122,9 @@ namespace RenbeDor.Common
         /// Extension method: the response carries its JSON as a string in Data, which is
         /// deserialized on demand.
         /// </summary>
-        internal static T GetJsonObject<T>(this RenbeDor.Models.JsonResponse obj)
+        internal static T GetJsonObject<T>(this RenbeDor.Models.JsonResponse response)
         {
-            return DeserializeJson<T>(obj.Data);
+            return DeserializeJson<T>(response.Data);
         }
 
         /// <summary>
@@ -362,20 +362,20 @@ namespace RenbeDor.Common
                 operIdNode.InnerText = "0000";
             }
 
-            var amountNode = doc.SelectSingleNode("NetsRequest/Dfs13Administration/AdmCode");
-            if (amountNode != null)
+            var admCodeNode = doc.SelectSingleNode("NetsRequest/Dfs13Administration/AdmCode");
+            if (admCodeNode != null)
             {
                 // The admin code is written in decimal with no padding, so 5 becomes "5".
-                amountNode.InnerText = Convert.ToString(admCode);
+                admCodeNode.InnerText = Convert.ToString(admCode);
             }
 
             return doc.InnerXml;
         }
 
-        internal static XmlDocument ParseXmlDocument(string obj)
+        internal static XmlDocument ParseXmlDocument(string xml)
         {
             var doc = new XmlDocument();
-            doc.LoadXml(obj);
+            doc.LoadXml(xml);
             return doc;
         }
 
