@@ -279,13 +279,12 @@ namespace RenbeDor.Common
         /// </summary>
         static string parseTLDData(string data)
         {
-            string result = data;
             var usControlNonPrintable = Encoding.UTF8.GetString(US);
             var rsControlNonPrintable = Encoding.UTF8.GetString(RS);
 
             // Order matters: the tokens must be replaced before spaces are stripped, because each
             // token starts with a space.
-            return Misc.SeparatorsToString(result.Replace(@" US", usControlNonPrintable).Replace(@" RS", rsControlNonPrintable).Replace(" ", ""));
+            return Misc.SeparatorsToString(data.Replace(@" US", usControlNonPrintable).Replace(@" RS", rsControlNonPrintable).Replace(" ", ""));
         }
 
         public static string SendTld(string data,string tldType, string ecrId, string TerminalID)
@@ -322,7 +321,7 @@ namespace RenbeDor.Common
 
             if (dataNode != null)
             {
-                dataNode.InnerText = Convert.ToString(parseTLDData(data));
+                dataNode.InnerText = parseTLDData(data);
             }
             return doc.InnerXml;
         }
