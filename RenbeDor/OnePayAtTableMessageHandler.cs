@@ -103,7 +103,7 @@ namespace RenbeDor
         /// Keeps only the last subscribed worker per terminal on OnSendToEcr and removes the
         /// earlier ones, so a message reaches one worker per terminal.
         /// </summary>
-        private void IsDuplicateEventAdded(EventHandler<AgentEventArgs> handler, AgentEventArgs args)
+        private void RemoveDuplicateSubscriptions(EventHandler<AgentEventArgs> handler, AgentEventArgs args)
         {
             if (OnSendToEcr.GetInvocationList().Length > 1)
             {
@@ -113,18 +113,18 @@ namespace RenbeDor
 
                 // The cast assumes every subscriber's target is a TerminalWorker; any other
                 // subscriber throws here.
-                var firstEvents = OnSendToEcr.GetInvocationList().Select(t => (TerminalWorker)t.Target).Where(t => t.TerminalId == terminalId).ToList();
+                var subscribedWorkers = OnSendToEcr.GetInvocationList().Select(t => (TerminalWorker)t.Target).Where(t => t.TerminalId == terminalId).ToList();
 
-                if (firstEvents.Count > 1)
+                if (subscribedWorkers.Count > 1)
                 {
                     Logger.Debug("AgentCore.OnePayAtTableMessageHandler",
-                        $"{firstEvents.Count} Duplicate Events added for Method: {handlerName} Target: {handlerTargetName} TerminalId: {terminalId}");
+                        $"{subscribedWorkers.Count} Duplicate Events added for Method: {handlerName} Target: {handlerTargetName} TerminalId: {terminalId}");
 
                     // Stops one short of the count, so the newest subscription survives; with
                     // three matches, the first two are removed.
-                    for (int i = 0; i < firstEvents.Count() - 1; i++)
+                    for (int i = 0; i < subscribedWorkers.Count() - 1; i++)
                     {
-                        var worker = firstEvents[i];
+                        var worker = subscribedWorkers[i];
                         OnePayAtTable.Instance.MessageHandler.OnSendToEcr -= worker.ReceiveFromCynolia;
                     }
                 }
