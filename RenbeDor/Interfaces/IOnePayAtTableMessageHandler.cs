@@ -17,7 +17,7 @@ namespace RenbeDor.Interfaces
 
         void SendXmlToCynolia(OnePaTSendEventArgs message);
         void SendJsonToCynolia(OnePaTSendEventArgs message);
-        void SendToEcr(AgentEventArgs xml);
+        void SendToEcr(AgentEventArgs args);
         void AddTerminal(string terminalId, string curr, string lang);
         void RemoveTerminal(string terminalId);
     }
