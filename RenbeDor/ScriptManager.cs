@@ -31,9 +31,9 @@ namespace RenbeDor
 
             // scriptName is used as a search pattern, so wildcards can match several files; each
             // file must hold one Script as JSON.
-            foreach (var script in scriptsDir.GetFiles(scriptName))
+            foreach (var scriptFile in scriptsDir.GetFiles(scriptName))
             {
-                scripts.Add(JsonConvert.DeserializeObject<Script>(File.ReadAllText(script.FullName)));
+                scripts.Add(JsonConvert.DeserializeObject<Script>(File.ReadAllText(scriptFile.FullName)));
             }
 
             return scripts;
