@@ -41,7 +41,7 @@ namespace RenbeDor.PropertyHandler
         public int GetPayatTableFileEntryValueInt(string key, int defaultValue)
         {
             string text = GetPayatTableFileEntryValueStr(key, null);
-            return int.TryParse(text, out int value) ? value : bool.TryParse(text, out bool flag) ? Convert.ToInt32(flag) : defaultValue;
+            return int.TryParse(text, out int value) ? value : bool.TryParse(text, out bool boolValue) ? Convert.ToInt32(boolValue) : defaultValue;
         }
     }
 }
