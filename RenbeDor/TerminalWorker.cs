@@ -228,7 +228,7 @@ namespace RenbeDor
         private static bool IsEmptyMenuReply(AgentResponse message)
         {
             var reply = Util.GetJsonObject<DeviceAttribute>(message.Dfs13JsonReceived);
-            return reply?.Da != null && reply.Da.Type == 999 && (reply.Da.T2Ra?.Results == null || !reply.Da.T2Ra.Results.Any());
+            return reply?.Da != null && reply.Da.Type == (int)DaTypes.STC_TYPE_T2RACOMMAND && (reply.Da.T2Ra?.Results == null || !reply.Da.T2Ra.Results.Any());
         }
 
         private string FindKey(string commandName)
