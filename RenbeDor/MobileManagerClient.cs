@@ -803,7 +803,7 @@ namespace RenbeDor
                         row = new Rows()
                         {
                             Type = "txt",
-                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim().ToString() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
+                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
                             Align = "center",
                             Font = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "bold" : "large",
                             Width = "prop"
@@ -815,7 +815,7 @@ namespace RenbeDor
                         row = new Rows()
                         {
                             Type = "txt",
-                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim().ToString() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
+                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
                             Align = "left",
                             Font = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "small" : "small", // Right now support for condensed and bold is not there, temporarily making it small for both cases.
                             Width = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "fix" : "fix" // Right now support for condensed and bold is not there, temporarily making it small for both cases
@@ -829,7 +829,7 @@ namespace RenbeDor
                         row = new Rows()
                         {
                             Type = "txt",
-                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim().ToString() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
+                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
                             Align = "left",
                             Font = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "bold" : "normal",
                             Width = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "prop" : "prop"

@@ -107,7 +107,7 @@ namespace RenbeDor
         {
             if (OnSendToEcr.GetInvocationList().Length > 1)
             {
-                string handlerName = handler.Method.Name.ToString();
+                string handlerName = handler.Method.Name;
                 string handlerTargetName = handler.Target.ToString();
                 string terminalId = args.TerminalId;
 
