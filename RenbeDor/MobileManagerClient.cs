@@ -569,8 +569,8 @@ namespace RenbeDor
                 var optionalData = localMode.OptionalData;
                 if (!string.IsNullOrWhiteSpace(optionalData))
                 {
-                    var o = Newtonsoft.Json.Linq.JObject.Parse(optionalData);
-                    sBoxId = o["od"] == null ? null : o["od"]["xfer2ecr"] == null ? null : o["od"]["xfer2ecr"]["sbox"] == null ? null : o["od"]["xfer2ecr"]["sbox"]["id"] == null ? null : o["od"]["xfer2ecr"]["sbox"]["id"].ToString();
+                    var json = Newtonsoft.Json.Linq.JObject.Parse(optionalData);
+                    sBoxId = json["od"] == null ? null : json["od"]["xfer2ecr"] == null ? null : json["od"]["xfer2ecr"]["sbox"] == null ? null : json["od"]["xfer2ecr"]["sbox"]["id"] == null ? null : json["od"]["xfer2ecr"]["sbox"]["id"].ToString();
                 }
             }
 
@@ -641,13 +641,11 @@ namespace RenbeDor
                 amtDue = Convert.ToInt32(response.Data.Checks.First().AmountDue);
             }
 
-            var paymentStatus = new PaymentStatus
+            return new PaymentStatus
             {
                 Success = response.Status.Result == 0,
                 AmountDue = amtDue
             };
-
-            return paymentStatus;
         }
 
         /// <summary>
@@ -720,14 +718,12 @@ namespace RenbeDor
                 }
             }
 
-            var paymentStatus = new ChangeAmountResponse
+            return new ChangeAmountResponse
             {
                 Success = response.Status.Result == 0,
                 NewAmount = newAmount,
                 InfoText = InfoText
             };
-
-            return paymentStatus;
         }
 
         /// <summary>
@@ -807,7 +803,7 @@ namespace RenbeDor
                         row = new Rows()
                         {
                             Type = "txt",
-                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim().ToString() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
+                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
                             Align = "center",
                             Font = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "bold" : "large",
                             Width = "prop"
@@ -819,7 +815,7 @@ namespace RenbeDor
                         row = new Rows()
                         {
                             Type = "txt",
-                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim().ToString() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
+                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
                             Align = "left",
                             Font = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "small" : "small", // Right now support for condensed and bold is not there, temporarily making it small for both cases.
                             Width = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "fix" : "fix" // Right now support for condensed and bold is not there, temporarily making it small for both cases
@@ -833,7 +829,7 @@ namespace RenbeDor
                         row = new Rows()
                         {
                             Type = "txt",
-                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim().ToString() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
+                            data = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? receiptLines[i].Text.Trim() : receiptLines[i].Text.Replace("€", "EUR").Replace("�", "").TrimEnd().TrimStart(),
                             Align = "left",
                             Font = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "bold" : "normal",
                             Width = receiptLines[i].Bold != null && receiptLines[i].Bold.ToUpper() == "TRUE" ? "prop" : "prop"
@@ -906,7 +902,7 @@ namespace RenbeDor
                 loyaltyAmount = Convert.ToInt32(check.LoyaltyAmount);
             }
 
-            var response1 = new LoyaltyRequestStatus
+            return new LoyaltyRequestStatus
             {
                 Success = response.Status.Result == 0,
                 CheckChkID = check?.ChkId,
@@ -915,8 +911,6 @@ namespace RenbeDor
                 BANExpiryDate = check?.BANExpiryDate,
                 LoyaltyAmount = loyaltyAmount
             };
-
-            return response1;
         }
     }
 }
