@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Web.Script.Serialization;
+using NetsMessageConverter.Handlers;
 
 namespace NetsMessageConverter.Conversion
 {
@@ -255,7 +256,7 @@ namespace NetsMessageConverter.Conversion
             {
                 var terminalId = XmlUtils.GetNodeValue(xml, "/NetsRequest/MessageHeader/@TerminalID");
                 var ecrID = XmlUtils.GetNodeValue(xml, "/NetsRequest/MessageHeader/@ECRID");
-                RaiseError(8014, "FORMAT_ERROR", ecrID, terminalId);
+                RaiseError(ErrorCodes.FORMAT_ERROR, "FORMAT_ERROR", ecrID, terminalId);
             }
         }
         
@@ -489,7 +490,7 @@ namespace NetsMessageConverter.Conversion
             _baxi.BaxiPropertiesManuallySet = true;
             if(!_baxi.ConnectionManuallyClosed)
             {                
-                if (_baxi.DelegateCommunication == 1)
+                if (_baxi.DelegateCommunication == (int)DoDelegation.bypass)
                 {
                     _baxi.DoCloseConnection = false;
                 }
