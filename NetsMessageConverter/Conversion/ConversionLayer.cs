@@ -178,10 +178,10 @@ namespace NetsMessageConverter.Conversion
             FlushQueue();
         }
 
-        private void CheckMethodRejected(int i, string terminalId = "")
+        private void CheckMethodRejected(int result, string terminalId = "")
         {
-            Logger.Msg("ConversionLayer.CheckMethodRejected", "Result: " + i + " = " + (i == 1 ? "Success" : "Fail"));
-            if (i != 1)
+            Logger.Msg("ConversionLayer.CheckMethodRejected", "Result: " + result + " = " + (result == 1 ? "Success" : "Fail"));
+            if (result != 1)
             {
                 var root = "NetsResponse/MethodRejected/";
                 var response = XmlUtils.XmlFromString(
