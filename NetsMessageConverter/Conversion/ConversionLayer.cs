@@ -460,7 +460,7 @@ namespace NetsMessageConverter.Conversion
             foreach (System.Xml.XmlNode node in XPathUtil.XmlXpathNodeGet(xml, xpath).ChildNodes)
             {
                 var name = node.Name;
-                var trimmedProperty = node.InnerText;
+                var newValue = node.InnerText;
                 var property = _baxi.GetType().GetProperty(name);
                 if (property == null)
                 {
@@ -469,11 +469,11 @@ namespace NetsMessageConverter.Conversion
                 var oldValue = Convert.ToString(property.GetValue(_baxi, null));
                 if (property.PropertyType == typeof(int))
                 {
-                    property.SetValue(_baxi, int.Parse(trimmedProperty), null);
+                    property.SetValue(_baxi, int.Parse(newValue), null);
                 }
                 else if (property.PropertyType == typeof(string))
                 {
-                    property.SetValue(_baxi, trimmedProperty, null);
+                    property.SetValue(_baxi, newValue, null);
                 }
 
                 var isSecret = property.Name.Equals("StoreBoxAuthToken");
