@@ -510,79 +510,79 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response, "", terminalId));
         }
         
-        private void Baxi_OnDisplayText(object obj, DisplayTextEventArgs args)
+        private void Baxi_OnDisplayText(object sender, DisplayTextEventArgs args)
         {
-            HandleDisplayTextEvent(obj, args);
+            HandleDisplayTextEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnBankModeTransactionStatus(object obj, BankModeTransactionStatusEventArgs args)
+        private void Baxi_OnBankModeTransactionStatus(object sender, BankModeTransactionStatusEventArgs args)
         {
-            HandleIsBMStatusEvent(obj, args);
+            HandleIsBMStatusEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnError(object obj, BaxiErrorEventArgs args)
+        private void Baxi_OnError(object sender, BaxiErrorEventArgs args)
         {
-            HandleErrorEvent(obj, args);
+            HandleErrorEvent(sender, args);
             FlushQueue();
         }
         
-        private void Baxi_OnLocalMode(object obj, LocalModeEventArgs args)
+        private void Baxi_OnLocalMode(object sender, LocalModeEventArgs args)
         {
-            HandleLocalModeEvent(obj, args);
+            HandleLocalModeEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnLastFinancialResult(object obj, LastFinancialResultEventArgs args)
+        private void Baxi_OnLastFinancialResult(object sender, LastFinancialResultEventArgs args)
         {
-            HandleLastFinancialResultEvent(obj, args);
+            HandleLastFinancialResultEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnPrintText(object obj, PrintTextEventArgs args)
+        private void Baxi_OnPrintText(object sender, PrintTextEventArgs args)
         {
-            HandlePrinterTextEvent(obj, args);
+            HandlePrinterTextEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnStdRsp(object obj, StdRspReceivedArgs args)
+        private void Baxi_OnStdRsp(object sender, StdRspReceivedArgs args)
         {
-            HandleStdRspEvent(obj, args);
+            HandleStdRspEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnTerminalReady(object obj, TerminalReadyEventArgs args)
+        private void Baxi_OnTerminalReady(object sender, TerminalReadyEventArgs args)
         {
-            HandleTerminalReadyEvent(obj, args);
+            HandleTerminalReadyEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnTLDReceived(object obj, TLDReceivedArgs args)
+        private void Baxi_OnTLDReceived(object sender, TLDReceivedArgs args)
         {
-            HandleTLDReceivedEvent(obj, args);
+            HandleTLDReceivedEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnJsonReceived(object obj, JsonReceivedArgs args)
+        private void Baxi_OnJsonReceived(object sender, JsonReceivedArgs args)
         {
-            HandleJsonReceivedEvent(obj, args);
+            HandleJsonReceivedEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnBarcodeReceived(object obj, BarcodeReaderEventArgs args)
+        private void Baxi_OnBarcodeReceived(object sender, BarcodeReaderEventArgs args)
         {
-            HandleBarcodeReaderReceivedEvent(obj, args);
+            HandleBarcodeReaderReceivedEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnActivateBTCompanion(object obj, ActivateBTCompanionEventArgs args)
+        private void Baxi_OnActivateBTCompanion(object sender, ActivateBTCompanionEventArgs args)
         {
-            HandleActivateBTCompanionEvent(obj, args);
+            HandleActivateBTCompanionEvent(sender, args);
             FlushQueue();
         }
 
-        private void HandleIsBMStatusEvent(object obj, BankModeTransactionStatusEventArgs args)
+        private void HandleIsBMStatusEvent(object sender, BankModeTransactionStatusEventArgs args)
         {
             var root = "NetsResponse/Dfs13IsBMStatus/";
             var response = XmlUtils.XmlFromString(
@@ -598,7 +598,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleLocalModeEvent(object obj, LocalModeEventArgs args)
+        private void HandleLocalModeEvent(object sender, LocalModeEventArgs args)
         {
             var root = "NetsResponse/Dfs13LocalMode/";
             var response = XmlUtils.XmlFromString(
@@ -677,7 +677,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleLastFinancialResultEvent(object obj, LastFinancialResultEventArgs args)
+        private void HandleLastFinancialResultEvent(object sender, LastFinancialResultEventArgs args)
         {
             var root = "NetsResponse/Dfs13LastFinancialResult/";
             var response = XmlUtils.XmlFromString(
@@ -755,7 +755,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleErrorEvent(object obj, BaxiErrorEventArgs args)
+        private void HandleErrorEvent(object sender, BaxiErrorEventArgs args)
         {
             var root = "NetsResponse/Dfs13Error/";
             var response = XmlUtils.XmlFromString(
@@ -773,7 +773,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleDisplayTextEvent(object obj, DisplayTextEventArgs args)
+        private void HandleDisplayTextEvent(object sender, DisplayTextEventArgs args)
         {
             var root = "NetsResponse/Dfs13DisplayText/";
             var response = XmlUtils.XmlFromString(
@@ -791,7 +791,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandlePrinterTextEvent(object obj, PrintTextEventArgs args)
+        private void HandlePrinterTextEvent(object sender, PrintTextEventArgs args)
         {
             var root = "NetsResponse/Dfs13PrintText/";
             var response = XmlUtils.XmlFromString(
@@ -808,7 +808,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleStdRspEvent(object obj, StdRspReceivedArgs args)
+        private void HandleStdRspEvent(object sender, StdRspReceivedArgs args)
         {
             var root = "NetsResponse/Dfs13StdRsp/";
             var response = XmlUtils.XmlFromString(
@@ -828,7 +828,7 @@ namespace NetsMessageConverter.Conversion
             }
         }
 
-        private void HandleTerminalReadyEvent(object obj, TerminalReadyEventArgs args)
+        private void HandleTerminalReadyEvent(object sender, TerminalReadyEventArgs args)
         {
             var response = XmlUtils.XmlFromString(
                     "<?xml version=\"1.0\" encoding=\"UTF-8\"?> \n" +
@@ -846,7 +846,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleTLDReceivedEvent(object obj, TLDReceivedArgs args)
+        private void HandleTLDReceivedEvent(object sender, TLDReceivedArgs args)
         {         
             var root = "NetsResponse/Dfs13TldReceived/";
             string data = Misc.SeparatorsToString(Misc.BytesToString(args.TldData));
@@ -866,7 +866,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleJsonReceivedEvent(object obj, JsonReceivedArgs args)
+        private void HandleJsonReceivedEvent(object sender, JsonReceivedArgs args)
         {
             var root = "NetsResponse/Dfs13JsonReceived/";
             var response = XmlUtils.XmlFromString(
@@ -883,7 +883,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleBarcodeReaderReceivedEvent(object obj, BarcodeReaderEventArgs args)
+        private void HandleBarcodeReaderReceivedEvent(object sender, BarcodeReaderEventArgs args)
         {
             var root = "NetsResponse/Dfs13BarcodeReader/";
             var response = XmlUtils.XmlFromString(
@@ -899,7 +899,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleActivateBTCompanionEvent(object obj, ActivateBTCompanionEventArgs args)
+        private void HandleActivateBTCompanionEvent(object sender, ActivateBTCompanionEventArgs args)
         {
             var root = "NetsResponse/Dfs13ActivateBTCompanion/";
             var response = XmlUtils.XmlFromString(
