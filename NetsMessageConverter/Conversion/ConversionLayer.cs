@@ -878,7 +878,7 @@ namespace NetsMessageConverter.Conversion
                     "  </Dfs13JsonReceived>\n" +
                     "</NetsResponse>");
 
-            XmlUtils.SetNodeValue(response, root + "Data", Convert.ToString(args.JsonString.Replace('\0'.ToString(), "")));
+            XmlUtils.SetNodeValue(response, root + "Data", args.JsonString.Replace('\0'.ToString(), ""));
             
             SendUpQueue(this.UpdateHeader(response));
         }
@@ -894,7 +894,7 @@ namespace NetsMessageConverter.Conversion
                     "     <Data/>\n" +
                     "  </Dfs13BarcodeReader>\n" +
                     "</NetsResponse>");
-            XmlUtils.SetNodeValue(response, root + "Data", Convert.ToString(args.BarcodeText.Replace('\0'.ToString(), "")));
+            XmlUtils.SetNodeValue(response, root + "Data", args.BarcodeText.Replace('\0'.ToString(), ""));
 
             SendUpQueue(this.UpdateHeader(response));
         }
