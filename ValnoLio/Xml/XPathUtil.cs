@@ -67,7 +67,6 @@ namespace ValnoLio.Xml
         /// </summary>
         public static int XmlXPathNodeValue_Int(XmlDocument xml, string xpath)
         {
-            int resultInt;
             if (xml == null)
             {
                 Logger.Warn("XPathUtil - XmlXPathNodeValue_Int", "xmlDoc = null in XmlXPathNodeValue_Int");
@@ -80,8 +79,7 @@ namespace ValnoLio.Xml
             }
             else
             {
-                resultInt = int.Parse(resultStr);
-                return resultInt;
+                return int.Parse(resultStr);
             }
         }
 
