@@ -94,7 +94,6 @@ namespace ValnoLio.Xml
                 Logger.Warn("XPathUtil - RemoveNode", "xmlDoc = null in RemoveNode");
                 return null;
             }
-            XmlDocument resultDoc = xml;
             try
             {
                 XmlNode xmlNode;
@@ -107,7 +106,7 @@ namespace ValnoLio.Xml
                 if (e is System.Xml.XPath.XPathException ||
                     e is System.ArgumentException)
                 {
-                    return resultDoc;
+                    return xml;
                 }
             }
             return xml;
