@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Web.Script.Serialization;
+using NetsMessageConverter.Handlers;
 
 namespace NetsMessageConverter.Conversion
 {
@@ -177,10 +178,10 @@ namespace NetsMessageConverter.Conversion
             FlushQueue();
         }
 
-        private void CheckMethodRejected(int i, string terminalId = "")
+        private void CheckMethodRejected(int result, string terminalId = "")
         {
-            Logger.Msg("ConversionLayer.CheckMethodRejected", "Result: " + i + " = " + (i == 1 ? "Success" : "Fail"));
-            if (i != 1)
+            Logger.Msg("ConversionLayer.CheckMethodRejected", "Result: " + result + " = " + (result == 1 ? "Success" : "Fail"));
+            if (result != 1)
             {
                 var root = "NetsResponse/MethodRejected/";
                 var response = XmlUtils.XmlFromString(
@@ -255,7 +256,7 @@ namespace NetsMessageConverter.Conversion
             {
                 var terminalId = XmlUtils.GetNodeValue(xml, "/NetsRequest/MessageHeader/@TerminalID");
                 var ecrID = XmlUtils.GetNodeValue(xml, "/NetsRequest/MessageHeader/@ECRID");
-                RaiseError(8014, "FORMAT_ERROR", ecrID, terminalId);
+                RaiseError(ErrorCodes.FORMAT_ERROR, "FORMAT_ERROR", ecrID, terminalId);
             }
         }
         
@@ -459,7 +460,7 @@ namespace NetsMessageConverter.Conversion
             foreach (System.Xml.XmlNode node in XPathUtil.XmlXpathNodeGet(xml, xpath).ChildNodes)
             {
                 var name = node.Name;
-                var trimmedProperty = node.InnerText;
+                var newValue = node.InnerText;
                 var property = _baxi.GetType().GetProperty(name);
                 if (property == null)
                 {
@@ -468,11 +469,11 @@ namespace NetsMessageConverter.Conversion
                 var oldValue = Convert.ToString(property.GetValue(_baxi, null));
                 if (property.PropertyType == typeof(int))
                 {
-                    property.SetValue(_baxi, int.Parse(trimmedProperty), null);
+                    property.SetValue(_baxi, int.Parse(newValue), null);
                 }
                 else if (property.PropertyType == typeof(string))
                 {
-                    property.SetValue(_baxi, trimmedProperty, null);
+                    property.SetValue(_baxi, newValue, null);
                 }
 
                 var isSecret = property.Name.Equals("StoreBoxAuthToken");
@@ -489,7 +490,7 @@ namespace NetsMessageConverter.Conversion
             _baxi.BaxiPropertiesManuallySet = true;
             if(!_baxi.ConnectionManuallyClosed)
             {                
-                if (_baxi.DelegateCommunication == 1)
+                if (_baxi.DelegateCommunication == (int)DoDelegation.bypass)
                 {
                     _baxi.DoCloseConnection = false;
                 }
@@ -509,79 +510,79 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response, "", terminalId));
         }
         
-        private void Baxi_OnDisplayText(object obj, DisplayTextEventArgs args)
+        private void Baxi_OnDisplayText(object sender, DisplayTextEventArgs args)
         {
-            HandleDisplayTextEvent(obj, args);
+            HandleDisplayTextEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnBankModeTransactionStatus(object obj, BankModeTransactionStatusEventArgs args)
+        private void Baxi_OnBankModeTransactionStatus(object sender, BankModeTransactionStatusEventArgs args)
         {
-            HandleIsBMStatusEvent(obj, args);
+            HandleIsBMStatusEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnError(object obj, BaxiErrorEventArgs args)
+        private void Baxi_OnError(object sender, BaxiErrorEventArgs args)
         {
-            HandleErrorEvent(obj, args);
+            HandleErrorEvent(sender, args);
             FlushQueue();
         }
         
-        private void Baxi_OnLocalMode(object obj, LocalModeEventArgs args)
+        private void Baxi_OnLocalMode(object sender, LocalModeEventArgs args)
         {
-            HandleLocalModeEvent(obj, args);
+            HandleLocalModeEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnLastFinancialResult(object obj, LastFinancialResultEventArgs args)
+        private void Baxi_OnLastFinancialResult(object sender, LastFinancialResultEventArgs args)
         {
-            HandleLastFinancialResultEvent(obj, args);
+            HandleLastFinancialResultEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnPrintText(object obj, PrintTextEventArgs args)
+        private void Baxi_OnPrintText(object sender, PrintTextEventArgs args)
         {
-            HandlePrinterTextEvent(obj, args);
+            HandlePrinterTextEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnStdRsp(object obj, StdRspReceivedArgs args)
+        private void Baxi_OnStdRsp(object sender, StdRspReceivedArgs args)
         {
-            HandleStdRspEvent(obj, args);
+            HandleStdRspEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnTerminalReady(object obj, TerminalReadyEventArgs args)
+        private void Baxi_OnTerminalReady(object sender, TerminalReadyEventArgs args)
         {
-            HandleTerminalReadyEvent(obj, args);
+            HandleTerminalReadyEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnTLDReceived(object obj, TLDReceivedArgs args)
+        private void Baxi_OnTLDReceived(object sender, TLDReceivedArgs args)
         {
-            HandleTLDReceivedEvent(obj, args);
+            HandleTLDReceivedEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnJsonReceived(object obj, JsonReceivedArgs args)
+        private void Baxi_OnJsonReceived(object sender, JsonReceivedArgs args)
         {
-            HandleJsonReceivedEvent(obj, args);
+            HandleJsonReceivedEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnBarcodeReceived(object obj, BarcodeReaderEventArgs args)
+        private void Baxi_OnBarcodeReceived(object sender, BarcodeReaderEventArgs args)
         {
-            HandleBarcodeReaderReceivedEvent(obj, args);
+            HandleBarcodeReaderReceivedEvent(sender, args);
             FlushQueue();
         }
 
-        private void Baxi_OnActivateBTCompanion(object obj, ActivateBTCompanionEventArgs args)
+        private void Baxi_OnActivateBTCompanion(object sender, ActivateBTCompanionEventArgs args)
         {
-            HandleActivateBTCompanionEvent(obj, args);
+            HandleActivateBTCompanionEvent(sender, args);
             FlushQueue();
         }
 
-        private void HandleIsBMStatusEvent(object obj, BankModeTransactionStatusEventArgs args)
+        private void HandleIsBMStatusEvent(object sender, BankModeTransactionStatusEventArgs args)
         {
             var root = "NetsResponse/Dfs13IsBMStatus/";
             var response = XmlUtils.XmlFromString(
@@ -597,7 +598,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleLocalModeEvent(object obj, LocalModeEventArgs args)
+        private void HandleLocalModeEvent(object sender, LocalModeEventArgs args)
         {
             var root = "NetsResponse/Dfs13LocalMode/";
             var response = XmlUtils.XmlFromString(
@@ -676,7 +677,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleLastFinancialResultEvent(object obj, LastFinancialResultEventArgs args)
+        private void HandleLastFinancialResultEvent(object sender, LastFinancialResultEventArgs args)
         {
             var root = "NetsResponse/Dfs13LastFinancialResult/";
             var response = XmlUtils.XmlFromString(
@@ -754,7 +755,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleErrorEvent(object obj, BaxiErrorEventArgs args)
+        private void HandleErrorEvent(object sender, BaxiErrorEventArgs args)
         {
             var root = "NetsResponse/Dfs13Error/";
             var response = XmlUtils.XmlFromString(
@@ -772,7 +773,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleDisplayTextEvent(object obj, DisplayTextEventArgs args)
+        private void HandleDisplayTextEvent(object sender, DisplayTextEventArgs args)
         {
             var root = "NetsResponse/Dfs13DisplayText/";
             var response = XmlUtils.XmlFromString(
@@ -790,7 +791,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandlePrinterTextEvent(object obj, PrintTextEventArgs args)
+        private void HandlePrinterTextEvent(object sender, PrintTextEventArgs args)
         {
             var root = "NetsResponse/Dfs13PrintText/";
             var response = XmlUtils.XmlFromString(
@@ -807,7 +808,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleStdRspEvent(object obj, StdRspReceivedArgs args)
+        private void HandleStdRspEvent(object sender, StdRspReceivedArgs args)
         {
             var root = "NetsResponse/Dfs13StdRsp/";
             var response = XmlUtils.XmlFromString(
@@ -827,7 +828,7 @@ namespace NetsMessageConverter.Conversion
             }
         }
 
-        private void HandleTerminalReadyEvent(object obj, TerminalReadyEventArgs args)
+        private void HandleTerminalReadyEvent(object sender, TerminalReadyEventArgs args)
         {
             var response = XmlUtils.XmlFromString(
                     "<?xml version=\"1.0\" encoding=\"UTF-8\"?> \n" +
@@ -845,7 +846,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleTLDReceivedEvent(object obj, TLDReceivedArgs args)
+        private void HandleTLDReceivedEvent(object sender, TLDReceivedArgs args)
         {         
             var root = "NetsResponse/Dfs13TldReceived/";
             string data = Misc.SeparatorsToString(Misc.BytesToString(args.TldData));
@@ -865,7 +866,7 @@ namespace NetsMessageConverter.Conversion
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleJsonReceivedEvent(object obj, JsonReceivedArgs args)
+        private void HandleJsonReceivedEvent(object sender, JsonReceivedArgs args)
         {
             var root = "NetsResponse/Dfs13JsonReceived/";
             var response = XmlUtils.XmlFromString(
@@ -877,12 +878,12 @@ namespace NetsMessageConverter.Conversion
                     "  </Dfs13JsonReceived>\n" +
                     "</NetsResponse>");
 
-            XmlUtils.SetNodeValue(response, root + "Data", Convert.ToString(args.JsonString.Replace('\0'.ToString(), "")));
+            XmlUtils.SetNodeValue(response, root + "Data", args.JsonString.Replace('\0'.ToString(), ""));
             
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleBarcodeReaderReceivedEvent(object obj, BarcodeReaderEventArgs args)
+        private void HandleBarcodeReaderReceivedEvent(object sender, BarcodeReaderEventArgs args)
         {
             var root = "NetsResponse/Dfs13BarcodeReader/";
             var response = XmlUtils.XmlFromString(
@@ -893,12 +894,12 @@ namespace NetsMessageConverter.Conversion
                     "     <Data/>\n" +
                     "  </Dfs13BarcodeReader>\n" +
                     "</NetsResponse>");
-            XmlUtils.SetNodeValue(response, root + "Data", Convert.ToString(args.BarcodeText.Replace('\0'.ToString(), "")));
+            XmlUtils.SetNodeValue(response, root + "Data", args.BarcodeText.Replace('\0'.ToString(), ""));
 
             SendUpQueue(this.UpdateHeader(response));
         }
 
-        private void HandleActivateBTCompanionEvent(object obj, ActivateBTCompanionEventArgs args)
+        private void HandleActivateBTCompanionEvent(object sender, ActivateBTCompanionEventArgs args)
         {
             var root = "NetsResponse/Dfs13ActivateBTCompanion/";
             var response = XmlUtils.XmlFromString(

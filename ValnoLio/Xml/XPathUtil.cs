@@ -67,7 +67,6 @@ namespace ValnoLio.Xml
         /// </summary>
         public static int XmlXPathNodeValue_Int(XmlDocument xml, string xpath)
         {
-            int resultInt;
             if (xml == null)
             {
                 Logger.Warn("XPathUtil - XmlXPathNodeValue_Int", "xmlDoc = null in XmlXPathNodeValue_Int");
@@ -80,8 +79,7 @@ namespace ValnoLio.Xml
             }
             else
             {
-                resultInt = int.Parse(resultStr);
-                return resultInt;
+                return int.Parse(resultStr);
             }
         }
 
@@ -96,7 +94,6 @@ namespace ValnoLio.Xml
                 Logger.Warn("XPathUtil - RemoveNode", "xmlDoc = null in RemoveNode");
                 return null;
             }
-            XmlDocument resultDoc = xml;
             try
             {
                 XmlNode xmlNode;
@@ -109,7 +106,7 @@ namespace ValnoLio.Xml
                 if (e is System.Xml.XPath.XPathException ||
                     e is System.ArgumentException)
                 {
-                    return resultDoc;
+                    return xml;
                 }
             }
             return xml;
