@@ -54,8 +54,7 @@ namespace MultiterminalXMLHandler
 
             foreach( KeyValuePair<string,Terminal> t in BaxiTable )
             {
-                NetsMessageConverter.MessageConverter m = new NetsMessageConverter.MessageConverter();
-                t.Value.Converter = m;
+                t.Value.Converter = new NetsMessageConverter.MessageConverter();
             }
         }       
 

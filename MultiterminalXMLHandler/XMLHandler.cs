@@ -45,9 +45,9 @@ namespace MultiterminalXMLHandler
             {
                 if (File.Exists(_pathtoXmlFile))
                 {
-                    using (TextReader w = new StreamReader(_pathtoXmlFile))
+                    using (TextReader reader = new StreamReader(_pathtoXmlFile))
                     {
-                        Terminal[] terms = (Terminal[])deSerializer.Deserialize(w);
+                        Terminal[] terms = (Terminal[])deSerializer.Deserialize(reader);
                         foreach (Terminal t in terms)
                         {
                             list.TryAdd(t.Id, t);
