@@ -109,12 +109,12 @@ namespace CyreNor
 			DataTable data = new DataTable();
 			try
 			{
-				string selectQuery = string.Format("DELETE FROM {0} {1}", tableName, filter);
+				string deleteQuery = string.Format("DELETE FROM {0} {1}", tableName, filter);
 
 				using (var db = new SqliteConnection(_connectionString))
 				{
 					db.Open();
-					using (SqliteCommand cmd = new SqliteCommand(selectQuery, db))
+					using (SqliteCommand cmd = new SqliteCommand(deleteQuery, db))
 					{
 						cmd.ExecuteNonQuery();
 					}

@@ -44,8 +44,8 @@ namespace ValnoLio
                 {
                     srcFile = filteredListSrc.First().Name;
                     var srcStartPoint = srcFile.LastIndexOf("_") + 1;
-                    var srcEndPoint = srcFile.LastIndexOf(".") - srcStartPoint;
-                    int.TryParse(srcFile.Substring(srcStartPoint, srcEndPoint), out srcVersion);
+                    var srcLength = srcFile.LastIndexOf(".") - srcStartPoint;
+                    int.TryParse(srcFile.Substring(srcStartPoint, srcLength), out srcVersion);
                 }
 
                 //for clean database
