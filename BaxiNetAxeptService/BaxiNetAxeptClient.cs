@@ -27,8 +27,7 @@ namespace BaxiNetAxeptService
         {
             // Returns null when the call fails outright; a non-null result with Successful false
             // carries the gateway's ExceptionResponse.
-            var data = this.GetData<RegisterRequest, RegisterResponse>(registerReq);
-            return data;
+            return this.GetData<RegisterRequest, RegisterResponse>(registerReq);
         }
 
         /// <summary>
@@ -49,8 +48,7 @@ namespace BaxiNetAxeptService
         /// <returns>The processing response, or null if the request failed.</returns>
         public NetAxeptResponse<ProcessResponse> AuthorizePayment(AuthorizePaymentRequest authReq)
         {
-            var data = this.GetData<AuthorizePaymentRequest, ProcessResponse>(authReq);
-            return data;
+            return this.GetData<AuthorizePaymentRequest, ProcessResponse>(authReq);
         }
 
         /// <summary>
@@ -61,8 +59,7 @@ namespace BaxiNetAxeptService
         /// <returns>The processing response, or null if the request failed.</returns>
         public NetAxeptResponse<ProcessResponse> CapturePayment(CapturePaymentRequest capturePaymentReq)
         {
-            var data = this.GetData<CapturePaymentRequest, ProcessResponse>(capturePaymentReq);
-            return data;
+            return this.GetData<CapturePaymentRequest, ProcessResponse>(capturePaymentReq);
         }
 
         /// <summary>
@@ -73,8 +70,7 @@ namespace BaxiNetAxeptService
         /// <returns>The processing response, or null if the request failed.</returns>
         public NetAxeptResponse<ProcessResponse> CreditPayment(CreditPaymentRequest capturePaymentReq)
         {
-            var data = this.GetData<CreditPaymentRequest, ProcessResponse>(capturePaymentReq);
-            return data;
+            return this.GetData<CreditPaymentRequest, ProcessResponse>(capturePaymentReq);
         }
 
         /// <summary>
@@ -84,8 +80,7 @@ namespace BaxiNetAxeptService
         /// <returns>A list of payments belonging to this ID Also returns a statuscode to go with it.</returns>
         public NetAxeptResponse<PaymentInfo> QueryTransaction(QueryRequest queryReq)
         {
-            var data = this.GetData<QueryRequest, PaymentInfo>(queryReq);
-            return data;
+            return this.GetData<QueryRequest, PaymentInfo>(queryReq);
         }
 
         /// <summary>
