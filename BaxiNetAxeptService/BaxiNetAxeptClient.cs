@@ -66,11 +66,11 @@ namespace BaxiNetAxeptService
         ///     Credit the money for this transaction
         ///     Transaction type: CREDIT
         /// </summary>
-        /// <param name="capturePaymentReq">credit details</param>
+        /// <param name="creditPaymentReq">credit details</param>
         /// <returns>The processing response, or null if the request failed.</returns>
-        public NetAxeptResponse<ProcessResponse> CreditPayment(CreditPaymentRequest capturePaymentReq)
+        public NetAxeptResponse<ProcessResponse> CreditPayment(CreditPaymentRequest creditPaymentReq)
         {
-            return this.GetData<CreditPaymentRequest, ProcessResponse>(capturePaymentReq);
+            return this.GetData<CreditPaymentRequest, ProcessResponse>(creditPaymentReq);
         }
 
         /// <summary>
@@ -87,12 +87,12 @@ namespace BaxiNetAxeptService
         /// Throws InvalidOperationException when the XML root does not match T. GetData relies on
         /// this to fall back to ExceptionResponse.
         /// </summary>
-        private T DeserializeFromXml<T>(string obj)
+        private T DeserializeFromXml<T>(string xml)
         {
             var ser = new XmlSerializer(typeof(T));
             T result;
 
-            using (var reader = new StringReader(obj))
+            using (var reader = new StringReader(xml))
             {
                 result = (T)ser.Deserialize(reader);
             }
@@ -100,26 +100,26 @@ namespace BaxiNetAxeptService
             return result;
         }
 
-        /// <param name="obj">object containing the details fot the request</param>
+        /// <param name="netAxeptRequest">object containing the details fot the request</param>
         /// <typeparam name="TSend">Send in details</typeparam>
         /// <typeparam name="TReceive">Received details</typeparam>
         /// <returns>new details</returns>
-        public NetAxeptResponse<TReceive> GetData<TSend, TReceive>(TSend obj) where TSend : NetAxeptRequest where TReceive : class
+        public NetAxeptResponse<TReceive> GetData<TSend, TReceive>(TSend netAxeptRequest) where TSend : NetAxeptRequest where TReceive : class
         {
             var response = new NetAxeptResponse<TReceive>();
             try
             {
                 // Sets the protocol for the whole process, not just this request.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var url = string.Format("{0}?", obj.Url);
+                var url = string.Format("{0}?", netAxeptRequest.Url);
 
-                var t = obj.GetType();
+                var t = netAxeptRequest.GetType();
                 var infos = new List<PropertyInfo>(t.GetProperties());
                 foreach (var info in infos)
                 {
                     if (info.Name != "Url")
                     {
-                        var value = info.GetValue(obj, null);
+                        var value = info.GetValue(netAxeptRequest, null);
                         if (value != null)
                         {
                             url += string.Format("{0}={1}&", info.Name, Uri.EscapeDataString(value.ToString()));
@@ -180,20 +180,20 @@ namespace BaxiNetAxeptService
             return null;
         }
 
-        public HttpStatusCode GetData(TerminalRequest obj)
+        public HttpStatusCode GetData(TerminalRequest terminalRequest)
         {
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var url = string.Format("{0}?", obj.Url);
+                var url = string.Format("{0}?", terminalRequest.Url);
 
-                var t = obj.GetType();
+                var t = terminalRequest.GetType();
                 var infos = new List<PropertyInfo>(t.GetProperties());
                 foreach (var info in infos)
                 {
                     if (info.Name != "Url")
                     {
-                        var value = info.GetValue(obj, null);
+                        var value = info.GetValue(terminalRequest, null);
                         if (value != null)
                         {
                             url += string.Format("{0}={1}&", info.Name, Uri.EscapeDataString(value.ToString()));
@@ -208,7 +208,7 @@ namespace BaxiNetAxeptService
                 // lose it.
                 request.AllowAutoRedirect = false; // Stop this from following 302s
                 // Only the base Url is logged here, not the query parameters.
-                Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept request: {0}", obj.Url));
+                Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept request: {0}", terminalRequest.Url));
 
                 using (var getresponse = (HttpWebResponse)request.GetResponse())
                 {
