@@ -27,8 +27,7 @@ namespace BaxiNetAxeptService
         {
             // Returns null when the call fails outright; a non-null result with Successful false
             // carries the gateway's ExceptionResponse.
-            var data = this.GetData<RegisterRequest, RegisterResponse>(registerReq);
-            return data;
+            return this.GetData<RegisterRequest, RegisterResponse>(registerReq);
         }
 
         /// <summary>
@@ -49,8 +48,7 @@ namespace BaxiNetAxeptService
         /// <returns>The processing response, or null if the request failed.</returns>
         public NetAxeptResponse<ProcessResponse> AuthorizePayment(AuthorizePaymentRequest authReq)
         {
-            var data = this.GetData<AuthorizePaymentRequest, ProcessResponse>(authReq);
-            return data;
+            return this.GetData<AuthorizePaymentRequest, ProcessResponse>(authReq);
         }
 
         /// <summary>
@@ -61,20 +59,18 @@ namespace BaxiNetAxeptService
         /// <returns>The processing response, or null if the request failed.</returns>
         public NetAxeptResponse<ProcessResponse> CapturePayment(CapturePaymentRequest capturePaymentReq)
         {
-            var data = this.GetData<CapturePaymentRequest, ProcessResponse>(capturePaymentReq);
-            return data;
+            return this.GetData<CapturePaymentRequest, ProcessResponse>(capturePaymentReq);
         }
 
         /// <summary>
         ///     Credit the money for this transaction
         ///     Transaction type: CREDIT
         /// </summary>
-        /// <param name="capturePaymentReq">credit details</param>
+        /// <param name="creditPaymentReq">credit details</param>
         /// <returns>The processing response, or null if the request failed.</returns>
-        public NetAxeptResponse<ProcessResponse> CreditPayment(CreditPaymentRequest capturePaymentReq)
+        public NetAxeptResponse<ProcessResponse> CreditPayment(CreditPaymentRequest creditPaymentReq)
         {
-            var data = this.GetData<CreditPaymentRequest, ProcessResponse>(capturePaymentReq);
-            return data;
+            return this.GetData<CreditPaymentRequest, ProcessResponse>(creditPaymentReq);
         }
 
         /// <summary>
@@ -84,20 +80,19 @@ namespace BaxiNetAxeptService
         /// <returns>A list of payments belonging to this ID Also returns a statuscode to go with it.</returns>
         public NetAxeptResponse<PaymentInfo> QueryTransaction(QueryRequest queryReq)
         {
-            var data = this.GetData<QueryRequest, PaymentInfo>(queryReq);
-            return data;
+            return this.GetData<QueryRequest, PaymentInfo>(queryReq);
         }
 
         /// <summary>
         /// Throws InvalidOperationException when the XML root does not match T. GetData relies on
         /// this to fall back to ExceptionResponse.
         /// </summary>
-        private T DeserializeFromXml<T>(string obj)
+        private T DeserializeFromXml<T>(string xml)
         {
             var ser = new XmlSerializer(typeof(T));
             T result;
 
-            using (var reader = new StringReader(obj))
+            using (var reader = new StringReader(xml))
             {
                 result = (T)ser.Deserialize(reader);
             }
@@ -105,26 +100,26 @@ namespace BaxiNetAxeptService
             return result;
         }
 
-        /// <param name="obj">object containing the details fot the request</param>
+        /// <param name="netAxeptRequest">object containing the details fot the request</param>
         /// <typeparam name="TSend">Send in details</typeparam>
         /// <typeparam name="TReceive">Received details</typeparam>
         /// <returns>new details</returns>
-        public NetAxeptResponse<TReceive> GetData<TSend, TReceive>(TSend obj) where TSend : NetAxeptRequest where TReceive : class
+        public NetAxeptResponse<TReceive> GetData<TSend, TReceive>(TSend netAxeptRequest) where TSend : NetAxeptRequest where TReceive : class
         {
             var response = new NetAxeptResponse<TReceive>();
             try
             {
                 // Sets the protocol for the whole process, not just this request.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var url = string.Format("{0}?", obj.Url);
+                var url = string.Format("{0}?", netAxeptRequest.Url);
 
-                var t = obj.GetType();
+                var t = netAxeptRequest.GetType();
                 var infos = new List<PropertyInfo>(t.GetProperties());
                 foreach (var info in infos)
                 {
                     if (info.Name != "Url")
                     {
-                        var value = info.GetValue(obj, null);
+                        var value = info.GetValue(netAxeptRequest, null);
                         if (value != null)
                         {
                             url += string.Format("{0}={1}&", info.Name, Uri.EscapeDataString(value.ToString()));
@@ -185,20 +180,20 @@ namespace BaxiNetAxeptService
             return null;
         }
 
-        public HttpStatusCode GetData(TerminalRequest obj)
+        public HttpStatusCode GetData(TerminalRequest terminalRequest)
         {
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var url = string.Format("{0}?", obj.Url);
+                var url = string.Format("{0}?", terminalRequest.Url);
 
-                var t = obj.GetType();
+                var t = terminalRequest.GetType();
                 var infos = new List<PropertyInfo>(t.GetProperties());
                 foreach (var info in infos)
                 {
                     if (info.Name != "Url")
                     {
-                        var value = info.GetValue(obj, null);
+                        var value = info.GetValue(terminalRequest, null);
                         if (value != null)
                         {
                             url += string.Format("{0}={1}&", info.Name, Uri.EscapeDataString(value.ToString()));
@@ -213,7 +208,7 @@ namespace BaxiNetAxeptService
                 // lose it.
                 request.AllowAutoRedirect = false; // Stop this from following 302s
                 // Only the base Url is logged here, not the query parameters.
-                Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept request: {0}", obj.Url));
+                Logger.Msg("BaxiNetAxeptClient.GetData", string.Format("NetAxept request: {0}", terminalRequest.Url));
 
                 using (var getresponse = (HttpWebResponse)request.GetResponse())
                 {
