@@ -46,7 +46,7 @@ namespace RenbeDor.Commands
         {
             Worker.State = TerminalState.SendingDisplayCommand;
             // Cancelling from the menu sends admin command 12603.
-            Worker.SendXml(Util.GenerateAdminCommand(Worker.TerminalId, OnePayAtTable.Instance.EcrId, 12603));
+            Worker.SendXml(Util.GenerateAdminCommand(Worker.TerminalId, OnePayAtTable.Instance.EcrId, (int)Common.Enum.AdminCommand.ExitAdminMode));
         }
 
         private void ShowEnabledFeatures()
