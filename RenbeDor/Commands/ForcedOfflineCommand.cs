@@ -655,7 +655,7 @@ namespace RenbeDor.Commands
                             {
                                 // The currency exponent and mode come from settings, so the
                                 // terminal formats the amount the same way the POS stores it.
-                                Id = 12,
+                                Id = (int)QueryCommands.AMOUNT,
                                 Exp = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyExponent"),
                                 Currmode = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyMode"),
                                 Mode = 1,

@@ -255,7 +255,7 @@ namespace RenbeDor.Commands
                             {
                                 // Query 51 is the cashier ID entry, 1 to 10 characters, the same
                                 // width as the ID on a staff card.
-                                Id = 51,
+                                Id = (int)QueryCommands.CASHIERID,
                                 Mode = 1,
                                 Target = 1,
                                 Max = 10,
@@ -306,7 +306,7 @@ namespace RenbeDor.Commands
                             {
                                 // Query 12 is the amount entry, up to 8 digits, shown with the
                                 // configured currency exponent and mode.
-                                Id = 12,
+                                Id = (int)QueryCommands.AMOUNT,
                                 Exp = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyExponent"),
                                 Currmode = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyMode"),
                                 Mode = 1,

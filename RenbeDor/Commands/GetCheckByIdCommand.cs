@@ -139,7 +139,7 @@ namespace RenbeDor.Commands
                             new Query()
                             {
                                 // Query 52 is the check number entry, 1 to 8 digits.
-                                Id = 52,
+                                Id = (int)QueryCommands.CHECKID,
                                 Mode = 1,
                                 Target = 1,
                                 Max = 8,

@@ -424,7 +424,7 @@ namespace RenbeDor.Commands
                             new Query()
                             {
                                 // Amount query: two decimals, 1 to 8 characters.
-                                Id = 12,
+                                Id = (int)QueryCommands.AMOUNT,
                                 Exp = 2,
                                 Currmode = 0,
                                 Mode = 1,

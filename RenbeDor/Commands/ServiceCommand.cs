@@ -120,12 +120,12 @@ namespace RenbeDor.Commands
                 // ShowEnterCashierIdInputScreen.
                 if (msg.Da.Type == 998 && msg.Da.Action == 3)
                 {
-                    if (qryResult.Id == 24)
+                    if (qryResult.Id == (int)Common.Enum.QueryCommands.SHUTDOWNAPP)
                     {
                         Worker.AdminFinish();
                         return;
                     }
-                    if (qryResult.Id == 51)
+                    if (qryResult.Id == (int)Common.Enum.QueryCommands.CASHIERID)
                     {
                         #region logIn
                         string cashier = qryResult.Value;
@@ -211,7 +211,7 @@ namespace RenbeDor.Commands
                     {
                         Ver = "1.0",
                         PayTable = 1,
-                        Query = new object[]{new Query{Id = 51, Max = 10, Min = 1, Target = 1, Mode=1} }
+                        Query = new object[]{new Query{Id = (int)Common.Enum.QueryCommands.CASHIERID, Max = 10, Min = 1, Target = 1, Mode=1} }
                     }
                 }
             };
