@@ -196,7 +196,7 @@ namespace RenbeDor.Commands
                 {
                     // The status id is the same one ProcessJson treats as a return to navigation
                     // when the terminal answers with it.
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = (Worker.PaymentSteps == PaymentSteps.SHOW_INSERT_NEW_CARD_AMOUNT) ? TransactionStates.SELECT_CHECK_READY : TransactionStates.SHOW_LOYALTY_CARD_MSG;
                 }
 
@@ -224,7 +224,7 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                 }
             }
         }
@@ -702,7 +702,7 @@ namespace RenbeDor.Commands
                             {
                                 // Query id 67 is one of the ids ProcessJson treats as leaving the
                                 // amount screen when the terminal answers.
-                                Id = 67,
+                                Id = (int)StatusMessagesId.INVALID_AMOUNT_ENTERED_TRY_AGAIN,
                                 Mode = 5,
                                 Target = 1,
                                 Max = 8,

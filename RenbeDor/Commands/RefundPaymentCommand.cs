@@ -136,7 +136,7 @@ namespace RenbeDor.Commands
 
                 if (Worker.TransactionStates == TransactionStates.NO_MONEY_RECEIVED)
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = (Worker.PaymentSteps == PaymentSteps.PAYMENT_CONFIRMATION) ? TransactionStates.MANAGE_CHECK : TransactionStates.PROCESS_LOYALTY;
                 }
                 else if (selectCheck is null ||Worker.TransactionStates == TransactionStates.FINISH)
@@ -167,7 +167,7 @@ namespace RenbeDor.Commands
                     }
                 }
                 else
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
             }
         }
 

@@ -130,7 +130,7 @@ namespace RenbeDor.Commands
                 if (Worker.TransactionStates == TransactionStates.CardPaymentFailed)
                 {
 
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = Worker.PaymentSteps == PaymentSteps.MENU ? TransactionStates.Init : TransactionStates.LOYALTY_REQUEST;
                 }
                 else if (SelectedCheck == null || Worker.TransactionStates == TransactionStates.ShowThankYou)
@@ -159,7 +159,7 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                 }
 
             }
