@@ -64,7 +64,7 @@ namespace RenbeDor.Commands
          {
             // A local-mode result of 2 switches to a message display and sends the terminal to
             // CashierMenu once the card is removed. Other results are ignored.
-            case 2:
+            case (int)LocalResultCardResult.MODE_CARD_REMOVED:
                Worker.State = TerminalState.DisplayMessage;
                Worker.CardRemoveToScreen = "CashierMenu";
                break;

@@ -64,7 +64,7 @@ namespace RenbeDor.Commands
             {
                 // Only local-mode result 2 is handled; it sends the terminal back to the cashier
                 // menu once the card is removed.
-                case 2:
+                case (int)LocalResultCardResult.MODE_CARD_REMOVED:
                     Worker.State = TerminalState.NAVIGATION_TO_COMMAND;
                     Worker.CardRemoveToScreen = Constants.CashierMenuStep;
                     break;

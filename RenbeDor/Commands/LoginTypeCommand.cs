@@ -50,7 +50,7 @@ namespace RenbeDor.Commands
         {
             switch (msg.Result)
             {
-                case 2:
+                case (int)LocalResultCardResult.MODE_CARD_REMOVED:
                     Worker.State = TerminalState.NAVIGATION_TO_COMMAND;
                     Worker.CardRemoveToScreen = Constants.BusinessSiteStep;
                     break;

@@ -55,7 +55,7 @@ namespace RenbeDor.Commands
         {
             // Result 2 makes the terminal wait for card removal and then show the business site
             // screen; other results are ignored.
-            if (msg.Result == 2)
+            if (msg.Result == (int)LocalResultCardResult.MODE_CARD_REMOVED)
             {
                 Worker.State = TerminalState.WAIT_FOR_CARD_REMOVE;
                 Worker.CardRemoveToScreen = "BusinessSite";
