@@ -543,7 +543,7 @@ namespace RenbeDor.Commands
             string sessionId = Worker.GetSessionObject<string>("SessionId");
             // loyaltyCheck is dereferenced here, so a SelectedCheck must exist once loyalty card
             // info arrives.
-            ChangeAmountResponse changeAmountResponse = Worker.PosClient.ChangeAmount(cashierId, posId, Worker.TerminalId, Worker.CurrencyCode, loyaltyCheck.Id, Convert.ToString(loyaltyCheck.PaymentDue), msg.CI, sessionId, loyaltyCheck.ReceiptNo);
+            ChangeAmountResponse changeAmountResponse = Worker.PosClient.ChangeAmount(cashierId, posId, Worker.TerminalId, Worker.CurrencyCode, loyaltyCheck.Id, loyaltyCheck.PaymentDue, msg.CI, sessionId, loyaltyCheck.ReceiptNo);
             if (changeAmountResponse != null && changeAmountResponse.Success)
             {
                 loyaltyCheck.PaymentDue = changeAmountResponse.NewAmount.ToString();

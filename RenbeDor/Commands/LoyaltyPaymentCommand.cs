@@ -122,7 +122,7 @@ namespace RenbeDor.Commands
                 var sessionId = Worker.GetSessionObject<string>(Constants.SessionId);
             // PaymentDue goes to the POS as the plain string of its stored value, with no scaling
             // to major units.
-            ChangeAmountResponse response = check == null ? null : Worker.PosClient.ChangeAmount(cashierId, salesPoint, Worker.TerminalId,Worker.CurrencyCode,check.Id, Convert.ToString(check.PaymentDue),ci,sessionId,check.ReceiptNo);
+            ChangeAmountResponse response = check == null ? null : Worker.PosClient.ChangeAmount(cashierId, salesPoint, Worker.TerminalId,Worker.CurrencyCode,check.Id, check.PaymentDue,ci,sessionId,check.ReceiptNo);
             if (response != null && response.Success)
             {
                 // On success the terminal shows the POS info text with an Ok option, and the check

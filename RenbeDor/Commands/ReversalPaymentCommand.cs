@@ -240,7 +240,7 @@ namespace RenbeDor.Commands
             msg.TotalAmount = amount.ToString();
             msg.SurchargeAmount = LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.SurchargeAmount).ToString() : "0";
             msg.TipAmount = LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.TipAmount).ToString() : "0";
-            PaymentStatus status = Worker.PosClient.Pay(cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode, selectedCheck.Id, Convert.ToString(selectedCheck.PaymentDue), userName, userFirstName, "03", "1", sessionId, msg, selectedCheck.ReceiptNo, selectedCheck.SequnceNbr);
+            PaymentStatus status = Worker.PosClient.Pay(cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode, selectedCheck.Id, selectedCheck.PaymentDue, userName, userFirstName, "03", "1", sessionId, msg, selectedCheck.ReceiptNo, selectedCheck.SequnceNbr);
             // Connection loss is checked before the status, and the selected check is dropped so
             // the flow does not continue with it.
             if (!Worker.PosClient.IsServerConnected)

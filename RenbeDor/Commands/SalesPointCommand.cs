@@ -89,7 +89,7 @@ namespace RenbeDor.Commands
                                 "TerminalId,SalesPoint,TimeStamp", 
                                 "'"+(Worker.TerminalId ?? "").Replace("'", "''")+"','"+ terminalSalesPoint.ToString()+"','"+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"'");
                             }
-                            Worker.SalesPoint = Convert.ToInt32(terminalSalesPoint); ;
+                            Worker.SalesPoint = terminalSalesPoint; ;
                             Worker.NavigateToCommand("BusinessSite");
                             return;
                         }
