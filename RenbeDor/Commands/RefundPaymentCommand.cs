@@ -517,9 +517,7 @@ namespace RenbeDor.Commands
                 return null;
 
             var office = Worker.SalesPoint.ToString();
-            var retcheck = Worker.PosClient.GetECRReceipt(cashierId, office, Worker.TerminalId, check.Id, printData);
-
-            return retcheck;
+            return Worker.PosClient.GetECRReceipt(cashierId, office, Worker.TerminalId, check.Id, printData);
         }
 
         public override void Cancel(AgentResponse message)

@@ -402,8 +402,7 @@ namespace RenbeDor.Commands
             // The amount is stored before the request goes out, because ProcessLocalMode reads it
             // back when the terminal result arrives.
             Worker.SetSessionObject("AmountPaid", int.Parse(amount));
-            var container = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "50");
-            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs { TerminalId = Worker.TerminalId, Object = container });
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs { TerminalId = Worker.TerminalId, Object = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "50") });
             Worker.TransactionStates = TransactionStates.PENDING;
         }
 

@@ -221,10 +221,9 @@ namespace RenbeDor.Commands
 
         private void GetCardInfo()
         {
-            CardInfoMsg msg = new CardInfoMsg();
             // alltags "?" asks the terminal to return the card data, which arrives as a
             // CardInfoMsg.
-            msg = new CardInfoMsg { CI = new CardInfoMessageDefinition { Ver = "1.0", alltags = "?" } };
+            CardInfoMsg msg = new CardInfoMsg { CI = new CardInfoMessageDefinition { Ver = "1.0", alltags = "?" } };
             Worker.State = TerminalState.SendingKeyCommandToCashier;
             Worker.SendJson(msg);
         }
