@@ -572,7 +572,6 @@ namespace RenbeDor.Commands
         private void ProcessJson(DeviceAttribute msg)
         {
             Models.PayAtTable.CheckInfo selectedCheck = Worker.GetSessionObject<Models.PayAtTable.CheckInfo>("SelectedCheck");
-            Models.PayAtTable.CheckInfo lastTransInfo = Worker.GetSessionObject<Models.PayAtTable.CheckInfo>("LastTrasNxtInfo");
             if (msg.Da == null) return;
             if (msg.Da.T2Ra != null && msg.Da.T2Ra.Results != null && msg.Da.T2Ra.Results.Any())
             {

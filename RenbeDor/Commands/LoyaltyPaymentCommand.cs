@@ -75,7 +75,6 @@ namespace RenbeDor.Commands
         }
         private void ProcessJson(DeviceAttribute msg)
         {
-            CheckInfo check = Worker.GetSessionObject<CheckInfo>(Constants.SelectedCheck);
             if (msg.Da == null)
             {
                 return;

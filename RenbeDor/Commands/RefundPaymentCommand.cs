@@ -65,7 +65,6 @@ namespace RenbeDor.Commands
         private void ProcessTerminalReady()
         {
             var checkPrintMessage = Worker.GetSessionObject<PrintMsg>("SelectedCheckPrintData");
-            var currentCheck = Worker.GetSessionObject<CheckInfo>("LoyaltyCheck");
 
             if (Worker.TransactionStates == TransactionStates.PAYMENT_COMPLETED ||
                 Worker.TransactionStates == TransactionStates.PAYMENT_DUE ||
@@ -326,7 +325,6 @@ namespace RenbeDor.Commands
         private void ProcessJson(DeviceAttribute msg)
         {
             var currentCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
-            var lastCheckPaid = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
             if (msg.Da == null) return;
             if (msg.Da.T2Ra != null && msg.Da.T2Ra.Results != null && msg.Da.T2Ra.Results.Any())
             {
@@ -367,7 +365,6 @@ namespace RenbeDor.Commands
                         // PaymentDue may be negative for a refund, so its absolute value is sent
                         // to the terminal. int.Parse throws if it is null or not an integer.
                         int amount = Math.Abs(int.Parse(currentCheck.PaymentDue));
-                        bool freeSale = Worker.GetSessionObject<bool>("FreeSale");
                         StartCardPayment(amount.ToString());
                     }
                     else if (selected.Value == "2")

@@ -72,7 +72,6 @@ namespace RenbeDor.Commands
             // ready, then cleared so a later ready event does not print it again.
             PrintMsg checkReceipt = Worker.GetSessionObject<PrintMsg>("SelectedCheckPrintData");
 
-            CheckInfo CurrentCheck = Worker.GetSessionObject<CheckInfo>("LoyaltyCheck");
             if (Worker.TransactionStates == TransactionStates.CardPaymentSuccessWithAmount ||
                Worker.TransactionStates == TransactionStates.CardPaymentInPartial ||
                Worker.TransactionStates == TransactionStates.CardRefundSuccess)
@@ -348,7 +347,6 @@ namespace RenbeDor.Commands
         private void ProcessJson(DeviceAttribute msg)
         {
             CheckInfo SelectedCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
-            CheckInfo CurrentCheck = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
             if (msg.Da == null)
             {
                 return;
