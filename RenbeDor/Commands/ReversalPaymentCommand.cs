@@ -134,13 +134,13 @@ namespace RenbeDor.Commands
                 }
                 else if (SelectedCheck == null || Worker.TransactionStates == TransactionStates.ShowThankYou)
                 {
-                    String CursingLocation = Worker.GetSessionObject<String>("SelectedSalesPointCheckCount");
+                    String selectedSalesPointCheckCount = Worker.GetSessionObject<String>("SelectedSalesPointCheckCount");
                     ScriptCommand CashierMenuConfig = Worker.GetCommandConfig("CashierMenu");
 
                     // The session is ended only when no check is selected, the cashier menu has a
                     // single feature and the stored check count is at most two. int.Parse throws
                     // if that count is null or not numeric.
-                    if ((SelectedCheck == null) && CashierMenuConfig.Settings.Features.Count == 1 && int.Parse(CursingLocation) <= 2)
+                    if ((SelectedCheck == null) && CashierMenuConfig.Settings.Features.Count == 1 && int.Parse(selectedSalesPointCheckCount) <= 2)
                     {
                         if (Worker.AutoLogin == AutoLoginType.REMEMBER_ME)
                         {
