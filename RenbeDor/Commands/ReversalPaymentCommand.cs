@@ -170,20 +170,20 @@ namespace RenbeDor.Commands
             // replaces it with the outcome.
             Worker.TransactionStates = TransactionStates.PENDING;
             IList<string> listPrintMessage = Worker.GetSessionObject<IList<string>>("PrintMessage");
-            string userFirstName = null;
-            string userName = null;
-            // Text lines collected by ProcessPrintText give the card holder names: one line is the
-            // name only, two or more give first name then name; further lines are ignored.
+            string merchantReceipt = null;
+            string customerReceipt = null;
+            // Text lines collected by ProcessPrintText give the receipts: one line is the customer
+            // receipt only, two or more give merchant then customer receipt; further lines are ignored.
             if (listPrintMessage != null && listPrintMessage.Count > 0)
             {
                 if (listPrintMessage.Count == 1)
                 {
-                    userName = listPrintMessage[0];
+                    customerReceipt = listPrintMessage[0];
                 }
                 else
                 {
-                    userFirstName = listPrintMessage[0];
-                    userName = listPrintMessage[1];
+                    merchantReceipt = listPrintMessage[0];
+                    customerReceipt = listPrintMessage[1];
                 }
             }
             // The collected lines are cleared before any early return, so text from this payment
@@ -239,7 +239,7 @@ namespace RenbeDor.Commands
             msg.TotalAmount = amount.ToString();
             msg.SurchargeAmount = LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.SurchargeAmount).ToString() : "0";
             msg.TipAmount = LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.TipAmount).ToString() : "0";
-            PaymentStatus status = Worker.PosClient.Pay(cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode, selectedCheck.Id, selectedCheck.PaymentDue, userName, userFirstName, "03", "1", sessionId, msg, selectedCheck.ReceiptNo, selectedCheck.SequnceNbr);
+            PaymentStatus status = Worker.PosClient.Pay(cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode, selectedCheck.Id, selectedCheck.PaymentDue, customerReceipt, merchantReceipt, "03", "1", sessionId, msg, selectedCheck.ReceiptNo, selectedCheck.SequnceNbr);
             // Connection loss is checked before the status, and the selected check is dropped so
             // the flow does not continue with it.
             if (!Worker.PosClient.IsServerConnected)
