@@ -372,7 +372,7 @@ namespace RenbeDor.Commands
                 // with the charge details.  
                 if (msg.Da.Type == 998 && msg.Da.Action == 3)
                 {
-                    CheckInfo CurrentLastCheck = Worker.GetSessionObject<CheckInfo>("LastCheckPaid");
+                    CheckInfo LastCheckPaymentInfo = Worker.GetSessionObject<CheckInfo>("LastCheckPaid");
                     if (SelectedCheck == null)
                     {
                         Process(null);
@@ -382,8 +382,8 @@ namespace RenbeDor.Commands
                         // The charge is the absolute due plus tip and surcharge of the last paid
                         // check, e.g. due -1000, tip 100, surcharge 50 gives 1150.
                         int Amount = Math.Abs(int.Parse(SelectedCheck.PaymentDue)) +
-                            (CurrentLastCheck?.LocalMode != null ? Convert.ToInt32(CurrentLastCheck.LocalMode.TipAmount) : 0) +
-                            (CurrentLastCheck?.LocalMode != null ? Convert.ToInt32(CurrentLastCheck.LocalMode.SurchargeAmount) : 0);
+                            (LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.TipAmount) : 0) +
+                            (LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.SurchargeAmount) : 0);
                         StartCardPayment(Amount.ToString());
                     }
                 }
