@@ -130,12 +130,12 @@ namespace RenbeDor.Commands
                         #region logIn
                         string cashier = qryResult.Value;
                         LoginResponse loginResponse = Worker.PosClient.Login(cashier, Worker.TerminalId);
-                        long intVal = 0;
+                        long resultCashierId = 0;
                         // The ID must be numeric as well as accepted by the till. Parsing drops
                         // leading zeros, so "0042" is stored as "42".
-                        if (loginResponse != null && loginResponse.RespCode.Equals("00") && long.TryParse(cashier, out intVal))
+                        if (loginResponse != null && loginResponse.RespCode.Equals("00") && long.TryParse(cashier, out resultCashierId))
                         {
-                            cashier = Convert.ToString(intVal);
+                            cashier = Convert.ToString(resultCashierId);
                             this.Worker.SetSessionObject("CashierId", cashier);
                             // Only typed logins are remembered; card logins never set AutoLogin.
                             if (this.Worker.AutoLogin == Common.Enum.AutoLoginType.REMEMBER_ME)
@@ -178,10 +178,10 @@ namespace RenbeDor.Commands
                 // Keeps the 10 characters at positions 4 to 13, which is the staff ID.
                 cashier = cashier.Substring(4, 10);
                 LoginResponse loginResponse = Worker.PosClient.Login(cashier, Worker.TerminalId);
-                long intVal = 0;
-                if (loginResponse != null && loginResponse.RespCode.Equals("00") && long.TryParse(cashier, out intVal))
+                long resultCashierId = 0;
+                if (loginResponse != null && loginResponse.RespCode.Equals("00") && long.TryParse(cashier, out resultCashierId))
                 {
-                    cashier = Convert.ToString(intVal);
+                    cashier = Convert.ToString(resultCashierId);
                     this.Worker.SetSessionObject("CashierId", cashier);
                     this.Worker.SetSessionObject("SessionId", ((loginResponse.SessionId != null) && (loginResponse.SessionId.Trim() != "")) ? loginResponse.SessionId : null);
                     Worker.ExecuteCommand("CashierMenu");
