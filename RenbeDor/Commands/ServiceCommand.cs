@@ -100,8 +100,8 @@ namespace RenbeDor.Commands
 
             if (check == null && cashier != null && sessionId != null)
             {
-                var ret = Worker.PosClient.Disconnect(cashier, Worker.TerminalId, sessionId);
-                if (ret != null && ret.RespCode == "00")
+                var disconnectResponse = Worker.PosClient.Disconnect(cashier, Worker.TerminalId, sessionId);
+                if (disconnectResponse != null && disconnectResponse.RespCode == "00")
                 {
                     this.Worker.SetSessionObject("CashierId", null);
                     this.Worker.SetSessionObject("SessionId", null);
