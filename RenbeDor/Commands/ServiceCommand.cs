@@ -200,7 +200,7 @@ namespace RenbeDor.Commands
         }
         private void ShowEnterCashierIdInputScreen()
         {
-            DeviceAttribute mscMsgDefinition = new DeviceAttribute
+            DeviceAttribute deviceAttributeMsg = new DeviceAttribute
             {
                 Da = new DeviceAttributeDefinition
                 {
@@ -216,7 +216,7 @@ namespace RenbeDor.Commands
                 }
             };
             Worker.State = TerminalState.SendingKeyCommandToCashier;
-            Worker.SendJson(mscMsgDefinition);
+            Worker.SendJson(deviceAttributeMsg);
         }
 
         private void GetCardInfo()
