@@ -93,8 +93,8 @@ namespace RenbeDor.Commands
             switch (message.Type)
             {
                 case MessageType.ProcessMsV2_JSON:
-                    var info1 = Util.GetJsonObject<DeviceAttribute>(message.Dfs13JsonReceived);
-                    ProcessJson(info1, message);
+                    var info = Util.GetJsonObject<DeviceAttribute>(message.Dfs13JsonReceived);
+                    ProcessJson(info, message);
                     break;
                 
                 case MessageType.ProcessMsV2_LocalMode:
