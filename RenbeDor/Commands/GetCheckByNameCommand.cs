@@ -22,7 +22,7 @@ namespace RenbeDor.Commands
       /// reading the answer.
       /// </summary>
       private IList<CheckInfo> _checks;
-      private int _checkId;
+      private int _pickedOptionNumber;
       public GetCheckByNameCommand(string name, string step, ITerminalWorker worker, Script script)
          : base(name, step, worker, script)
       {
@@ -230,7 +230,7 @@ namespace RenbeDor.Commands
          }
 
          // This keeps the 1-based option number, not the check id from the POS.
-         _checkId = int.Parse(result.Value);
+         _pickedOptionNumber = int.Parse(result.Value);
          base.ProcessCheck(_checks[int.Parse(result.Value) - 1]);
       }
 
