@@ -25,7 +25,7 @@ namespace RenbeDor.Commands
         {
             if (message == null)
             {
-                DisplayListofLogintType();
+                DisplayListOfLoginTypes();
                 return;
             }
             
@@ -84,7 +84,7 @@ namespace RenbeDor.Commands
         }
         #endregion
 
-        private void DisplayListofLogintType()
+        private void DisplayListOfLoginTypes()
         {
             var deviceAttribute = new DeviceAttribute
             {
