@@ -207,7 +207,7 @@ namespace RenbeDor.Commands
             base.ProcessCheck(_checks[int.Parse(result.Value) - 1]);
         }
 
-        private void DisplayListOfChecks(string title)
+        private void DisplayListOfChecks(string salesPointOrTable)
         {
             // Without a cashier in the session no checks are requested and nothing is sent to the
             // terminal.
@@ -217,7 +217,7 @@ namespace RenbeDor.Commands
                 return;
             }
 
-            // The sales point or table passed in as title is not used here; the query always uses
+            // The salesPointOrTable passed in is not used here; the query always uses
             // Worker.SalesPoint.
             _checks = Worker.PosClient.GetChecksByTable(cashierId, Worker.SalesPoint.ToString(), Worker.TerminalId, Worker.CurrencyCode);
 
