@@ -196,7 +196,7 @@ namespace RenbeDor.Commands
                 {
                     // The status id is the same one ProcessJson treats as a return to navigation
                     // when the terminal answers with it.
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = (Worker.PaymentSteps == PaymentSteps.SHOW_INSERT_NEW_CARD_AMOUNT) ? TransactionStates.SELECT_CHECK_READY : TransactionStates.SHOW_LOYALTY_CARD_MSG;
                 }
 
@@ -224,7 +224,7 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                 }
             }
         }
@@ -543,7 +543,7 @@ namespace RenbeDor.Commands
             string sessionId = Worker.GetSessionObject<string>("SessionId");
             // loyaltyCheck is dereferenced here, so a SelectedCheck must exist once loyalty card
             // info arrives.
-            ChangeAmountResponse changeAmountResponse = Worker.PosClient.ChangeAmount(cashierId, posId, Worker.TerminalId, Worker.CurrencyCode, loyaltyCheck.Id, Convert.ToString(loyaltyCheck.PaymentDue), msg.CI, sessionId, loyaltyCheck.ReceiptNo);
+            ChangeAmountResponse changeAmountResponse = Worker.PosClient.ChangeAmount(cashierId, posId, Worker.TerminalId, Worker.CurrencyCode, loyaltyCheck.Id, loyaltyCheck.PaymentDue, msg.CI, sessionId, loyaltyCheck.ReceiptNo);
             if (changeAmountResponse != null && changeAmountResponse.Success)
             {
                 loyaltyCheck.PaymentDue = changeAmountResponse.NewAmount.ToString();
@@ -572,7 +572,6 @@ namespace RenbeDor.Commands
         private void ProcessJson(DeviceAttribute msg)
         {
             Models.PayAtTable.CheckInfo selectedCheck = Worker.GetSessionObject<Models.PayAtTable.CheckInfo>("SelectedCheck");
-            Models.PayAtTable.CheckInfo lastTransInfo = Worker.GetSessionObject<Models.PayAtTable.CheckInfo>("LastTrasNxtInfo");
             if (msg.Da == null) return;
             if (msg.Da.T2Ra != null && msg.Da.T2Ra.Results != null && msg.Da.T2Ra.Results.Any())
             {
@@ -655,7 +654,7 @@ namespace RenbeDor.Commands
                             {
                                 // The currency exponent and mode come from settings, so the
                                 // terminal formats the amount the same way the POS stores it.
-                                Id = 12,
+                                Id = (int)QueryCommands.AMOUNT,
                                 Exp = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyExponent"),
                                 Currmode = OnePayAtTable.Instance.GetSettingsObject<int>("CurrencyMode"),
                                 Mode = 1,
@@ -702,7 +701,7 @@ namespace RenbeDor.Commands
                             {
                                 // Query id 67 is one of the ids ProcessJson treats as leaving the
                                 // amount screen when the terminal answers.
-                                Id = 67,
+                                Id = (int)StatusMessagesId.INVALID_AMOUNT_ENTERED_TRY_AGAIN,
                                 Mode = 5,
                                 Target = 1,
                                 Max = 8,

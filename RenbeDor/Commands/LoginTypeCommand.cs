@@ -25,7 +25,7 @@ namespace RenbeDor.Commands
         {
             if (message == null)
             {
-                DisplayListofLogintType();
+                DisplayListOfLoginTypes();
                 return;
             }
             
@@ -50,7 +50,7 @@ namespace RenbeDor.Commands
         {
             switch (msg.Result)
             {
-                case 2:
+                case (int)LocalResultCardResult.MODE_CARD_REMOVED:
                     Worker.State = TerminalState.NAVIGATION_TO_COMMAND;
                     Worker.CardRemoveToScreen = Constants.BusinessSiteStep;
                     break;
@@ -84,7 +84,7 @@ namespace RenbeDor.Commands
         }
         #endregion
 
-        private void DisplayListofLogintType()
+        private void DisplayListOfLoginTypes()
         {
             var deviceAttribute = new DeviceAttribute
             {

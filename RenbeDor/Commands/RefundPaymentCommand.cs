@@ -65,7 +65,6 @@ namespace RenbeDor.Commands
         private void ProcessTerminalReady()
         {
             var checkPrintMessage = Worker.GetSessionObject<PrintMsg>("SelectedCheckPrintData");
-            var currentCheck = Worker.GetSessionObject<CheckInfo>("LoyaltyCheck");
 
             if (Worker.TransactionStates == TransactionStates.PAYMENT_COMPLETED ||
                 Worker.TransactionStates == TransactionStates.PAYMENT_DUE ||
@@ -136,7 +135,7 @@ namespace RenbeDor.Commands
 
                 if (Worker.TransactionStates == TransactionStates.NO_MONEY_RECEIVED)
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = (Worker.PaymentSteps == PaymentSteps.PAYMENT_CONFIRMATION) ? TransactionStates.MANAGE_CHECK : TransactionStates.PROCESS_LOYALTY;
                 }
                 else if (selectCheck is null ||Worker.TransactionStates == TransactionStates.FINISH)
@@ -167,7 +166,7 @@ namespace RenbeDor.Commands
                     }
                 }
                 else
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
             }
         }
 
@@ -326,7 +325,6 @@ namespace RenbeDor.Commands
         private void ProcessJson(DeviceAttribute msg)
         {
             var currentCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
-            var lastCheckPaid = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
             if (msg.Da == null) return;
             if (msg.Da.T2Ra != null && msg.Da.T2Ra.Results != null && msg.Da.T2Ra.Results.Any())
             {
@@ -367,7 +365,6 @@ namespace RenbeDor.Commands
                         // PaymentDue may be negative for a refund, so its absolute value is sent
                         // to the terminal. int.Parse throws if it is null or not an integer.
                         int amount = Math.Abs(int.Parse(currentCheck.PaymentDue));
-                        bool freeSale = Worker.GetSessionObject<bool>("FreeSale");
                         StartCardPayment(amount.ToString());
                     }
                     else if (selected.Value == "2")
@@ -517,9 +514,7 @@ namespace RenbeDor.Commands
                 return null;
 
             var office = Worker.SalesPoint.ToString();
-            var retcheck = Worker.PosClient.GetECRReceipt(cashierId, office, Worker.TerminalId, check.Id, printData);
-
-            return retcheck;
+            return Worker.PosClient.GetECRReceipt(cashierId, office, Worker.TerminalId, check.Id, printData);
         }
 
         public override void Cancel(AgentResponse message)

@@ -72,7 +72,6 @@ namespace RenbeDor.Commands
             // ready, then cleared so a later ready event does not print it again.
             PrintMsg checkReceipt = Worker.GetSessionObject<PrintMsg>("SelectedCheckPrintData");
 
-            CheckInfo CurrentCheck = Worker.GetSessionObject<CheckInfo>("LoyaltyCheck");
             if (Worker.TransactionStates == TransactionStates.CardPaymentSuccessWithAmount ||
                Worker.TransactionStates == TransactionStates.CardPaymentInPartial ||
                Worker.TransactionStates == TransactionStates.CardRefundSuccess)
@@ -130,18 +129,18 @@ namespace RenbeDor.Commands
                 if (Worker.TransactionStates == TransactionStates.CardPaymentFailed)
                 {
 
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                     Worker.TransactionStates = Worker.PaymentSteps == PaymentSteps.MENU ? TransactionStates.Init : TransactionStates.LOYALTY_REQUEST;
                 }
                 else if (SelectedCheck == null || Worker.TransactionStates == TransactionStates.ShowThankYou)
                 {
-                    String CursingLocation = Worker.GetSessionObject<String>("SelectedSalesPointCheckCount");
+                    String selectedSalesPointCheckCount = Worker.GetSessionObject<String>("SelectedSalesPointCheckCount");
                     ScriptCommand CashierMenuConfig = Worker.GetCommandConfig("CashierMenu");
 
                     // The session is ended only when no check is selected, the cashier menu has a
                     // single feature and the stored check count is at most two. int.Parse throws
                     // if that count is null or not numeric.
-                    if ((SelectedCheck == null) && CashierMenuConfig.Settings.Features.Count == 1 && int.Parse(CursingLocation) <= 2)
+                    if ((SelectedCheck == null) && CashierMenuConfig.Settings.Features.Count == 1 && int.Parse(selectedSalesPointCheckCount) <= 2)
                     {
                         if (Worker.AutoLogin == AutoLoginType.REMEMBER_ME)
                         {
@@ -159,7 +158,7 @@ namespace RenbeDor.Commands
                 }
                 else
                 {
-                    ShowPaymentStatus(69);
+                    ShowPaymentStatus((int)StatusMessagesId.BILL_ALREADY_PAYED);
                 }
 
             }
@@ -171,20 +170,20 @@ namespace RenbeDor.Commands
             // replaces it with the outcome.
             Worker.TransactionStates = TransactionStates.PENDING;
             IList<string> listPrintMessage = Worker.GetSessionObject<IList<string>>("PrintMessage");
-            string userFirstName = null;
-            string userName = null;
-            // Text lines collected by ProcessPrintText give the card holder names: one line is the
-            // name only, two or more give first name then name; further lines are ignored.
+            string merchantReceipt = null;
+            string customerReceipt = null;
+            // Text lines collected by ProcessPrintText give the receipts: one line is the customer
+            // receipt only, two or more give merchant then customer receipt; further lines are ignored.
             if (listPrintMessage != null && listPrintMessage.Count > 0)
             {
                 if (listPrintMessage.Count == 1)
                 {
-                    userName = listPrintMessage[0];
+                    customerReceipt = listPrintMessage[0];
                 }
                 else
                 {
-                    userFirstName = listPrintMessage[0];
-                    userName = listPrintMessage[1];
+                    merchantReceipt = listPrintMessage[0];
+                    customerReceipt = listPrintMessage[1];
                 }
             }
             // The collected lines are cleared before any early return, so text from this payment
@@ -240,7 +239,7 @@ namespace RenbeDor.Commands
             msg.TotalAmount = amount.ToString();
             msg.SurchargeAmount = LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.SurchargeAmount).ToString() : "0";
             msg.TipAmount = LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.TipAmount).ToString() : "0";
-            PaymentStatus status = Worker.PosClient.Pay(cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode, selectedCheck.Id, Convert.ToString(selectedCheck.PaymentDue), userName, userFirstName, "03", "1", sessionId, msg, selectedCheck.ReceiptNo, selectedCheck.SequnceNbr);
+            PaymentStatus status = Worker.PosClient.Pay(cashierId, salesPointId, Worker.TerminalId, Worker.CurrencyCode, selectedCheck.Id, selectedCheck.PaymentDue, customerReceipt, merchantReceipt, "03", "1", sessionId, msg, selectedCheck.ReceiptNo, selectedCheck.SequnceNbr);
             // Connection loss is checked before the status, and the selected check is dropped so
             // the flow does not continue with it.
             if (!Worker.PosClient.IsServerConnected)
@@ -348,7 +347,6 @@ namespace RenbeDor.Commands
         private void ProcessJson(DeviceAttribute msg)
         {
             CheckInfo SelectedCheck = Worker.GetSessionObject<CheckInfo>("SelectedCheck");
-            CheckInfo CurrentCheck = Worker.GetSessionObject<CheckInfo>("LastTrasNxtInfo");
             if (msg.Da == null)
             {
                 return;
@@ -374,7 +372,7 @@ namespace RenbeDor.Commands
                 // with the charge details.  
                 if (msg.Da.Type == 998 && msg.Da.Action == 3)
                 {
-                    CheckInfo CurrentLastCheck = Worker.GetSessionObject<CheckInfo>("LastCheckPaid");
+                    CheckInfo LastCheckPaymentInfo = Worker.GetSessionObject<CheckInfo>("LastCheckPaid");
                     if (SelectedCheck == null)
                     {
                         Process(null);
@@ -384,8 +382,8 @@ namespace RenbeDor.Commands
                         // The charge is the absolute due plus tip and surcharge of the last paid
                         // check, e.g. due -1000, tip 100, surcharge 50 gives 1150.
                         int Amount = Math.Abs(int.Parse(SelectedCheck.PaymentDue)) +
-                            (CurrentLastCheck?.LocalMode != null ? Convert.ToInt32(CurrentLastCheck.LocalMode.TipAmount) : 0) +
-                            (CurrentLastCheck?.LocalMode != null ? Convert.ToInt32(CurrentLastCheck.LocalMode.SurchargeAmount) : 0);
+                            (LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.TipAmount) : 0) +
+                            (LastCheckPaymentInfo?.LocalMode != null ? Convert.ToInt32(LastCheckPaymentInfo.LocalMode.SurchargeAmount) : 0);
                         StartCardPayment(Amount.ToString());
                     }
                 }
@@ -402,8 +400,7 @@ namespace RenbeDor.Commands
             // The amount is stored before the request goes out, because ProcessLocalMode reads it
             // back when the terminal result arrives.
             Worker.SetSessionObject("AmountPaid", int.Parse(amount));
-            var container = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "50");
-            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs { TerminalId = Worker.TerminalId, Object = container });
+            OnePayAtTable.Instance.MessageHandler.SendXmlToCynolia(new OnePaTSendEventArgs { TerminalId = Worker.TerminalId, Object = Util.GenerateCardPayment(Worker.TerminalId, OnePayAtTable.Instance.EcrId, amount, "50") });
             Worker.TransactionStates = TransactionStates.PENDING;
         }
 
@@ -424,7 +421,7 @@ namespace RenbeDor.Commands
                             new Query()
                             {
                                 // Amount query: two decimals, 1 to 8 characters.
-                                Id = 12,
+                                Id = (int)QueryCommands.AMOUNT,
                                 Exp = 2,
                                 Currmode = 0,
                                 Mode = 1,

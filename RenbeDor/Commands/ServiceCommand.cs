@@ -100,8 +100,8 @@ namespace RenbeDor.Commands
 
             if (check == null && cashier != null && sessionId != null)
             {
-                var ret = Worker.PosClient.Disconnect(cashier, Worker.TerminalId, sessionId);
-                if (ret != null && ret.RespCode == "00")
+                var disconnectResponse = Worker.PosClient.Disconnect(cashier, Worker.TerminalId, sessionId);
+                if (disconnectResponse != null && disconnectResponse.RespCode == "00")
                 {
                     this.Worker.SetSessionObject("CashierId", null);
                     this.Worker.SetSessionObject("SessionId", null);
@@ -120,22 +120,22 @@ namespace RenbeDor.Commands
                 // ShowEnterCashierIdInputScreen.
                 if (msg.Da.Type == 998 && msg.Da.Action == 3)
                 {
-                    if (qryResult.Id == 24)
+                    if (qryResult.Id == (int)Common.Enum.QueryCommands.SHUTDOWNAPP)
                     {
                         Worker.AdminFinish();
                         return;
                     }
-                    if (qryResult.Id == 51)
+                    if (qryResult.Id == (int)Common.Enum.QueryCommands.CASHIERID)
                     {
                         #region logIn
                         string cashier = qryResult.Value;
                         LoginResponse loginResponse = Worker.PosClient.Login(cashier, Worker.TerminalId);
-                        long intVal = 0;
+                        long resultCashierId = 0;
                         // The ID must be numeric as well as accepted by the till. Parsing drops
                         // leading zeros, so "0042" is stored as "42".
-                        if (loginResponse != null && loginResponse.RespCode.Equals("00") && long.TryParse(cashier, out intVal))
+                        if (loginResponse != null && loginResponse.RespCode.Equals("00") && long.TryParse(cashier, out resultCashierId))
                         {
-                            cashier = Convert.ToString(intVal);
+                            cashier = Convert.ToString(resultCashierId);
                             this.Worker.SetSessionObject("CashierId", cashier);
                             // Only typed logins are remembered; card logins never set AutoLogin.
                             if (this.Worker.AutoLogin == Common.Enum.AutoLoginType.REMEMBER_ME)
@@ -178,10 +178,10 @@ namespace RenbeDor.Commands
                 // Keeps the 10 characters at positions 4 to 13, which is the staff ID.
                 cashier = cashier.Substring(4, 10);
                 LoginResponse loginResponse = Worker.PosClient.Login(cashier, Worker.TerminalId);
-                long intVal = 0;
-                if (loginResponse != null && loginResponse.RespCode.Equals("00") && long.TryParse(cashier, out intVal))
+                long resultCashierId = 0;
+                if (loginResponse != null && loginResponse.RespCode.Equals("00") && long.TryParse(cashier, out resultCashierId))
                 {
-                    cashier = Convert.ToString(intVal);
+                    cashier = Convert.ToString(resultCashierId);
                     this.Worker.SetSessionObject("CashierId", cashier);
                     this.Worker.SetSessionObject("SessionId", ((loginResponse.SessionId != null) && (loginResponse.SessionId.Trim() != "")) ? loginResponse.SessionId : null);
                     Worker.ExecuteCommand("CashierMenu");
@@ -200,7 +200,7 @@ namespace RenbeDor.Commands
         }
         private void ShowEnterCashierIdInputScreen()
         {
-            DeviceAttribute mscMsgDefinition = new DeviceAttribute
+            DeviceAttribute deviceAttributeMsg = new DeviceAttribute
             {
                 Da = new DeviceAttributeDefinition
                 {
@@ -211,20 +211,19 @@ namespace RenbeDor.Commands
                     {
                         Ver = "1.0",
                         PayTable = 1,
-                        Query = new object[]{new Query{Id = 51, Max = 10, Min = 1, Target = 1, Mode=1} }
+                        Query = new object[]{new Query{Id = (int)Common.Enum.QueryCommands.CASHIERID, Max = 10, Min = 1, Target = 1, Mode=1} }
                     }
                 }
             };
             Worker.State = TerminalState.SendingKeyCommandToCashier;
-            Worker.SendJson(mscMsgDefinition);
+            Worker.SendJson(deviceAttributeMsg);
         }
 
         private void GetCardInfo()
         {
-            CardInfoMsg msg = new CardInfoMsg();
             // alltags "?" asks the terminal to return the card data, which arrives as a
             // CardInfoMsg.
-            msg = new CardInfoMsg { CI = new CardInfoMessageDefinition { Ver = "1.0", alltags = "?" } };
+            CardInfoMsg msg = new CardInfoMsg { CI = new CardInfoMessageDefinition { Ver = "1.0", alltags = "?" } };
             Worker.State = TerminalState.SendingKeyCommandToCashier;
             Worker.SendJson(msg);
         }
