@@ -57,7 +57,7 @@ namespace RenbeDor.Commands
             Worker.State = TerminalState.SendingDisplayCommand;
             Worker.SendXml(Util.GenerateInitCommand(Worker.TerminalId, OnePayAtTable.Instance.EcrId,
                                                 GetTranslatedMessage(Script.Commands[Name].Settings.Messages),
-                                                EnabledFeatures.SelectMany(xx => Script.Commands.Where(x => xx.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
+                                                EnabledFeatures.SelectMany(featureName => Script.Commands.Where(x => featureName.Equals(x.Key, StringComparison.InvariantCultureIgnoreCase)))
                                                 .Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray()));
         }
 

@@ -256,7 +256,7 @@ namespace RenbeDor.Commands
                                     Mode =6 ,
                                     Target = 1,
                                     Title = title,
-                                    Options =Script.Commands.Where(x => AllFeatures.Any(xx => xx.Equals(x.Key,StringComparison.InvariantCultureIgnoreCase))).Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray()
+                                    Options =Script.Commands.Where(x => AllFeatures.Any(featureName => featureName.Equals(x.Key,StringComparison.InvariantCultureIgnoreCase))).Select(x => GetTranslatedMessage(x.Value.Settings.Messages)).ToArray()
                                 }
                             }
                     }
