@@ -16,6 +16,7 @@ namespace ValnoLio {
     using System.Windows.Forms;
     using global::ValnoLio.PropertyHandlers;
     using System.Runtime.CompilerServices;
+    using NetsMessageConverter.Handlers;
 
     /// <summary>
     /// Main class
@@ -352,9 +353,9 @@ namespace ValnoLio {
             Logger.Msg("ValnoLio.OnStart", "EnableTls==" + Setting.EnableTls);
 
 
-            // Only the value 1 creates bcw; any other value leaves it null. OnStop tests the same
+            // Only the value 1 (bypass) creates bcw; any other value leaves it null. OnStop tests the same
             // condition before calling bcw.StopListening.
-            if (Setting.DelegateCommunication == 1)
+            if (Setting.DelegateCommunication == (int)DoDelegation.bypass)
             {
                 //only in case it is a multi-software installation, we should allow communication with baxiCore because it is the "middle-man"
                 bcw = new BaxiCoreWorker();
@@ -453,7 +454,7 @@ namespace ValnoLio {
             Logger.Msg("ValnoLio.OnStop", "OnStop");
             // baw is always created in OnStart, so OnStop expects OnStart to have run first.
             baw.StopListening();
-            if (Setting.DelegateCommunication == 1)
+            if (Setting.DelegateCommunication == (int)DoDelegation.bypass)
             {
                 bcw.StopListening();
             }
